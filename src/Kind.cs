@@ -1,0 +1,4 @@
+namespace DranoNia.CoreShield {
+    /// <summary>Fundets art.</summary>
+    internal enum Kind { Virus, Suspicious }
+}
