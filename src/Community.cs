@@ -72,7 +72,7 @@ namespace DranoNia.CoreShield {
       if (t.Name != null && t.Name.StartsWith("E-mail", StringComparison.OrdinalIgnoreCase)) {
         return "e-mail";
       }
-      if (t.Kind != Kind.Norm) {
+      if (t.Kind != Kind.Virus) {
         return "regel";
       }
       return "definitioner";

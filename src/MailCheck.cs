@@ -186,7 +186,7 @@ namespace DranoNia.CoreShield
 
                 // A scanner result takes precedence over all extension checks. Only KnownVirus
                 // gets the 99 marker, and any other detection weighs 3.
-                if (a.Threat != null && a.Threat.Kind == DetectionKind.KnownVirus)
+                if (a.Threat != null && a.Threat.Kind == Kind.Virus)
                 {
                     OnFile(Add(r, 99, "Vedhæftet fil \"" + a.Name + "\": " + a.Threat.Name), a.Name, "Virus i vedhæftet fil");
                     a.Note = a.Threat.Name;

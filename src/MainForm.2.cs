@@ -56,7 +56,7 @@ namespace DranoNia.CoreShield
                 {
                     // Red wins over yellow. An attachment with a Threat of kind Threat is red even
                     // if it also has a note.
-                    ForeColor = a.Threat != null && a.Threat.Kind == Kind.Threat ? C.Err : a.Note != null ? C.Warn : C.Text
+                    ForeColor = a.Threat != null && a.Threat.Kind == Kind.Virus ? C.Err : a.Note != null ? C.Warn : C.Text
                 });
             if (r.Attachments.Count == 0)
                 files.Items.Add(new ListViewItem(new[] { "Ingen vedhæftede filer", "", "" }) { ForeColor = C.Muted });
@@ -169,7 +169,7 @@ namespace DranoNia.CoreShield
             {
                 Btn q = Wide(new Btn("Sæt mailen i karantæne", Btn.Look.Primary), 200);
                 q.Click += delegate {
-                    try { Quarantine.Add(new Threat { Path = r.File, Name = "E-mail: " + r.Summary, Kind = r.Verdict == 2 ? Kind.Threat : Kind.Suspicious });
+                    try { Quarantine.Add(new Threat { Path = r.File, Name = "E-mail: " + r.Summary, Kind = r.Verdict == 2 ? Kind.Virus : Kind.Suspicious });
                           status.Text = Path.GetFileName(r.File) + " er sat i karantæne."; f.Close(); }
                     catch (Exception x) { MessageBox.Show(f, "Kunne ikke sætte mailen i karantæne: " + x.Message, "CoreShield", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 };

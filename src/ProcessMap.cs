@@ -84,18 +84,11 @@ namespace DranoNia.CoreShield {
 
     const int TCP_TABLE_OWNER_PID_CONNECTIONS = 5, UDP_TABLE_OWNER_PID = 1;
     const int AF_INET = 2, AF_INET6 = 23;
-    const int PROCESS_QUERY_LIMITED_INFO = 0x1000;
 
     [DllImport("iphlpapi.dll")]
     static extern int GetExtendedTcpTable(IntPtr table, ref int size, bool sort, int af, int cls, int reserved);
     [DllImport("iphlpapi.dll")]
     static extern int GetExtendedUdpTable(IntPtr table, ref int size, bool sort, int af, int cls, int reserved);
-    [DllImport("kernel32.dll", SetLastError = true)]
-    static extern IntPtr OpenProcess(int access, bool inherit, int pid);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    static extern bool QueryFullProcessImageName(IntPtr h, int flags, StringBuilder name, ref int size);
-    [DllImport("kernel32.dll")]
-    static extern bool CloseHandle(IntPtr h);
 
     public void Fill(Packet p) {
       if (!p.Tcp && !p.Udp) {
@@ -207,7 +200,7 @@ namespace DranoNia.CoreShield {
       } else if (pid == 0) {
         pi.Name = "System (inaktiv)";
       } else {
-        pi.Path = ImagePath(pid);
+        pi.Path = Proc.ImagePath(pid);
         if (pi.Path != null) {
           pi.Name = Path.GetFileName(pi.Path);
         } else {
@@ -332,21 +325,6 @@ namespace DranoNia.CoreShield {
       byte[] a = new byte[len];
       Array.Copy(b, o, a, 0, len);
       return new IPAddress(a).ToString();
-    }
-
-    static string ImagePath(int pid) {
-      IntPtr h = OpenProcess(PROCESS_QUERY_LIMITED_INFO, false, pid);
-      if (h == IntPtr.Zero) {
-        return null;
-      }
-      try {
-        StringBuilder s = new StringBuilder(1024);
-        // The size is passed in characters and returns the length written.
-        int n = s.Capacity;
-        return QueryFullProcessImageName(h, 0, s, ref n) ? s.ToString() : null;
-      } finally {
-        CloseHandle(h);
-      }
     }
   }
 }

@@ -2,6 +2,19 @@ using System.Collections.Generic;
 
 namespace DranoNia.CoreShield
 {
+        static class Program
+        {
+            public const string Version = "0.7.2";
+
+            [System.STAThread]
+            static int Main(string[] args)
+            {
+                C.Init();
+                Defs.LoadBest();
+                return 0;
+            }
+        }
+
         class CleanItem
         {
             public string Key, Name, Text;

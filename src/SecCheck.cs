@@ -13,4 +13,10 @@ namespace DranoNia.CoreShield
         public Action Fix;                         // udføres af knappen med ekstra handling
         public int  State = 3;
     }
+
+    /// <summary>SecCheck.State: ok, råd, advarsel, kun til orientering.</summary>
+    internal static class Sev
+    {
+        public const int Ok = 0, Advice = 1, Warn = 2, Info = 3;
+    }
 }

@@ -9,9 +9,9 @@ namespace DranoNia.CoreShield {
     public Kind Kind;
     public string Source;
     /// <summary>
-    /// Norm means a harmful finding. Any other kind is shown as suspicious.
+    /// Virus means a harmful finding. Any other kind is shown as suspicious.
     /// </summary>
-    public string KindText { get { return Kind == Kind.Norm ? "Skadelig" : "Mistænkelig"; } }
+    public string KindText { get { return Kind == Kind.Virus ? "Skadelig" : "Mistænkelig"; } }
     public string Sha = "";
 
     public Threat() {

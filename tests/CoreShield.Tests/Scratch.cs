@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace DranoNia.CoreShield.Tests
+{
+    /// <summary>
+    /// Before any test runs: HOME, the data folders, TMPDIR and Mono's registry point into a scratch
+    /// folder, so no test touches this machine's real folders or registry.
+    /// </summary>
+    static class Scratch
+    {
+        public static string Root;
+
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "coreshield-tests-" + Guid.NewGuid().ToString("N"));
+            foreach (var v in new[] { "HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "TMPDIR", "MONO_REGISTRY_PATH" })
+            {
+                string d = Path.Combine(Root, v.ToLowerInvariant());
+                Directory.CreateDirectory(d);
+                Environment.SetEnvironmentVariable(v, d);
+            }
+        }
+
+        /// <summary>A new empty folder under the scratch root.</summary>
+        public static string Dir(string name)
+        {
+            string d = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+    }
+}
