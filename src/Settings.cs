@@ -66,7 +66,7 @@ namespace DranoNia.CoreShield
         public static bool OutlookAttachments { get { return Get("OutlookAttachments", false); } set { Set("OutlookAttachments", value); } }
         public static bool Ransom { get { return Get("Ransom", false); } set { Set("Ransom", value); } }
         /// <summary>En kopi; ændringer gemmes ved at skrive hele listen tilbage.</summary>
-        public static List<string> RansomAllowed { get { return Get("RansomAllowed", new List<string>()); } set { Set("RansomAllowed", value.ToList()); } }
+        public static List<string> RansomAllowed { get { return new List<string>(Get("RansomAllowed", new List<string>())); } set { Set("RansomAllowed", value.ToList()); } }
         public static bool Community { get { return Get("Community", false); } set { Set("Community", value); } }
         public static bool Heartbeat { get { return Get("Heartbeat", false); } set { Set("Heartbeat", value); } }
         public static bool Tray { get { return Get("Tray", true); } set { Set("Tray", value); } }

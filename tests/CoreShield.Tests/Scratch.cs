@@ -21,7 +21,12 @@ namespace DranoNia.CoreShield.Tests
         [ModuleInitializer]
         internal static void Init()
         {
+            // The runner may load the tests in more than one AppDomain of the same process; they
+            // share the environment, so they share one root.
+            Root = Environment.GetEnvironmentVariable("CORESHIELD_TEST_ROOT");
+            if (Root != null) return;
             Root = Path.Combine(Path.GetTempPath(), "coreshield-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("CORESHIELD_TEST_ROOT", Root);
             foreach (var v in new[] { "HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "TMPDIR", "MONO_REGISTRY_PATH" })
             {
                 string d = Path.Combine(Root, v.ToLowerInvariant());
