@@ -197,7 +197,7 @@ namespace DranoNia.CoreShield
                 // All ids go into one elevated call so the user sees one admin prompt; if it
                 // fails, each program is retried on its own and only the successes are listed.
                 if (Winget.UpgradeElevated(list.Select(f => f.Rule.winget).ToList(), out err)) { done.AddRange(list.Select(f => f.Rule.name)); return; }
-                foreach (var f in list) if (Winget.Upgrade(f.Rule.winget).Ok) done.Add(f.Rule.name);      // virkede det ikke for alle, prøv hver for sig
+                foreach (var f in list) if (Winget.Upgrade(f.Rule.winget).Item1) done.Add(f.Rule.name);      // virkede det ikke for alle, prøv hver for sig
             }).ContinueWith(t =>
             {
                 // vBusy is cleared before FillApps, otherwise the forced refresh would return

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
 
 namespace DranoNia.CoreShield {
     internal static class Winget {
@@ -53,6 +58,34 @@ namespace DranoNia.CoreShield {
                     return Tuple.Create(false, "winget genkender ikke den installerede udgave – brug Hent opdatering");
                 return Tuple.Create(false, "fejl 0x" + proc.ExitCode.ToString("X8"));
             }
+        }
+
+        // Flere programmer med ét spørgsmål om administrator: programmet selv kører dem med /winget.
+        public static bool UpgradeElevated(List<string> ids, out string error) {
+            error = null;
+            if (Exe == null) { error = "winget findes ikke på pc'en"; return false; }
+            // Base64 keeps every id a single command-line argument.
+            var arg = "/winget " + string.Join(" ", ids.Select(id => Convert.ToBase64String(Encoding.UTF8.GetBytes(id ?? ""))));
+            try {
+                using (var p = Process.Start(new ProcessStartInfo(Application.ExecutablePath, arg) { Verb = "runas", UseShellExecute = true })) {
+                    p.WaitForExit();
+                    if (p.ExitCode != 0) { error = "winget kunne ikke opdatere alle programmerne"; return false; }
+                    return true;
+                }
+            } catch (Win32Exception) { error = "annulleret"; return false; }
+        }
+
+        /// <summary>
+        /// The elevated /winget mode: a[1..] are the base64 ids. 0 = all updated, 1 = one or more
+        /// failed, 2 = arguments not recognised.
+        /// </summary>
+        public static int Apply(string[] a) {
+            List<string> ids;
+            try { ids = a.Skip(1).Select(x => Encoding.UTF8.GetString(Convert.FromBase64String(x))).ToList(); }
+            catch (FormatException) { return 2; }
+            if (ids.Count == 0) return 2;
+            // Every id is tried, also after one fails.
+            return ids.Select(Upgrade).ToList().All(r => r.Item1) ? 0 : 1;
         }
     }
 }
