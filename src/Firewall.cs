@@ -81,7 +81,7 @@ namespace DranoNia.CoreShield
                 return "Programmer i Windows-mappen kan ikke blokeres – det kan få Windows til at holde op med at virke.";
             // Compared against our own executable so the tool cannot cut itself off from the
             // network.
-            if (string.Equals(path, Process.GetCurrentProcess().MainModule.FileName, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(path, System.Windows.Forms.Application.ExecutablePath, StringComparison.OrdinalIgnoreCase))
                 return "CoreShield kan ikke blokere sig selv.";
             return null;
         }
@@ -165,7 +165,7 @@ namespace DranoNia.CoreShield
             error = null;
             try
             {
-                var psi = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName,
+                var psi = new ProcessStartInfo(System.Windows.Forms.Application.ExecutablePath,
                                                "/fwset " + (block ? "block" : "allow") + " \"" + path + "\"");
                 psi.Verb = "runas"; psi.UseShellExecute = true; psi.WindowStyle = ProcessWindowStyle.Hidden;
                 var p = Process.Start(psi);

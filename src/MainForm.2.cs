@@ -385,11 +385,11 @@ namespace DranoNia.CoreShield
         {
             // The KB total and the warning count come from the shown packets only, while the
             // packet count covers all of them.
-            int bad = netShown.Count(p => p.Score > 0);
+            int bad = netShown.Count(HasWarning);
             netNote.Text = netAll.Count == 0
                 ? "Optag kun på netværk, du selv har ansvaret for. HTTPS er krypteret – CoreShield ser hvem du taler med, ikke hvad der bliver sagt."
                 : netAll.Count.ToString("N0") + " pakker" + (netShown.Count != netAll.Count ? " · " + netShown.Count.ToString("N0") + " vist" : "")
-                  + " · " + (netShown.Sum(p => (long)p.Frame.Length) / 1024.0).ToString("N0") + " KB"
+                  + " · " + (netShown.Sum(PacketLength) / 1024.0).ToString("N0") + " KB"
                   + (bad > 0 ? " · " + bad + " mistænkelige (filter: advarsel)" : "");
             netNote.ForeColor = bad > 0 ? C.Warn : C.Muted;
         }

@@ -195,14 +195,10 @@ namespace DranoNia.CoreShield {
             // Each packet is counted once for its source and once for its destination, so a host's
             // totals include traffic in both directions. Only the 200 hosts with the most bytes
             // are listed.
-            var byHost = netShown.SelectMany(p => new[] { new { Addr = p.Src, P = p }, new { Addr = p.Dst, P = p } })
-                .GroupBy(x => x.Addr)
-                .Select(g => new { Addr = g.Key,
-                    N = g.Count(), Bytes = g.Sum(x => (long)x.P.Bytes), Progs = string.Join(", ", g.Where(x => x.P.Proc != null).Select(x => x.P.Proc.Name).Distinct().Take(4)) })
-                .OrderByDescending(r => r.Bytes).Take(200).ToList();
-            var byProg = netShown.GroupBy(p => p.Program)
-                .Select(g => new { Name = g.Key, N = g.Count(), Bytes = g.Sum(p => (long)p.Bytes), Peers = g.Select(p => p.Dst).Distinct().Count() })
-                .OrderByDescending(x => x.Bytes).ToList();
+            var byHost = netShown.SelectMany(BothEnds).GroupBy(PairKey).Select(GroupSummary)
+                .OrderByDescending(GroupBytes).Take(200).ToList();
+            var byProg = netShown.GroupBy(ProgramName).Select(ProgramSummary)
+                .OrderByDescending(ProgramBytes).ToList();
 
             using (var w = new Form {
             Text = "Statistik – CoreShield",

@@ -19,7 +19,7 @@ namespace DranoNia.CoreShield
         /// program list keeps only non-empty names, without duplicates, capped at the first 3
         /// found.
         /// </summary>
-        static dk<string, int, long, string> GroupSummary(IGrouping<string, dj<string, Packet>> g)
+        static dk<string, int, long, string> GroupSummary(IGrouping<string, Pair<string, Packet>> g)
         { return new dk<string, int, long, string>(g.Key, g.Count(), g.Sum(x => (long)x.P.Length),
             string.Join(", ", g.Select(x => x.P.Program).Where(s => s.Length > 0).Distinct().Take(3))); }
         static long GroupBytes(dk<string, int, long, string> x) { return x.Bytes; }
@@ -75,6 +75,21 @@ namespace DranoNia.CoreShield
         /// Pages marked as Pro; titles must match Pages exactly.
         /// </summary>
         static HashSet<string> ProPages = new HashSet<string> { "Beskyttelse", "Sikkerhedstjek", "Netværk", "Firewall", "Historik" };
+
+        /// <summary>A key and its packet: each packet once under its source and once under its destination.</summary>
+        class Pair<TA, TP> { public readonly TA A; public readonly TP P; public Pair(TA a, TP p) { A = a; P = p; } }
+        /// <summary>A statistics row per address: packets, bytes and the programs seen.</summary>
+        class dk<TA, TN, TB, TP>
+        {
+            public readonly TA Addr; public readonly TN N; public readonly TB Bytes; public readonly TP Progs;
+            public dk(TA addr, TN n, TB bytes, TP progs) { Addr = addr; N = n; Bytes = bytes; Progs = progs; }
+        }
+        /// <summary>A statistics row per program: packets, bytes and the number of addresses.</summary>
+        class dl<TA, TN, TB, TP>
+        {
+            public readonly TA Name; public readonly TN N; public readonly TB Bytes; public readonly TP Peers;
+            public dl(TA name, TN n, TB bytes, TP peers) { Name = name; N = n; Bytes = bytes; Peers = peers; }
+        }
 
         class CheckCard { public Card Card; public PictureBox Icon; public Label Text; public Btn Fix; public SecCheck Check; }
     }
