@@ -1,0 +1,40 @@
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using Microsoft.Win32;
+using Xunit;
+
+namespace DranoNia.CoreShield.Tests
+{
+    public class UpdaterTests
+    {
+        [Theory]
+        [InlineData("lower", true)]
+        [InlineData("upper", true)]
+        [InlineData("other", false)]
+        [InlineData("", false)]
+        [InlineData(null, false)]
+        public void AReleaseIsAcceptedOnlyWhenItsSha256Matches(string which, bool ok)
+        {
+            string path = Path.Combine(Scratch.Dir("opdatering"), "coreshield-setup.exe");
+            File.WriteAllBytes(path, new byte[] { 0x4D, 0x5A, 1, 2, 3 });
+            string hex;
+            using (var h = SHA256.Create()) hex = string.Concat(h.ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("x2")));
+            string sha = which == "lower" ? hex : which == "upper" ? hex.ToUpperInvariant() : which == "other" ? new string('a', 64) : which;
+            Assert.Equal(ok, Updater.Matches(path, sha));
+        }
+
+        [Theory]
+        [InlineData(null, false)]
+        [InlineData("0.7.2", true)]
+        [InlineData("0.7.1", false)]
+        public void InstalledOnlyWhenThisVersionIsListedAsInstalled(string listed, bool installed)
+        {
+            const string key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\CoreShield";
+            Registry.CurrentUser.DeleteSubKeyTree(key, false);
+            if (listed != null)
+                using (var k = Registry.CurrentUser.CreateSubKey(key)) { k.SetValue("DisplayName", "CoreShield"); k.SetValue("DisplayVersion", listed); }
+            Assert.Equal(installed, Updater.Installed);
+        }
+    }
+}
