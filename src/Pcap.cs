@@ -39,8 +39,8 @@ namespace DranoNia.CoreShield
             if (magic == 0x0A0D0D0A) return LoadNg(b);
             // A reversed magic means the file was written on a machine with the other byte order;
             // 0x...3C4D variants store nanoseconds in the second field.
-            bool swap = magic == 0xD4C3B2A1 || magic == 0x4D3C2B1A;
-            bool nano = magic == 0xA1B23C4D || magic == 0x4D3C2B1A;
+            bool swap = magic == 0xD4C3B2A1 || magic == 0x4D3CB2A1;
+            bool nano = magic == 0xA1B23C4D || magic == 0x4D3CB2A1;
             if (!swap && magic != 0xA1B2C3D4 && magic != 0xA1B23C4D) throw new InvalidDataException("Ikke en pcap- eller pcapng-fil.");
             // With swap, the fields are read big-endian; BitConverter reads them in the machine's
             // little-endian order.
@@ -112,7 +112,7 @@ namespace DranoNia.CoreShield
             return list;
         }
 
-        static void Add(List<Packet> list, byte[] b, int off, int len, int link, DateTime time)
+        internal static void Add(List<Packet> list, byte[] b, int off, int len, int link, DateTime time)
         {
             int skip; // længden af link-laget foran IP-pakken
             switch (link) {

@@ -200,7 +200,7 @@ namespace DranoNia.CoreShield {
       } else if (pid == 0) {
         pi.Name = "System (inaktiv)";
       } else {
-        pi.Path = Proc.ImagePath(pid);
+        pi.Path = CoreShield.Proc.ImagePath(pid);
         if (pi.Path != null) {
           pi.Name = Path.GetFileName(pi.Path);
         } else {
