@@ -108,7 +108,7 @@ namespace DranoNia.CoreShield {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 string fresh;
                 using (var c = new WebClient { Encoding = Encoding.UTF8 })
-                    fresh = c.DownloadString("https://updates.example/coreshield-apps.json?t="
+                    fresh = c.DownloadString(SiteConfig.At("https://updates.example/coreshield-apps.json?t=")
                         + DateTime.UtcNow.Ticks);
                 // A response that yields no rules never replaces the saved list.
                 if (Parse(fresh).Count == 0) return;             // fejlside i stedet

@@ -19,7 +19,7 @@ namespace DranoNia.CoreShield {
     static string File_ { get { return Path.Combine(Engine.Folder, "coreshield-faelles.json"); } }
 
     static HttpWebRequest Request(string action, string token) {
-      HttpWebRequest rq = (HttpWebRequest)WebRequest.Create("https://www.dranonia.dk/api/coreshield.php?action=" + action);
+      HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(SiteConfig.At("https://www.dranonia.dk/api/coreshield.php?action=" + action));
       rq.UserAgent = "DranoNia-CoreShield/0.7.2";
       rq.Timeout = 30000;
       rq.Headers["X-CC-Token"] = token;

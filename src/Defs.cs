@@ -209,7 +209,7 @@ namespace DranoNia.CoreShield
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             byte[] data;
             using (WebClient wc = new WebClient())
-                data = wc.DownloadData("https://updates.example/coreshield-defs.bin?t=" + DateTime.UtcNow.Ticks);
+                data = wc.DownloadData(SiteConfig.At("https://updates.example/coreshield-defs.bin?t=" + DateTime.UtcNow.Ticks));
             // Uses | rather than || so that Pro, Yara and Community are all updated even when an
             // earlier one reports a change.
             bool changed = UpdatePro() | Yara.Update() | Community.Update();
@@ -233,7 +233,7 @@ namespace DranoNia.CoreShield
             {
                 // have= sends the current Pro version so the server can answer that nothing has
                 // changed.
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://updates.example/api/coreshield.php?action=defs_pro&have=" + ProVersion);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(SiteConfig.At("https://updates.example/api/coreshield.php?action=defs_pro&have=" + ProVersion));
                 req.UserAgent = "DranoNia-CoreShield/" + Program.Version;
                 req.Timeout = 60000;
                 req.Headers["X-CC-Token"] = token;

@@ -96,7 +96,7 @@ namespace DranoNia.CoreShield
                 status["windows"] = Windows();
                 status["version"] = "0.7.2";
 
-                HttpWebRequest wr = (HttpWebRequest)WebRequest.Create("https://api.vendor.example/api/coreshield.php?action=beat");
+                HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(SiteConfig.At("https://api.vendor.example/api/coreshield.php?action=beat"));
                 wr.Method = "POST";
                 wr.UserAgent = "DranoNia-CoreShield/0.7.2";
                 // The call blocks for up to 20 seconds per request stage if the server does not

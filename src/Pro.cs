@@ -90,7 +90,7 @@ namespace DranoNia.CoreShield {
         // --- serveren ---
 
         private static Dictionary<string, object> Call(string path, string method, object body, string token) {
-            var r = (HttpWebRequest)WebRequest.Create("https://www.dranonia.dk/" + path);
+            var r = (HttpWebRequest)WebRequest.Create(SiteConfig.At("https://www.dranonia.dk/" + path));
             r.Method = method;
             r.CookieContainer = jar;
             r.UserAgent = "DranoNia-CoreShield/0.7.2";

@@ -24,7 +24,7 @@ namespace DranoNia.CoreShield
             // Tls12 is added to the process-wide protocol setting; .NET 4.5 does not enable it by
             // default.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            var req = (HttpWebRequest)WebRequest.Create("https://api.pwnedpasswords.com/range/" + hash.Substring(0, 5));
+            var req = (HttpWebRequest)WebRequest.Create(SiteConfig.PwnedUrl + "range/" + hash.Substring(0, 5));
             req.UserAgent = "DranoNia-CoreShield/0.7.2";
             req.Headers["Add-Padding"] = "true"; // fylder svaret op, så længden afslører mindre om hvilken adgangskode det er
             req.Timeout = 15000;

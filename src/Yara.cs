@@ -107,7 +107,7 @@ namespace DranoNia.CoreShield {
             var token = Pro.Token;
             if (!Pro.Active || token == null) return false;
             try {
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://www.shieldvendor.example/api/coreshield.php?action=yara_pro&have=" + Version);
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(SiteConfig.At(SiteConfig.Url + "api/coreshield.php?action=yara_pro&have=" + Version));
                 req.UserAgent = "DranoNia-CoreShield/0.7.2"; req.Timeout = 120000;
                 req.Headers["X-CC-Token"] = token;
                 using (var resp = (System.Net.HttpWebResponse)req.GetResponse()) {
