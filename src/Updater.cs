@@ -23,7 +23,7 @@ namespace DranoNia.CoreShield
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             string js;
             using (WebClient wc = new WebClient { Encoding = Encoding.UTF8 })
-                js = wc.DownloadString("https://updates.example/coreshield-version.json?t=" + DateTime.UtcNow.Ticks);
+                js = wc.DownloadString(SiteConfig.At("https://updates.example/coreshield-version.json?t=") + DateTime.UtcNow.Ticks);
             Release r = Engine.Serializer().Deserialize<Release>(js);
             return r != null && Apps.Compare(r.Version, Program.Version) > 0 ? r : null;
         }
@@ -37,7 +37,7 @@ namespace DranoNia.CoreShield
             get { return Apps.Installed().Any(a => a.Name == "CoreShield" && Apps.Compare(a.Version, Program.Version) == 0); }
         }
 
-        public static string Url(Release r) { return "https://updates.example/coreshield-setup-" + r.Version + ".exe"; }
+        public static string Url(Release r) { return SiteConfig.At("https://updates.example/coreshield-setup-") + r.Version + ".exe"; }
 
         public static string Target(Release r) { return Path.Combine(Path.GetTempPath(), "coreshield-setup-" + r.Version + ".exe"); }
 

@@ -38,3 +38,30 @@ namespace DranoNia.CoreShield.Tests
         }
     }
 }
+
+namespace DranoNia.CoreShield.Tests
+{
+    [Collection("Stub")]
+    public class UpdaterServerTests
+    {
+        readonly Stub stub;
+        public UpdaterServerTests(Stub stub) { this.stub = stub; }
+
+        [Fact]
+        public void CheckFindsANewerReleaseAndItsDownloadMatches()
+        {
+            byte[] setup = { 0x4D, 0x5A, 9, 9, 9 };
+            string sha;
+            using (var h = SHA256.Create()) sha = string.Concat(h.ComputeHash(setup).Select(b => b.ToString("x2")));
+            File.WriteAllBytes(Path.Combine(stub.Data, "coreshield-setup-0.8.0.exe"), setup);
+            File.WriteAllText(Path.Combine(stub.Data, "coreshield-version.json"), "{\"Version\":\"0.8.0\",\"Sha\":\"" + sha + "\"}");
+            Release r = Updater.Check();
+            Assert.Equal("0.8.0", r.Version);
+            using (var wc = new System.Net.WebClient()) wc.DownloadFile(Updater.Url(r), Updater.Target(r));
+            Assert.True(Updater.Matches(Updater.Target(r), r.Sha));
+
+            File.WriteAllText(Path.Combine(stub.Data, "coreshield-version.json"), "{\"Version\":\"0.7.2\",\"Sha\":\"" + sha + "\"}");
+            Assert.Null(Updater.Check());
+        }
+    }
+}
