@@ -1,14 +1,20 @@
+using System.Diagnostics;
 using System.Drawing;
+using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
 namespace DranoNia.CoreShield.Tests
 {
-    /// <summary>The window's widgets and small forms; one collection, so WinForms runs one test at a time.</summary>
-    [Collection("UI")]
+    /// <summary>
+    /// The window's widgets and small forms. They share the stand-in's collection, which LoginForm
+    /// needs, so no two of these forms run on two threads at once.
+    /// </summary>
+    [Collection("Stub")]
     public class WidgetTests
     {
-        static WidgetTests() { C.Init(); }
+        public WidgetTests(Stub stub) { C.Init(); }
 
         class ClickToggle : Toggle { public void Press() { OnClick(System.EventArgs.Empty); } }
 
@@ -43,6 +49,26 @@ namespace DranoNia.CoreShield.Tests
                 b.Style = Btn.Look.Primary;
                 Assert.Equal(C.Accent.ToArgb(), Pixel(b));
                 f.Close();
+            }
+        }
+
+        [Fact]
+        public void LoginFormShowsTheLicenceServersRefusal()
+        {
+            using (var f = new LoginForm())
+            {
+                f.Show();
+                var boxes = f.Controls.OfType<TextBox>().ToList();
+                boxes[0].Text = "kunde@firma.dk";
+                boxes[1].Text = "hemmelig";
+                var note = f.Controls.OfType<Label>().Last();
+                ((Button)f.AcceptButton).PerformClick();
+                for (var w = Stopwatch.StartNew(); note.Text == "Logger ind …" && w.Elapsed.TotalSeconds < 30; Thread.Sleep(20))
+                    Application.DoEvents();
+                Assert.Equal("Det lykkedes ikke: Forkert e-mail, adgangskode eller kode.", note.Text);
+                Assert.True(f.Visible);
+                Assert.False(Pro.LoggedIn);
+                Assert.False(Pro.Active);
             }
         }
 
