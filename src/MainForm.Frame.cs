@@ -158,7 +158,7 @@ namespace DranoNia.CoreShield
         /// <summary>Et felt på oversigten; værdien står i ovRows under overskriften.</summary>
         Control Tile(string caption, string icon)
         {
-            var tile = new Card { Size = new Size((W - 28) / 3, 78), Margin = new Padding(0, 0, 14, 14), Padding = new Padding(14, 12, 10, 10) };
+            var tile = new Card { Size = new Size((W - 32) / 3, 78), Margin = new Padding(0, 0, 14, 14), Padding = new Padding(14, 12, 10, 10) };
             var value = new Label { Dock = DockStyle.Fill, Font = fBold, ForeColor = C.Text, UseMnemonic = false, AutoEllipsis = true, Text = "–" };
             var head = new Label { Dock = DockStyle.Top, Height = fSmall.Height + 8, Font = fSmall, ForeColor = C.Muted, Text = caption.ToUpperInvariant(), UseMnemonic = false };
             var pic = new PictureBox { Dock = DockStyle.Left, Width = iconSize + 10, Image = Icons.Get(icon, iconSize, C.Accent) };
@@ -177,7 +177,7 @@ namespace DranoNia.CoreShield
         /// <summary>En lille knap nederst i menuen; teksten står som værktøjstip.</summary>
         Btn Tool(string text, string icon, EventHandler click)
         {
-            var b = new Btn("", Btn.Look.Nav) { Size = new Size(68, 36), Margin = new Padding(0, 0, 6, 0), Image = Icons.Get(icon, iconSize, C.NavText) };
+            var b = new Btn("", Btn.Look.Ghost) { Size = new Size(66, 36), Margin = new Padding(0, 0, 6, 0), Image = Icons.Get(icon, iconSize, C.NavText) };
             b.Click += click;
             footTips.SetToolTip(b, text);
             return b;
@@ -255,7 +255,7 @@ namespace DranoNia.CoreShield
             {
                 lockHero.Pill = "CoreShield Pro";
                 lockHero.Head = name + " er en del af CoreShield Pro";
-                lockHero.Sub = Subs[name] + ". " + Pro.Status + ".";
+                lockHero.Sub = Pro.Status + " · " + Subs[name];
                 lockLogin.Text = Pro.LoggedIn ? "Log ud" : "Log ind";
                 return;
             }
