@@ -28,14 +28,14 @@ namespace DranoNia.CoreShield
         // uanset hvilken kodeside mailen selv fortæller den er i.
         private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
-        public static MailMessage Mime(byte[] raw)
+        public static MailMessage Mime(byte[] raw, int depth = 0)
         {
             MailMessage m = new MailMessage();
             string all = Latin1.GetString(raw), head, body;
             Split(all, out head, out body);
             Dictionary<string, string> h = Headers(head);
             Fill(m, h);
-            Part(m, h, body, 0);
+            Part(m, h, body, depth);
             return m;
         }
 
@@ -258,7 +258,7 @@ namespace DranoNia.CoreShield
                 // get the outer name as a prefix.
                 if (type == "message/rfc822" && depth < 4)
                 {
-                    MailMessage inner = Mime(data);
+                    MailMessage inner = Mime(data, depth + 1);
                     foreach (MailAttachment a in inner.Attachments) { a.Name = name + " › " + a.Name; if (m.Attachments.Count < 100) m.Attachments.Add(a); }
                     m.Html += inner.Html; m.Text += "\n" + inner.Text;
                 }

@@ -68,7 +68,10 @@ namespace DranoNia.CoreShield
 			{
 				// A missing, unreadable or null-deserialising file all give an empty list instead
 				// of an error.
-				try{return File.Exists(File_)?(Engine.Serializer().Deserialize<List<MailAccount>>(File.ReadAllText(File_,Encoding.UTF8))??new List<MailAccount>()):new List<MailAccount>();}
+				try{var list=File.Exists(File_)?(Engine.Serializer().Deserialize<List<MailAccount>>(File.ReadAllText(File_,Encoding.UTF8))??new List<MailAccount>()):new List<MailAccount>();
+					// JSON gives the times back in UTC; they are shown as local time ("never" stays MinValue).
+					foreach(var a in list)if(a.Checked>DateTime.MinValue)a.Checked=a.Checked.ToLocalTime();
+					return list;}
 				catch(Exception){return new List<MailAccount>();}
 			}
 		}
@@ -141,7 +144,7 @@ namespace DranoNia.CoreShield
 				var js=Engine.Serializer();
 				// Lines of two characters or less and broken lines are skipped rather than failing
 				// the whole load.
-				return File.ReadAllLines(File_,Encoding.UTF8).Where(l=>l.Length>2).Select(l=>{try{return js.Deserialize<MailEvent>(l);}catch(Exception){return null;}})
+				return File.ReadAllLines(File_,Encoding.UTF8).Where(l=>l.Length>2).Select(l=>{try{var e=js.Deserialize<MailEvent>(l);e.When=e.When.ToLocalTime();return e;}catch(Exception){return null;}})
 					.Where(e=>e!=null).OrderByDescending(e=>e.When).ToList();
 			}catch(Exception){return new List<MailEvent>();}
 		}

@@ -91,10 +91,10 @@ namespace DranoNia.CoreShield
         { "bit.ly", "tinyurl.com", "is.gd", "cutt.ly", "rebrand.ly", "shorturl.at", "rb.gy",
           "t.ly", "ow.ly", "buff.ly", "tiny.cc", "s.id" };
 
-        static readonly Regex Href = new Regex(
+        internal static readonly Regex Href = new Regex(
             @"<a\b[^>]*?\bhref\s*=\s*(?:""([^""]*)""|'([^']*)'|([^\s>]+))[^>]*>(.*?)</a\s*>",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        static readonly Regex Bare = new Regex(@"https?://[^\s<>""'\)\]]+", RegexOptions.IgnoreCase);
+        internal static readonly Regex Bare = new Regex(@"https?://[^\s<>""'\)\]]+", RegexOptions.IgnoreCase);
         static readonly Regex LooksLikeDomain =
             new Regex(@"^(https?://)?(www\.)?([a-z0-9-]+\.)+[a-z]{2,}(/\S*)?$", RegexOptions.IgnoreCase);
 
