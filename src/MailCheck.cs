@@ -184,7 +184,7 @@ namespace DranoNia.CoreShield
                 // falls through to the extension checks.
                 try { a.Threat = Scanner.CheckBytes(a.Name, a.Data); } catch { /* intet fund */ }
 
-                // A scanner result takes precedence over all extension checks. Only KnownVirus
+                // A scanner result takes precedence over all extension checks. Only Kind.Virus
                 // gets the 99 marker, and any other detection weighs 3.
                 if (a.Threat != null && a.Threat.Kind == Kind.Virus)
                 {

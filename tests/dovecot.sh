@@ -52,6 +52,6 @@ dovecot -c $d/dovecot.conf stop 2>/dev/null || true
 sleep 1
 rm -rf /var/lib/coreshield-dovecot
 install -d -o mail -g mail /var/lib/coreshield-dovecot
-dovecot -c $d/dovecot.conf
+dovecot -c $d/dovecot.conf </dev/null >/dev/null 2>&1
 for i in $(seq 20); do (exec 3<>/dev/tcp/127.0.0.1/993) 2>/dev/null && exit 0; sleep 0.5; done
 echo "dovecot did not start; see /var/log/coreshield-dovecot.log" >&2; exit 1
