@@ -35,7 +35,7 @@ namespace DranoNia.CoreShield
                             if (k == null) continue;
                             foreach (var sub in k.GetSubKeyNames())
                             {
-                                if (sub != "NonPackaged") { Read(apps, k, sub, sub, cam); continue; }
+                                if (!sub.Equals("NonPackaged", StringComparison.OrdinalIgnoreCase)) { Read(apps, k, sub, sub, cam); continue; }
                                 // Programmer uden pakke står under deres sti, med # for \.
                                 using (var np = k.OpenSubKey(sub))
                                     foreach (var p in np.GetSubKeyNames()) Read(apps, np, p, p.Replace('#', '\\'), cam);
@@ -63,7 +63,7 @@ namespace DranoNia.CoreShield
                 DeviceUse u;
                 if (!apps.TryGetValue(key, out u))
                     apps[key] = u = new DeviceUse { Key = key, Path = path ? key : null,
-                        Name = path ? System.IO.Path.GetFileNameWithoutExtension(key) : key.Split('_')[0] };
+                        Name = path ? System.IO.Path.GetFileNameWithoutExtension(key.Substring(key.LastIndexOf('\\') + 1)) : key.Split('_')[0] };
                 DateTime? last = DateTime.FromFileTime(stop > 0 ? stop : start);
                 bool now = start > 0 && stop == 0;
                 if (cam) { if (u.CamLast == null || last > u.CamLast) u.CamLast = last; u.CamNow |= now; }

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace DranoNia.CoreShield.Tests
+{
+    public class WebTests
+    {
+        /// <summary>Saved lists as a download leaves them in Engine.Folder, then loaded.</summary>
+        static void SavedLists()
+        {
+            Directory.CreateDirectory(Engine.Folder);
+            File.WriteAllText(Path.Combine(Engine.Folder, "coreshield-web-phishing.txt"), "# Title: phishing-filter\nmitid-bekraeft.top\r\nboth.example\n\n");
+            File.WriteAllText(Path.Combine(Engine.Folder, "coreshield-web-malware.txt"), "# URLhaus\ncdn.codecs.xyz\nboth.example\n");
+            WebList.LoadSaved();
+        }
+
+        [Theory]
+        [InlineData("mitid-bekraeft.top", "phishing", "mitid-bekraeft.top")]
+        [InlineData("Login.MitID-bekraeft.top.", "phishing", "mitid-bekraeft.top")]
+        [InlineData("cdn.codecs.xyz", "malware", "cdn.codecs.xyz")]
+        [InlineData("both.example", "phishing", "both.example")]
+        [InlineData("codecs.xyz", null, null)]
+        [InlineData("fake-mitid-bekraeft.top", null, null)]
+        public void ListFindsHostAndParentDomains(string host, string kind, string listed)
+        {
+            SavedLists();
+            string l;
+            Assert.Equal(kind, WebList.Find(host, out l));
+            Assert.Equal(listed, l);
+            Assert.Equal(3, WebList.Count);
+        }
+
+        [Fact]
+        public void RefreshKeepsAListFetchedToday()
+        {
+            SavedLists();
+            WebList.Refresh(false);   // a download would fail here and throw
+            Assert.Equal(3, WebList.Count);
+            Assert.True(DateTime.Now - WebList.Updated < TimeSpan.FromMinutes(5));
+        }
+
+        [Fact]
+        public void BlockingWritesHostsBetweenMarkersAndCleansUp()
+        {
+            SavedLists();
+            Hosts.File_ = Path.Combine(Scratch.Dir("hosts"), "hosts");
+            var own = new[] { "# eget", "127.0.0.1 localhost", "10.0.0.5 nas" };
+            File.WriteAllLines(Hosts.File_, own);
+
+            Assert.Equal(0, Hosts.Apply(new[] { "/webset", "0", "1" }));
+            var lines = File.ReadAllLines(Hosts.File_);
+            Assert.Equal(own, lines.Take(3));
+            Assert.Equal(new[] { "0.0.0.0 both.example", "0.0.0.0 cdn.codecs.xyz", "0.0.0.0 mitid-bekraeft.top" },
+                lines.Where(l => l.StartsWith("0.0.0.0")).OrderBy(l => l));
+            Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d \(3 domæner\)$", Hosts.Status());
+            Assert.True(WebState.Block);
+            Assert.False(WebState.Warn);
+
+            // Blocking again replaces the block instead of adding a second one.
+            Assert.Equal(0, Hosts.Apply(new[] { "/webset", "0", "1" }));
+            Assert.Equal(lines.Length, File.ReadAllLines(Hosts.File_).Length);
+
+            Assert.Equal(0, Hosts.Apply(new[] { "/webset", "0", "0" }));
+            Assert.Equal(own, File.ReadAllLines(Hosts.File_));
+            Assert.Equal("", Hosts.Status());
+            Assert.False(WebState.Block);
+            Assert.Equal(2, Hosts.Apply(new[] { "/webset", "1" }));
+        }
+
+        [Fact]
+        public void WatchRaisesFoundOnceForAListedName()
+        {
+            SavedLists();
+            var found = new List<WebEvent>();
+            using (var w = new WebWatch())
+            {
+                w.Found += found.Add;
+                w.Seen("www.dr.dk");
+                w.Seen("Login.MitID-bekraeft.top.");
+                w.Seen("login.mitid-bekraeft.top");   // the same name looked up again
+            }
+            var e = Assert.Single(found);
+            Assert.Equal("login.mitid-bekraeft.top", e.Host);
+            Assert.Equal("mitid-bekraeft.top", e.Listed);
+            Assert.Equal("Kendt phishing-side", e.KindText);
+            var saved = WebEvent.Load().First();
+            Assert.Equal(e.Host, saved.Host);
+            Assert.Equal(e.KindText, saved.KindText);
+        }
+    }
+}
