@@ -67,7 +67,7 @@ namespace DranoNia.CoreShield
             using (var c = new WebClient { Encoding = Encoding.UTF8 })
                 foreach (var kind in Kinds)
                 {
-                    fresh[kind] = c.DownloadString("https://updates.example/coreshield-web-" + kind + ".txt?t=" + DateTime.UtcNow.Ticks);
+                    fresh[kind] = c.DownloadString(SiteConfig.At("https://updates.example/coreshield-web-" + kind + ".txt?t=" + DateTime.UtcNow.Ticks));
                     // En tom liste er en fejlside, ikke en liste uden farlige sider.
                     if (Parse(fresh[kind], kind, new Dictionary<string, string>()) == 0)
                         throw new InvalidDataException("Listen over " + kind + "-sider kunne ikke hentes.");

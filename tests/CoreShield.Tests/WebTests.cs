@@ -6,8 +6,12 @@ using Xunit;
 
 namespace DranoNia.CoreShield.Tests
 {
+    [Collection("Stub")]
     public class WebTests
     {
+        readonly Stub stub;
+        public WebTests(Stub stub) { this.stub = stub; }
+
         /// <summary>Saved lists as a download leaves them in Engine.Folder, then loaded.</summary>
         static void SavedLists()
         {
@@ -34,12 +38,22 @@ namespace DranoNia.CoreShield.Tests
         }
 
         [Fact]
-        public void RefreshKeepsAListFetchedToday()
+        public void RefreshFetchesAtMostDailyAndKeepsTheListOnFailure()
         {
-            SavedLists();
-            WebList.Refresh(false);   // a download would fail here and throw
+            File.WriteAllText(Path.Combine(stub.Data, "coreshield-web-phishing.txt"), "# phishing\nnew-phish.example\n");
+            File.WriteAllText(Path.Combine(stub.Data, "coreshield-web-malware.txt"), "# malware\nnew-malware.example\nx.example\n");
+            WebList.Refresh(true);
+            string l;
             Assert.Equal(3, WebList.Count);
+            Assert.Equal("malware", WebList.Find("a.x.example", out l));
             Assert.True(DateTime.Now - WebList.Updated < TimeSpan.FromMinutes(5));
+
+            File.WriteAllText(Path.Combine(stub.Data, "coreshield-web-malware.txt"), "# malware\n");   // an empty list
+            WebList.Refresh(false);   // fetched today: not again
+            Assert.Throws<InvalidDataException>(() => WebList.Refresh(true));
+            WebList.LoadSaved();
+            Assert.Equal("phishing", WebList.Find("new-phish.example", out l));
+            Assert.Equal(3, WebList.Count);
         }
 
         [Fact]
