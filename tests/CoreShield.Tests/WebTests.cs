@@ -37,6 +37,25 @@ namespace DranoNia.CoreShield.Tests
             Assert.Equal(3, WebList.Count);
         }
 
+        [Theory]
+        [InlineData("login.mitid-bekraeft.top/bekraeft", 2, "mitid-bekraeft.top står på listen over phishing-sider. Åbn den ikke.")]
+        [InlineData("https://paypal-konto.example.com/login", 2, "Ligner PayPal, men paypal-konto.example.com er ikke PayPals.")]
+        [InlineData("https://bit.ly/3xYz", 1, "Forkortet link – du kan ikke se, hvor det fører hen.")]
+        [InlineData(" https://www.dr.dk/nyheder ", 0, "Linket fører til dr.dk, som ikke står på listen. Tjek, at det er den side, du venter.")]
+        public void LinkGetsItsVerdict(string link, int verdict, string text)
+        {
+            SavedLists();
+            var r = LinkReport.Check(link);
+            Assert.Equal(text, r.Text);
+            Assert.Equal(verdict, r.Verdict);
+        }
+
+        [Fact]
+        public void LinkWithoutAHostIsRefused()
+        {
+            Assert.Throws<FormatException>(() => LinkReport.Check("http://"));
+        }
+
         [Fact]
         public void RefreshFetchesAtMostDailyAndKeepsTheListOnFailure()
         {
