@@ -82,7 +82,7 @@ namespace DranoNia.CoreShield
             err = null;
             try
             {
-                var psi = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName,
+                var psi = new ProcessStartInfo(System.Windows.Forms.Application.ExecutablePath,
                                                "/webset " + (warn ? "1" : "0") + " " + (block ? "1" : "0"));
                 psi.Verb = "runas"; psi.UseShellExecute = true; psi.WindowStyle = ProcessWindowStyle.Hidden;
                 using (var p = Process.Start(psi))
