@@ -25,6 +25,11 @@ namespace DranoNia.CoreShield.Tests
             // share the environment, so they share one root.
             Root = Environment.GetEnvironmentVariable("CORESHIELD_TEST_ROOT");
             if (Root != null) return;
+            // Mono keeps the current-user registry under the HOME the host started with (the run
+            // settings give it one of its own); what an earlier run left there goes first.
+            string home = Environment.GetEnvironmentVariable("HOME");
+            if (Path.GetFileName(home) == "coreshield-test-home" && Directory.Exists(Path.Combine(home, ".mono")))
+                Directory.Delete(Path.Combine(home, ".mono"), true);
             Root = Path.Combine(Path.GetTempPath(), "coreshield-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("CORESHIELD_TEST_ROOT", Root);
             foreach (var v in new[] { "HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "TMPDIR", "MONO_REGISTRY_PATH" })
