@@ -14,30 +14,9 @@ namespace DranoNia.CoreShield
         static string File_ { get { return Path.Combine(Engine.Folder, "webfund.txt"); } }
 
         /// <summary>Newest first; broken lines are skipped.</summary>
-        public static List<WebEvent> Load()
-        {
-            try
-            {
-                if (!File.Exists(File_)) return new List<WebEvent>();
-                var js = Engine.Serializer();
-                return File.ReadAllLines(File_, Encoding.UTF8).Where(l => l.Length > 2)
-                    .Select(l => { try { return js.Deserialize<WebEvent>(l); } catch (Exception) { return null; } })
-                    .Where(e => e != null).OrderByDescending(e => e.When).ToList();
-            }
-            catch (Exception) { return new List<WebEvent>(); }
-        }
+        public static List<WebEvent> Load() { return Engine.Lines<WebEvent>(File_, e => e.When, (e, t) => e.When = t); }
 
-        public static void Add(WebEvent e)
-        {
-            try
-            {
-                var all = File.Exists(File_) ? File.ReadAllLines(File_, Encoding.UTF8).ToList() : new List<string>();
-                all.Add(Engine.Serializer().Serialize(e));
-                Directory.CreateDirectory(Engine.Folder);
-                // Kun de nyeste 200 gemmes, ligesom mailfundene.
-                File.WriteAllLines(File_, all.Skip(Math.Max(0, all.Count - 200)), Encoding.UTF8);
-            }
-            catch (Exception) { }
-        }
+        /// <summary>Only the newest 200 are kept, like the mail findings.</summary>
+        public static void Add(WebEvent e) { Engine.AddLine(File_, e); }
     }
 }
