@@ -15,8 +15,13 @@ namespace DranoNia.CoreShield
     {
         const string Begin = "# CoreShield blokerer farlige sider ", End = "# CoreShield slut";
 
-        /// <summary>The hosts file that is written.</summary>
-        internal static string File_ = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"drivers\etc\hosts");
+        /// <summary>
+        /// The hosts file that is written: Windows' own, or "hosts" in Engine.Folder where there is no
+        /// system folder (under Mono).
+        /// </summary>
+        internal static string File_ = Sys == "" ? Path.Combine(Engine.Folder, "hosts") : Path.Combine(Sys, @"drivers\etc\hosts");
+
+        static string Sys { get { return Environment.GetFolderPath(Environment.SpecialFolder.System); } }
 
         /// <summary>
         /// "" when not blocking, else the time and count from the start marker:
@@ -50,6 +55,7 @@ namespace DranoNia.CoreShield
                 keep.AddRange(domains.Select(d => "0.0.0.0 " + d));
                 keep.Add(End);
             }
+            Directory.CreateDirectory(Path.GetDirectoryName(File_));
             File.WriteAllLines(File_, keep);
         }
 

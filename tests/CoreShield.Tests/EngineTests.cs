@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -92,24 +93,39 @@ namespace DranoNia.CoreShield.Tests
         }
 
         [Fact]
-        public void CleanupMeasuresOnlyOldFilesWhenAsked()
+        public void CleanupTakesOldTempFilesAndTheTrash()
         {
-            string dir = Scratch.Dir("clean");
-            File.WriteAllBytes(Path.Combine(dir, "new.tmp"), new byte[100]);
-            Directory.CreateDirectory(Path.Combine(dir, "sub"));
-            string old = Path.Combine(dir, "sub", "old.tmp");
+            Func<string, CleanItem> item = key => Cleanup.Items().Single(i => i.Key == key);
+            var temp = item("temp");
+            Cleanup.Measure(temp);
+            string fresh = Path.Combine(Path.GetTempPath(), "fresh.tmp"), old = Path.Combine(Path.GetTempPath(), "old.tmp");
+            File.WriteAllBytes(fresh, new byte[100]);
             File.WriteAllBytes(old, new byte[250]);
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-3));
+            // The recycle bin is the user's trash here: a deleted file and its record.
+            string trash = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "Trash");
+            Directory.CreateDirectory(Path.Combine(trash, "files"));
+            Directory.CreateDirectory(Path.Combine(trash, "info"));
+            File.WriteAllBytes(Path.Combine(trash, "files", "brev.docx"), new byte[300]);
+            File.WriteAllText(Path.Combine(trash, "info", "brev.docx.trashinfo"), "[Trash Info]\n");
 
-            var all = new CleanItem { Key = "x", Dirs = { dir } };
-            Cleanup.Measure(all);
-            Assert.Equal(350, all.Size);
-            Assert.Equal(2, all.Files);
+            var temp2 = item("temp");
+            Cleanup.Measure(temp2);
+            Assert.Equal(temp.Size + 250, temp2.Size);
+            Assert.Equal(temp.Files + 1, temp2.Files);
+            var bin = item("recycle");
+            Cleanup.Measure(bin);
+            Assert.Equal(300, bin.Size);
+            Assert.Equal(1, bin.Files);
 
-            var onlyOld = new CleanItem { Key = "temp", Dirs = { dir }, OnlyOld = true };
-            Cleanup.Measure(onlyOld);
-            Assert.Equal(250, onlyOld.Size);
-            Assert.Equal(1, onlyOld.Files);
+            Assert.True(Cleanup.Clean(temp2, CancellationToken.None) >= 250);
+            Assert.Equal(300, Cleanup.Clean(bin, CancellationToken.None));
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(fresh));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(trash, "files")));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(trash, "info")));
+            Cleanup.Measure(bin);
+            Assert.Equal(0, bin.Files);
         }
 
         [Fact]

@@ -79,11 +79,12 @@ namespace DranoNia.CoreShield.Tests
         public void BlockingWritesHostsBetweenMarkersAndCleansUp()
         {
             SavedLists();
-            Hosts.File_ = Path.Combine(Scratch.Dir("hosts"), "hosts");
+            // The stand-in for Windows' hosts file, with lines of its own that blocking keeps.
             var own = new[] { "# eget", "127.0.0.1 localhost", "10.0.0.5 nas" };
+            Directory.CreateDirectory(Path.GetDirectoryName(Hosts.File_));
             File.WriteAllLines(Hosts.File_, own);
 
-            Assert.Equal(0, Hosts.Apply(new[] { "/webset", "0", "1" }));
+            Assert.Equal(0, WindowTests.Main("/webset", "0", "1"));
             var lines = File.ReadAllLines(Hosts.File_);
             Assert.Equal(own, lines.Take(3));
             Assert.Equal(new[] { "0.0.0.0 both.example", "0.0.0.0 cdn.codecs.xyz", "0.0.0.0 mitid-bekraeft.top" },
@@ -93,14 +94,14 @@ namespace DranoNia.CoreShield.Tests
             Assert.False(WebState.Warn);
 
             // Blocking again replaces the block instead of adding a second one.
-            Assert.Equal(0, Hosts.Apply(new[] { "/webset", "0", "1" }));
+            Assert.Equal(0, WindowTests.Main("/webset", "0", "1"));
             Assert.Equal(lines.Length, File.ReadAllLines(Hosts.File_).Length);
 
-            Assert.Equal(0, Hosts.Apply(new[] { "/webset", "0", "0" }));
+            Assert.Equal(0, WindowTests.Main("/webset", "0", "0"));
             Assert.Equal(own, File.ReadAllLines(Hosts.File_));
             Assert.Equal("", Hosts.Status());
             Assert.False(WebState.Block);
-            Assert.Equal(2, Hosts.Apply(new[] { "/webset", "1" }));
+            Assert.Equal(2, WindowTests.Main("/webset", "1"));
         }
 
         [Fact]

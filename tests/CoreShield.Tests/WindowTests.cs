@@ -80,7 +80,7 @@ namespace DranoNia.CoreShield.Tests
             }
         }
 
-        static int Main(params string[] args)
+        internal static int Main(params string[] args)
         {
             return (int)typeof(MainForm).Assembly.GetType("DranoNia.CoreShield.Program")
                 .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
@@ -99,10 +99,7 @@ namespace DranoNia.CoreShield.Tests
             Assert.Equal(2, Main("/setstart", "reg", "0", B64("Elsewhere"), B64("Tool")));
             // /fwset refuses a program that isn't there before it touches the firewall.
             Assert.Equal(5, Main("/fwset", "block", Path.Combine(Scratch.Root, "findes-ikke.exe")));
-            // /webset writes the hosts file (a scratch copy) and saves the state.
-            Hosts.File_ = Path.Combine(Scratch.Dir("hosts"), "hosts");
-            Assert.Equal(0, Main("/webset", "0", "0"));
-            Assert.False(WebState.Block);
+            // /webset: WebTests.BlockingWritesHostsBetweenMarkersAndCleansUp.
             // /winget: ids it can't read are not run.
             Assert.Equal(2, Main("/winget", "%%%"));
             // /restorepoint needs Windows' System Restore, which this machine lacks.
