@@ -100,7 +100,7 @@ namespace DranoNia.CoreShield
                     IntPtr hdr, data;
                     int rc = pcap_next_ex(h, out hdr, out data);
                     if (rc == 0) continue;
-                    if (rc < 0) { if (rc != PCAP_ERROR_BREAK && !stopped) Say("FEJL: " + Marshal.PtrToStringAnsi(pcap_geterr(h))); break; }
+                    if (rc < 0) { if (rc != PCAP_ERROR_BREAK && !stopped) Say("FEJL:" + Marshal.PtrToStringAnsi(pcap_geterr(h))); break; }
                     long sec = l == 8 ? Marshal.ReadInt64(hdr) : Marshal.ReadInt32(hdr), us = Marshal.ReadInt32(hdr, l);
                     var b = new byte[Marshal.ReadInt32(hdr, 2 * l)];
                     Marshal.Copy(data, b, 0, b.Length);
@@ -109,7 +109,7 @@ namespace DranoNia.CoreShield
                     foreach (Packet p in one) Queue.Enqueue(p);
                     one.Clear();
                 }
-            } catch (Exception e) { Say("FEJL: " + e.Message); }
+            } catch (Exception e) { Say("FEJL:" + e.Message); }
             finally {
                 lock (handles) handles.Remove(h);
                 pcap_close(h);

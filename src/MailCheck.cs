@@ -79,7 +79,7 @@ namespace DranoNia.CoreShield
         {
             ".web.app", ".firebaseapp.com", ".pages.dev", ".workers.dev", ".ngrok.io", ".ngrok-free.app",
             ".000webhostapp.com", ".weebly.com", ".glitch.me", ".repl.co", ".r2.dev",
-            ".blob.core.windows.net", "storage.googleapis.com", ".ipfs.io", ".myshopify.com.",
+            ".blob.core.windows.net", "storage.googleapis.com", ".ipfs.io", ".myshopify.com",
             ".github.io", ".netlify.app", ".vercel.app", ".wixsite.com", ".square.site"
         };
 

@@ -54,7 +54,7 @@ namespace DranoNia.CoreShield
             foreach (MailAttachment a in r.Attachments)
                 files.Items.Add(new ListViewItem(new[] { a.Name, Size_(a.Data.Length), a.Note ?? "Intet fundet" })
                 {
-                    // Red wins over yellow. An attachment with a Threat of kind Threat is red even
+                    // Red wins over yellow. An attachment with a Threat of kind Virus is red even
                     // if it also has a note.
                     ForeColor = a.Threat != null && a.Threat.Kind == Kind.Virus ? C.Err : a.Note != null ? C.Warn : C.Text
                 });

@@ -346,11 +346,11 @@ namespace DranoNia.CoreShield
             {
                 wBusy = false; wWarn.Enabled = wBlock.Enabled = true;
                 var ok = !t.IsFaulted && t.Result;
-                status.Text = ok ? (block ? "Farlige sider er blokeret i hele Windows."
-                    : warn ? "CoreShield advarer nu om farlige sider." : "Advarsler og blokering er slået fra.") : (err ?? "Ingen ændring – Windows fik ikke lov.");
                 // After every attempt, including a refusal, the toggles are reloaded from real
                 // state, so a failed change shows as not applied.
                 ApplyGuard(); FillWeb();
+                status.Text = ok ? (block ? "Farlige sider er blokeret i hele Windows."
+                    : warn ? "CoreShield advarer nu om farlige sider." : "Advarsler og blokering er slået fra.") : (err ?? "Ingen ændring – Windows fik ikke lov.");
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 

@@ -14,7 +14,7 @@ namespace DranoNia.CoreShield
     // det, vinduet selv sætter i gang, når det er skabt.
     internal partial class MainForm
     {
-        /// <summary>Sat af starten: ingen netværk, ingen baggrundsindlæsning (Offline) / start ved systembakken (StartHidden).</summary>
+        /// <summary>Ingen netværk, ingen baggrundsindlæsning (Offline, sat af testene) / start ved systembakken (StartHidden, sat af starten med /hidden).</summary>
         public static bool Offline, StartHidden;
 
         /// <summary>Sidernes indholdsbredde ved 96 DPI.</summary>
@@ -407,8 +407,11 @@ namespace DranoNia.CoreShield
         {
             var uses = DeviceUse.Load();
             foreach (var u in uses.Where(u => u.InUse && !cmActive.Contains(u.Key)))
+            {
+                tray.Visible = true;
                 tray.ShowBalloonTip(6000, "CoreShield: " + u.Name,
                     u.Name + " bruger nu " + (u.CamNow && u.MicNow ? "kameraet og mikrofonen" : u.CamNow ? "kameraet" : "mikrofonen") + ".", ToolTipIcon.Info);
+            }
             cmActive = new HashSet<string>(uses.Where(u => u.InUse).Select(u => u.Key), StringComparer.OrdinalIgnoreCase);
             if (page == "Kamera og mikrofon") FillCam(uses);
         }
@@ -441,7 +444,7 @@ namespace DranoNia.CoreShield
                 if (page == "Oversigt") FillOverview();
             }, ui);
             Beat();
-            beatTimer = new System.Windows.Forms.Timer { Interval = 60 * 60 * 1000 };
+            beatTimer = new System.Windows.Forms.Timer { Interval = Heartbeat.Minutes * 60 * 1000 };
             beatTimer.Tick += (s, a) => { Beat(); UpdateDefs(false); };
             beatTimer.Start();
         }

@@ -56,7 +56,8 @@ namespace DranoNia.CoreShield
 
         public static bool Kill(int pid)
         {
-            try { using (var p = Process.GetProcessById(pid)) p.Kill(); return true; }
+            // Waits for the exit, so the program file is let go before it is quarantined.
+            try { using (var p = Process.GetProcessById(pid)) { p.Kill(); p.WaitForExit(5000); } return true; }
             catch (Exception) { return false; }
         }
 

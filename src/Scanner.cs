@@ -302,8 +302,11 @@ namespace DranoNia.CoreShield
                 Environment.GetFolderPath(Environment.SpecialFolder.Personal),
             };
             // Folders that do not exist or are listed twice, for example Documents equal to the
-            // profile folder, are removed.
-            return r.Where(p => !string.IsNullOrEmpty(p) && Directory.Exists(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            // profile folder, are removed, and so is one inside another, such as Startup inside
+            // ApplicationData, which is scanned with that folder.
+            Func<string, string> dir = p => p.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            r = r.Where(p => !string.IsNullOrEmpty(p) && Directory.Exists(p)).Select(dir).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            return r.Where(p => !r.Any(o => o != p && p.StartsWith(o, StringComparison.OrdinalIgnoreCase))).ToList();
         }
 
         public static List<string> FullRoots()

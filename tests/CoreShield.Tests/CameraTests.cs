@@ -21,8 +21,7 @@ namespace DranoNia.CoreShield.Tests
         [Fact]
         public void ConsentStoreGivesUsesMergedPerApp()
         {
-            // Mono keeps HKCU under the real home folder, so only HKLM (in the scratch folder) is
-            // written; the reader takes both the same way.
+            // Only HKLM (in the scratch folder) is written; the reader takes HKCU the same way.
             var lm = Registry.LocalMachine;
             var t = new DateTime(2026, 11, 5, 9, 0, 0);
             Used(lm, @"webcam\Microsoft.WindowsCamera_8wekyb3d8bbwe", t, t.AddMinutes(5));

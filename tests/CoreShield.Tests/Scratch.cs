@@ -25,11 +25,15 @@ namespace DranoNia.CoreShield.Tests
             // share the environment, so they share one root.
             Root = Environment.GetEnvironmentVariable("CORESHIELD_TEST_ROOT");
             if (Root != null) return;
-            // Mono keeps the current-user registry under the HOME the host started with (the run
-            // settings give it one of its own); what an earlier run left there goes first.
-            string home = Environment.GetEnvironmentVariable("HOME");
-            if (Path.GetFileName(home) == "coreshield-test-home" && Directory.Exists(Path.Combine(home, ".mono")))
-                Directory.Delete(Path.Combine(home, ".mono"), true);
+            // Mono keeps the current-user registry and the user's folders (Downloads) under the HOME
+            // the host started with, and its temp folder under the TMPDIR it started with; the run
+            // settings give it both of its own, and what an earlier run left there goes first.
+            foreach (string own in new[] { Environment.GetEnvironmentVariable("HOME"), Path.GetTempPath().TrimEnd('/') })
+            {
+                if (Path.GetFileName(own).StartsWith("coreshield-test-") && Directory.Exists(own))
+                    Directory.Delete(own, true);
+                Directory.CreateDirectory(own);
+            }
             Root = Path.Combine(Path.GetTempPath(), "coreshield-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("CORESHIELD_TEST_ROOT", Root);
             foreach (var v in new[] { "HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "TMPDIR", "MONO_REGISTRY_PATH" })

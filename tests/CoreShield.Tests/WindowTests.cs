@@ -80,6 +80,24 @@ namespace DranoNia.CoreShield.Tests
             }
         }
 
+        [Fact]
+        public void AQuickScanListsAFindInDownloadsOnce()
+        {
+            Directory.CreateDirectory(Places.Downloads);
+            string file = Path.Combine(Places.Downloads, "quick-" + Guid.NewGuid().ToString("N") + ".com");
+            File.WriteAllText(file, "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+            using (var f = new MainForm())
+            {
+                f.Show();
+                Call(f, "Go", "Scanning");
+                Call(f, "StartScan", "Hurtig scanning", Scanner.QuickRoots(), false, false);
+                for (int i = 0; i < 400 && Field<CancellationTokenSource>(f, "cts") != null; i++) { Application.DoEvents(); Thread.Sleep(25); }
+                Assert.Null(Field<CancellationTokenSource>(f, "cts"));
+                Assert.Single(Field<ListView>(f, "results").Items.Cast<ListViewItem>(), i => i.Text == file);
+                f.Close();
+            }
+        }
+
         internal static int Main(params string[] args)
         {
             return (int)typeof(MainForm).Assembly.GetType("DranoNia.CoreShield.Program")
