@@ -34,7 +34,8 @@ namespace DranoNia.CoreShield.Tests
                     Directory.Delete(own, true);
                 Directory.CreateDirectory(own);
             }
-            Root = Path.Combine(Path.GetTempPath(), "coreshield-tests-" + Guid.NewGuid().ToString("N"));
+            // Not in the temp folder, where the cleanup test removes old files and empty folders.
+            Root = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "coreshield-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("CORESHIELD_TEST_ROOT", Root);
             foreach (var v in new[] { "HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "TMPDIR", "MONO_REGISTRY_PATH" })
             {
