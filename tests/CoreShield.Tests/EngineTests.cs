@@ -11,6 +11,8 @@ using Xunit;
 
 namespace DranoNia.CoreShield.Tests
 {
+    /// <summary>In the stand-in's collection: VendorTests installs other definitions for a while.</summary>
+    [Collection("Stub")]
     public class EngineTests
     {
         static byte[] Sha(byte[] b) { using (var s = SHA256.Create()) return s.ComputeHash(b); }

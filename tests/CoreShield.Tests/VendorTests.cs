@@ -26,14 +26,23 @@ namespace DranoNia.CoreShield.Tests
             string hash;
             using (SHA256 sha = SHA256.Create()) hash = string.Concat(sha.ComputeHash(File.ReadAllBytes(file)).Select(b => b.ToString("x2")));
             File.WriteAllLines(Path.Combine(data, "defs.txt"), new[] { "2099010100", new string('f', 64) + " Orm.Z", hash + " Trojan.Regning", new string('0', 64) + " Orm.A" });
-            Assert.True(Defs.Update());
-            Assert.Equal(2099010100, Defs.Version);
-            Assert.False(Defs.Update());
-            var sc = new Scanner();
-            sc.Run(new[] { dir });
-            Threat t = Assert.Single(sc.Found);
-            Assert.Equal("Trojan.Regning", t.Name);
-            Assert.Equal(Kind.Virus, t.Kind);
+            try
+            {
+                Assert.True(Defs.Update());
+                Assert.Equal(2099010100, Defs.Version);
+                Assert.False(Defs.Update());
+                var sc = new Scanner();
+                sc.Run(new[] { dir });
+                Threat t = Assert.Single(sc.Found);
+                Assert.Equal("Trojan.Regning", t.Name);
+                Assert.Equal(Kind.Virus, t.Kind);
+            }
+            finally
+            {
+                // The embedded set again, for the other tests.
+                File.Delete(Path.Combine(Engine.Folder, "coreshield-defs.bin"));
+                Defs.LoadBest();
+            }
         }
 
         [Fact]
