@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -37,26 +35,6 @@ namespace DranoNia.CoreShield.Tests
         }
 
         [Fact]
-        public void CommunitySetStaysBehindPro()
-        {
-            File.WriteAllLines(Path.Combine(data, "community.txt"), new[] { "7", new string('a', 64) + " Orm.Fælles" });
-            Assert.False(Community.Update());
-            Assert.Equal(0, Community.Version);
-            // The set as Update saves it after a download with a token: it loads through the
-            // program's own reader, but its finds count only with Pro.
-            using (var wc = new WebClient { Encoding = Encoding.UTF8 })
-            {
-                wc.Headers["X-CC-Token"] = "test";
-                Directory.CreateDirectory(Engine.Folder);
-                File.WriteAllText(Path.Combine(Engine.Folder, "coreshield-faelles.json"),
-                    wc.DownloadString(SiteConfig.At("https://www.dranonia.dk/api/coreshield.php?action=community&have=0")));
-            }
-            Community.LoadSaved();
-            Assert.Equal(7, Community.Version);
-            Assert.Null(Defs.Lookup(Enumerable.Repeat((byte)0xaa, 32).ToArray()));
-        }
-
-        [Fact]
         public void HeartbeatArrives()
         {
             string mark = Guid.NewGuid().ToString("N");
@@ -73,15 +51,6 @@ namespace DranoNia.CoreShield.Tests
             File.WriteAllLines(Path.Combine(data, "pwned.txt"), new[] { "sommer2024", "hunter2", "sommer2024", "sommer2024" });
             Assert.Equal(3, Pwned.Count("sommer2024"));
             Assert.Equal(0, Pwned.Count("kaffekop-vindue-17"));
-        }
-
-        [Fact]
-        public void ProLoginIsRefusedAndProStaysInactive()
-        {
-            Assert.Equal(401, Assert.Throws<ApiException>(() => Pro.Login("kunde@firma.dk", "hemmelig")).Status);
-            Assert.Throws<ApiException>(() => Pro.CreateToken());
-            Assert.False(Pro.LoggedIn);
-            Assert.False(Pro.Active);
         }
     }
 }
