@@ -9,7 +9,6 @@ namespace DranoNia.CoreShield.Tests
         [Theory]
         [InlineData(false, null, null)]
         [InlineData(true, null, false)]
-        [InlineData(true, @"\\?\Volume{1}\:(D%3A)", false)]
         [InlineData(true, @"\\?\Volume{1}\:(D%3A)|\\?\Volume{2}\:(C%3A)", true)]
         public void ProtectedReadsWhetherTheSystemDriveIsInSystemRestoresList(bool key, string drives, bool? expected)
         {

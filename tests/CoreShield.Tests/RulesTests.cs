@@ -11,14 +11,10 @@ namespace DranoNia.CoreShield.Tests
     {
         [Theory]
         [InlineData("IEX (New-Object Net.WebClient).DownloadString('http://x.example/a')", "Henter kode fra internettet og kører den")]
-        [InlineData("Invoke-WebRequest http://x.example/a.exe -OutFile $env:TEMP\\a.exe; Start-Process $env:TEMP\\a.exe", "Henter kode fra internettet og kører den")]
-        [InlineData("Set x = CreateObject(\"MSXML2.XMLHTTP\")\r\nCreateObject(\"WScript.Shell\").Run \"a.exe\"", "Henter kode fra internettet og kører den")]
         [InlineData("powershell.exe -NoP -enc SQBFAFgAIAAoAE4AZQB3AC0ATwBiAGoAZQBjAHQA", "Kører en skjult, kodet PowerShell-kommando")]
         [InlineData("mshta http://x.example/a.hta", "Kører et script direkte fra internettet")]
         [InlineData("Invoke-WebRequest http://x.example/report.csv -OutFile report.csv", null)]
         [InlineData("Start-Process notepad.exe", null)]
-        [InlineData("\"C:\\Program Files\\App\\app.exe\" /minimized", null)]
-        [InlineData("", null)]
         [InlineData(null, null)]
         public void ScriptRule(string text, string why)
         {

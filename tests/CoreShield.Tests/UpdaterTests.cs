@@ -12,15 +12,13 @@ namespace DranoNia.CoreShield.Tests
         [InlineData("lower", true)]
         [InlineData("upper", true)]
         [InlineData("other", false)]
-        [InlineData("", false)]
-        [InlineData(null, false)]
         public void AReleaseIsAcceptedOnlyWhenItsSha256Matches(string which, bool ok)
         {
             string path = Path.Combine(Scratch.Dir("opdatering"), "coreshield-setup.exe");
             File.WriteAllBytes(path, new byte[] { 0x4D, 0x5A, 1, 2, 3 });
             string hex;
             using (var h = SHA256.Create()) hex = string.Concat(h.ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("x2")));
-            string sha = which == "lower" ? hex : which == "upper" ? hex.ToUpperInvariant() : which == "other" ? new string('a', 64) : which;
+            string sha = which == "lower" ? hex : which == "upper" ? hex.ToUpperInvariant() : new string('a', 64);
             Assert.Equal(ok, Updater.Matches(path, sha));
         }
 

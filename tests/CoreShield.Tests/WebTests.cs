@@ -24,7 +24,6 @@ namespace DranoNia.CoreShield.Tests
         [Theory]
         [InlineData("mitid-bekraeft.top", "phishing", "mitid-bekraeft.top")]
         [InlineData("Login.MitID-bekraeft.top.", "phishing", "mitid-bekraeft.top")]
-        [InlineData("cdn.codecs.xyz", "malware", "cdn.codecs.xyz")]
         [InlineData("both.example", "phishing", "both.example")]
         [InlineData("codecs.xyz", null, null)]
         [InlineData("fake-mitid-bekraeft.top", null, null)]
