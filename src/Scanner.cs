@@ -145,6 +145,8 @@ namespace DranoNia.CoreShield
         static Threat Content(string path)
         {
             FileInfo fi = new FileInfo(path);
+            // An empty file has no content to judge; a pipe or socket (length 0) would block the open.
+            if (fi.Length == 0) return null;
             // Shares ReadWrite and Delete so that files other programs have open can still be
             // read.
             return Examine(path, path, () => new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 65536), fi.Length, 0);
