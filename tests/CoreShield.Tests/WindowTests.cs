@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -76,6 +77,40 @@ namespace DranoNia.CoreShield.Tests
                 var results = Field<ListView>(f, "results");
                 Assert.True(results.Items[0].Checked);
                 Assert.StartsWith("Scanningen er færdig. 1 filer · 1 fund", Field<Label>(f, "scanHead").Text);
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void TheGuardQuarantinesAnEicarInDownloadsAndRunsTheScheduledScanWhenDue()
+        {
+            Settings.AutoQuarantine = true;
+            Directory.CreateDirectory(Places.Downloads);
+            string file = Path.Combine(Places.Downloads, "faktura-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".com");
+            using (var f = new MainForm())
+            {
+                f.Show();
+                var guard = Field<Guard>(f, "guard");
+                // As ApplyGuard starts it behind the licence check.
+                guard.Start();
+                try
+                {
+                    File.WriteAllText(file, "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+                    for (var w = Stopwatch.StartNew(); File.Exists(file) && w.Elapsed.TotalSeconds < 30; Thread.Sleep(25)) Application.DoEvents();
+                    Assert.Equal("EICAR-testfil (ufarlig)", Quarantine.List().Single(q => q.Path == file).Name);
+
+                    Settings.ScheduleHour = 0;
+                    Settings.LastScheduled = DateTime.MinValue;
+                    Settings.Schedule = "dagligt";
+                    for (var w = Stopwatch.StartNew(); !History.Load().Any(r => r.Type == "Planlagt scanning (dagligt)") && w.Elapsed.TotalSeconds < 30; Thread.Sleep(25)) Application.DoEvents();
+                    Assert.Contains(History.Load(), r => r.Type == "Planlagt scanning (dagligt)");
+                }
+                finally
+                {
+                    guard.Stop();
+                    Settings.Schedule = "fra";
+                    Settings.AutoQuarantine = false;
+                }
                 f.Close();
             }
         }
