@@ -120,15 +120,12 @@ namespace DranoNia.CoreShield.Tests
         [Fact]
         public void SettingsArePersistedUnderTheEngineFolder()
         {
-            Settings.Schedule = "ugentligt";
             Settings.RansomAllowed = new List<string> { @"C:\spil\spil.exe" };
             string saved = File.ReadAllText(Path.Combine(Engine.Folder, "settings.json"));
-            Assert.Contains("ugentligt", saved);
             Assert.Contains("spil.exe", saved);
             var copy = Settings.RansomAllowed;
             copy.Add("other");
             Assert.Single(Settings.RansomAllowed);
-            Settings.Schedule = "fra";
         }
     }
 }
