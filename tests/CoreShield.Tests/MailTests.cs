@@ -23,8 +23,6 @@ namespace DranoNia.CoreShield.Tests
 
     public class MailTests
     {
-        const string Eicar = "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
-
         static string Phish()
         {
             return string.Join("\r\n",
@@ -44,7 +42,7 @@ namespace DranoNia.CoreShield.Tests
                 "Content-Disposition: attachment; filename=\"faktura.com\"",
                 "Content-Transfer-Encoding: base64",
                 "",
-                Convert.ToBase64String(Encoding.ASCII.GetBytes(Eicar)),
+                Convert.ToBase64String(Encoding.ASCII.GetBytes(ScanTests.Eicar)),
                 "--b1--", "");
         }
 

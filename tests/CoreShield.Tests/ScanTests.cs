@@ -6,7 +6,7 @@ namespace DranoNia.CoreShield.Tests
 {
     public class ScanTests
     {
-        const string Eicar = "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+        internal const string Eicar = "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 
         [Fact]
         public void FolderScanFindsEicarAndDisguisedProgram()

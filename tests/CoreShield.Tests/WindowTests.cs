@@ -62,7 +62,7 @@ namespace DranoNia.CoreShield.Tests
         public void AScanFromTheScanningPageEndsInTheHistory()
         {
             string dir = Scratch.Dir("window-scan");
-            File.WriteAllText(Path.Combine(dir, "eicar.com"), "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+            File.WriteAllText(Path.Combine(dir, "eicar.com"), ScanTests.Eicar);
             using (var f = new MainForm())
             {
                 f.Show();
@@ -86,7 +86,7 @@ namespace DranoNia.CoreShield.Tests
         {
             Directory.CreateDirectory(Places.Downloads);
             string file = Path.Combine(Places.Downloads, "quick-" + Guid.NewGuid().ToString("N") + ".com");
-            File.WriteAllText(file, "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+            File.WriteAllText(file, ScanTests.Eicar);
             using (var f = new MainForm())
             {
                 f.Show();
@@ -113,7 +113,7 @@ namespace DranoNia.CoreShield.Tests
                 guard.Start();
                 try
                 {
-                    File.WriteAllText(file, "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+                    File.WriteAllText(file, ScanTests.Eicar);
                     for (var w = Stopwatch.StartNew(); File.Exists(file) && w.Elapsed.TotalSeconds < 30; Thread.Sleep(25)) Application.DoEvents();
                     Assert.Equal("EICAR-testfil (ufarlig)", Quarantine.List().Single(q => q.Path == file).Name);
 
