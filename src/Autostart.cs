@@ -159,10 +159,11 @@ namespace DranoNia.CoreShield
                         if (!(state is int)) continue;
 
                         // Several installed versions can match name and publisher; the highest
-                        // string sort is taken as the current one.
+                        // version (the part after the name) is taken as the current one.
+                        Version pv;
                         var ie = all.Where(p => p.StartsWith(pkgName + "_", StringComparison.OrdinalIgnoreCase)
                             && p.EndsWith("_" + pubId, StringComparison.OrdinalIgnoreCase))
-                            .OrderByDescending(p => p, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
+                            .OrderByDescending(p => Version.TryParse(p.Substring(pkgName.Length + 1).Split('_')[0], out pv) ? pv : new Version()).FirstOrDefault();
                         if (ie == null) continue; // pakken er væk, resten er historik
 
                         string root = null, label = null;

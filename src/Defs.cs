@@ -167,9 +167,11 @@ namespace DranoNia.CoreShield
                 h = new byte[n * 32]; nm = new ushort[n];
                 for (int i = 0; i < n; i++)
                 {
-                    // A short read means the file is truncated, and it throws so the old database
-                    // stays in place.
-                    if (r.Read(h, i * 32, 32) != 32) throw new InvalidDataException("Definitionsfilen er afkortet.");
+                    // ReadBytes reads on until it has all 32 bytes or the stream ends. Fewer means
+                    // the file is truncated, and it throws so the old database stays in place.
+                    byte[] e = r.ReadBytes(32);
+                    if (e.Length != 32) throw new InvalidDataException("Definitionsfilen er afkortet.");
+                    Buffer.BlockCopy(e, 0, h, i * 32, 32);
                     nm[i] = r.ReadUInt16();
                 }
             }

@@ -122,7 +122,9 @@ namespace DranoNia.CoreShield
                 foreach (int dir in new[] { 2, 1 })                           // outbound, then inbound
                 {
                     object rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
-                    Set(rule, "Name", "CoreShield: blokér " + Path.GetFileName(exe) + (dir == 2 ? " (ud)" : " (ind)"));
+                    // The full path keeps the name unique, because Remove goes by name and two
+                    // programs may share a file name.
+                    Set(rule, "Name", "CoreShield: blokér " + exe + (dir == 2 ? " (ud)" : " (ind)"));
                     Set(rule, "Description", "Oprettet af CoreShield – fjernes under Værktøjer → Firewall eller ved afinstallation.");
                     Set(rule, "ApplicationName", exe);
                     Set(rule, "Direction", dir);
@@ -168,15 +170,17 @@ namespace DranoNia.CoreShield
                 var psi = new ProcessStartInfo(System.Windows.Forms.Application.ExecutablePath,
                                                "/fwset " + (block ? "block" : "allow") + " \"" + path + "\"");
                 psi.Verb = "runas"; psi.UseShellExecute = true; psi.WindowStyle = ProcessWindowStyle.Hidden;
-                var p = Process.Start(psi);
-                // Waits at most 60 seconds, so a stuck child cannot freeze the caller forever.
-                p.WaitForExit(60000);
-                if (!p.HasExited) { error = "tog for lang tid"; return false; }
-                // The worker only returns the code, so the refusal text is rebuilt locally from
-                // the same check.
-                if (p.ExitCode == 5) { error = Refuse(path); return false; }      // refused on the worker side
-                if (p.ExitCode != 0) { error = "Windows Firewall afviste ændringen"; return false; }
-                return true;
+                using (var p = Process.Start(psi))
+                {
+                    // Waits at most 60 seconds, so a stuck child cannot freeze the caller forever.
+                    p.WaitForExit(60000);
+                    if (!p.HasExited) { error = "tog for lang tid"; return false; }
+                    // The worker only returns the code, so the refusal text is rebuilt locally from
+                    // the same check.
+                    if (p.ExitCode == 5) { error = Refuse(path); return false; }      // refused on the worker side
+                    if (p.ExitCode != 0) { error = "Windows Firewall afviste ændringen"; return false; }
+                    return true;
+                }
             }
             catch (System.ComponentModel.Win32Exception) { error = "annulleret"; return false; }  // cancelled the UAC prompt
         }

@@ -62,7 +62,7 @@ namespace DranoNia.CoreShield
                 try { Watch(kv.Value, kv.Key); } catch (Exception) { }
             // Drives present at start are seeded as known, so only later insertions trigger a
             // scan.
-            foreach (string d in Removable()) drives.Add(d);   // don't scan USB sticks already plugged in
+            lock (drives) foreach (string d in Removable()) drives.Add(d);   // don't scan USB sticks already plugged in
             tick = new Timer(_ => Tick(), null, 1000, 1000);
         }
 
@@ -74,7 +74,7 @@ namespace DranoNia.CoreShield
             watchers.Clear();
             lock (pending) pending.Clear();
             // Clearing here means the next Start() seeds the drive list afresh.
-            drives.Clear();                  // re-adopted in Start()
+            lock (drives) drives.Clear();                  // re-adopted in Start()
         }
 
         public void Dispose() { Stop(); }
@@ -122,7 +122,8 @@ namespace DranoNia.CoreShield
                     CheckOne(p, label ?? "");
                 }
 
-                if (Settings.Usb) Usb();
+                // Start and Stop touch the drive set from other threads, so the sweep holds its lock.
+                if (Settings.Usb) lock (drives) Usb();
                 Schedule();
             }
             finally { Interlocked.Exchange(ref busy, 0); }

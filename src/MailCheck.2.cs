@@ -366,9 +366,9 @@ namespace DranoNia.CoreShield
 					try{Check(a,Move,(r,moved)=>{var cb=Found;if(cb!=null)cb(a,r,moved);});}
 					catch(Exception ex){a.Status="Fejl: "+ex.Message;}
 					// Checked and Status are saved even after an error, so the stored state shows
-					// when the last attempt ran.
+					// when the last attempt ran. A file in use keeps its old state until the next pass.
 					a.Checked=DateTime.Now;
-					MailAccounts.SaveState(a);
+					try{MailAccounts.SaveState(a);}catch(Exception){}
 				}
 			}
 			finally{Interlocked.Exchange(ref busy,0);var cb=Checked;if(cb!=null)cb();}

@@ -70,7 +70,7 @@ namespace DranoNia.CoreShield
             // program names are listed.
             tray.ShowBalloonTip(10000, "CoreShield: muligt ransomware-angreb",
                 a.Suspects.Any(s => s.Suspended)
-                    ? string.Join(", ", a.Suspects.Select(s => s.Name)) + " er sat på pause. Vælg, hvad der skal ske."
+                    ? string.Join(", ", a.Suspects.Where(s => s.Suspended).Select(s => s.Name)) + " er sat på pause. Vælg, hvad der skal ske."
                     : "Mange filer bliver ødelagt lige nu. Åbn CoreShield.", ToolTipIcon.Error);
             rAlarm = RansomForm(a);
             rAlarm.Show(); rAlarm.Activate();
@@ -166,7 +166,7 @@ namespace DranoNia.CoreShield
                 stop.Click += (s, e) =>
                 {
                     decided = true;
-                    var ods = new List<string>();
+                    var ods = new List<string>(); bool failed = false;
                     foreach (var x in a.Suspects)
                     {
                         // The process is killed before the file is quarantined. If quarantine
@@ -174,12 +174,11 @@ namespace DranoNia.CoreShield
                         // loop.
                         Proc.Kill(x.Pid);
                         try { Quarantine.Add(new Threat { Path = x.Path, Name = "Ransomware (adfærd): " + a.Reason, Kind = Kind.Virus }); ods.Add(x.Name); }
-                        catch (Exception) { ods.Add(x.Name + " (afsluttet, men filen kunne ikke flyttes)"); }
+                        catch (Exception) { ods.Add(x.Name + " (afsluttet, men filen kunne ikke flyttes)"); failed = true; }
                     }
                     status.Text = "Afsluttet og sat i karantæne: " + string.Join(", ", ods) + ".";
-                    // A "(" in any entry is taken to mean a quarantine failed. A program name that
-                    // itself contains "(" would also drop the "and quarantined" wording.
-                    MessageBox.Show(f, "Programmet er afsluttet" + (ods.Any(d => d.Contains("(")) ? "." : " og sat i karantæne.") +
+                    // The "and quarantined" wording is dropped when any quarantine failed.
+                    MessageBox.Show(f, "Programmet er afsluttet" + (failed ? "." : " og sat i karantæne.") +
                         "\n\nKør en fuld scanning, og hent ødelagte filer tilbage med Gendan filer.", "CoreShield", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     f.Close();
                 };

@@ -117,10 +117,10 @@ namespace DranoNia.CoreShield
 
         private void RunCleanup()
         {
-            // Items checked but measured at zero bytes are dropped here, so an empty list after
-            // filtering gets the hint rather than a run.
+            // Items checked but measured at zero bytes, and rows without an item, are dropped
+            // here, so an empty list after filtering gets the hint rather than a run.
             var chosen = kList.Items.Cast<ListViewItem>().Where(i => i.Checked).Select(i => i.Tag as CleanItem)
-                              .Where(i => i.Size > 0).ToList();
+                              .Where(i => i != null && i.Size > 0).ToList();
             if (chosen.Count == 0) { kNote.Text = "Sæt flueben ved det, der skal ryddes op."; return; }
             // Asks only when the recycle bin is among the chosen items; any answer but Yes cancels
             // the whole cleanup, not just the bin.
@@ -134,14 +134,15 @@ namespace DranoNia.CoreShield
                 .ContinueWith(t =>
                 {
                     kBusy = false;
-                    // A faulted run reports zero bytes freed rather than surfacing the error.
+                    // A faulted run shows its error instead of the bytes freed.
                     long freed = t.IsFaulted ? 0 : t.Result;
-                    status.Text = "Oprydning færdig: " + Cleanup.Size(freed) + " frigjort.";
+                    status.Text = t.IsFaulted ? "Oprydningen mislykkedes: " + t.Exception.GetBaseException().Message
+                                              : "Oprydning færdig: " + Cleanup.Size(freed) + " frigjort.";
                     // FillCleanup resets kNote to "Analyserer …" synchronously, so the freed-size
                     // note must be written after this call or it would be overwritten at once; the
                     // rescan later replaces it again.
                     FillCleanup(true);
-                    kNote.Text = Cleanup.Size(freed) + " frigjort. Filer i brug blev sprunget over.";
+                    kNote.Text = t.IsFaulted ? status.Text : Cleanup.Size(freed) + " frigjort. Filer i brug blev sprunget over.";
                 }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
         }
 

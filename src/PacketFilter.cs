@@ -38,8 +38,8 @@ namespace DranoNia.CoreShield
 
         /// <summary>
         /// Quoted strings are kept with their quotes so Primary can tell a quoted search from a
-        /// keyword; "=" alone is not an operator, so "program = chrome.exe" splits into "program",
-        /// "=", "chrome.exe" only because Primary later sees "=" as a bare word.
+        /// keyword; a lone "=" is read as "==", so "program = chrome.exe" compares like
+        /// "program == chrome.exe".
         /// </summary>
         static List<string> Tokens(string s)
         {
@@ -60,10 +60,12 @@ namespace DranoNia.CoreShield
                         r.Add(two); i += 2;
                     } else if ("()!<>".IndexOf(c) >= 0) {
                         r.Add(c.ToString()); i++;
+                    } else if (c == '=') {
+                        r.Add("=="); i++;
                     } else {
                         int j = i;
                         while (j < s.Length && !char.IsWhiteSpace(s[j]) && "()!<>=&|\"".IndexOf(s[j]) < 0) j++;
-                        // Reached for a lone "=", "&" or "|", which no other branch accepts.
+                        // Reached for a lone "&" or "|", which no other branch accepts.
                         if (j == i) throw new FormatException("Forstår ikke \"" + c + "\"");
                         r.Add(s.Substring(i, j - i));
                         i = j;

@@ -212,10 +212,13 @@ namespace DranoNia.CoreShield {
             for (int i = 0; i < 20; i++) {
                 try {
                     if (!System.IO.File.Exists(File_)) return new List<string>();
-                    var lines = System.IO.File.ReadAllLines(File_, System.Text.Encoding.UTF8);
-                    // The file is deleted right after it is read; anything appended between these
-                    // two calls is lost.
-                    System.IO.File.Delete(File_);
+                    string[] lines;
+                    // The file is read and emptied under one handle that shares nothing, so a Send
+                    // meanwhile waits and retries instead of being lost.
+                    using (var fs = new System.IO.FileStream(File_, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None)) {
+                        lines = new System.IO.StreamReader(fs, System.Text.Encoding.UTF8).ReadToEnd().Split('\r', '\n');
+                        fs.SetLength(0);
+                    }
                     // Blank lines are removed and paths that differ only in case are kept once, so
                     // a path sent twice is scanned only once.
                     return lines.Where(l => l.Trim().Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();

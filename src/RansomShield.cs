@@ -147,11 +147,11 @@ namespace DranoNia.CoreShield
             // The path is registered before the file is written, so the watcher's own events for
             // creating the bait are routed to Touched.
             lock (pending) baits.Add(p);
-            // An existing bait is kept only if it still begins with the expected bytes. Otherwise
-            // it is recreated.
-            if (File.Exists(p) && Starts(Head(p), 80, 75)) return;     // findes allerede og ser sådan ud
             try
             {
+                // An existing bait is kept only if it still begins with the expected bytes.
+                // Otherwise it is recreated; a bait that can't be read is left as it is.
+                if (File.Exists(p) && Starts(Head(p), 80, 75)) return;     // findes allerede og ser sådan ud
                 // Hidden attributes are cleared first, because FileMode.Create can fail on a
                 // hidden file.
                 if (File.Exists(p)) File.SetAttributes(p, FileAttributes.Normal);

@@ -54,7 +54,7 @@ namespace DranoNia.CoreShield
                 var hr = WinVerifyTrust(new IntPtr(-1), Verify, ref td);
                 if (hr == 0) return true;
                 // Ingen signatur, ukendt filtype eller fil der ikke kan læses = intet svar, ikke "fejlet".
-                if (hr == NoSignature || hr == unchecked((int)0x800B0003) || hr == unchecked((int)0x80092009)) return null;
+                if (hr == NoSignature || hr == unchecked((int)0x800B0003) || hr == unchecked((int)0x80092003)) return null;
                 return false;
             }
             finally

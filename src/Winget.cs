@@ -41,10 +41,10 @@ namespace DranoNia.CoreShield {
                 StandardOutputEncoding = System.Text.Encoding.UTF8,
             };
             using (var proc = Process.Start(psi)) {
-                // Stdout is drained without awaiting so a full pipe cannot block winget while
-                // stderr is read to the end.
+                // Both pipes are drained without awaiting, so a full pipe cannot block winget and
+                // a winget that never exits still reaches the timeout below.
                 proc.StandardOutput.ReadToEndAsync();   // tøm bufferen i baggrunden
-                string err = proc.StandardError.ReadToEnd();
+                proc.StandardError.ReadToEndAsync();
                 // Waits up to 20 minutes (20 * 60 * 1000 ms); on timeout the process is killed and
                 // the kill failure ignored.
                 if (!proc.WaitForExit(20 * 60 * 1000)) {

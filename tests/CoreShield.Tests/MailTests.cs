@@ -280,6 +280,34 @@ namespace DranoNia.CoreShield.Tests
         }
 
         [ImapFact]
+        public void AWatcherPassGoesOnToTheNextAccountWhileTheAccountsFileIsInUse()
+        {
+            using (Imap im = Open())
+            {
+                im.Run("SELECT INBOX", true);
+                im.Run("STORE 1:* +FLAGS.SILENT (\\Deleted)", false);
+                im.Run("EXPUNGE", true);
+                Append(im, Phish());
+            }
+            var a = new MailAccount { Email = "coreshield@localhost", Host = "127.0.0.1", Port = 993, User = "coreshield" };
+            a.SetPassword("coreshield-test");
+            MailAccounts.Save(new List<MailAccount> { new MailAccount { Email = "ingen@localhost", Host = "127.0.0.1", Port = 1, User = "ingen" }, a });
+
+            var found = new List<MailReport>();
+            using (var done = new ManualResetEventSlim())
+            using (var w = new MailWatch())
+            // The first account's state can't be written back while the file is held.
+            using (new FileStream(Path.Combine(Engine.Folder, "mailkonti.json"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                w.Found += (acc, r, moved) => found.Add(r);
+                w.Checked += () => done.Set();
+                w.CheckNow();
+                Assert.True(done.Wait(60000));
+            }
+            Assert.Equal("Din konto er begrænset", Assert.Single(found).Subject);
+        }
+
+        [ImapFact]
         public void WatcherReportsAndMovesTheDangerousMailAndLeavesMailUnread()
         {
             string box = "\"" + Imap.MailboxName(MailWatch.QuarantineBox) + "\"";

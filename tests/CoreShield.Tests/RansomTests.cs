@@ -21,14 +21,18 @@ while True:
     time.sleep(0.05)
 ";
 
-        [Fact]
-        public void AProcessEncryptingTheFolderRaisesTheAlarmAndIsNamed()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]      // a bait that can't be read, as when another program holds it
+        public void AProcessEncryptingTheFolderRaisesTheAlarmAndIsNamed(bool baitInUse)
         {
             string dir = Scratch.Dir("ransom"), script = Path.Combine(Scratch.Dir("ransom-child"), "encrypt.py");
             File.WriteAllText(script, Encrypter);
             for (int i = 0; i < 10; i++) File.WriteAllBytes(Path.Combine(dir, "brev" + i + ".docx"), new byte[] { 80, 75, 3, 4, 20, 0, 8, 0 });
             RansomAlarm alarm = null;
             var raised = new ManualResetEventSlim();
+            string bait = Path.Combine(dir, RansomShield.BaitName + ".docx");
+            using (baitInUse ? new FileStream(bait, FileMode.Create, FileAccess.ReadWrite, FileShare.None) : null)
             using (var shield = new RansomShield { Folders = new List<string> { dir } })
             {
                 shield.Alarm += a =>
