@@ -273,6 +273,23 @@ namespace DranoNia.CoreShield.Tests
             return im;
         }
 
+        // The test mailbox with an empty INBOX.
+        static Imap OpenEmpty()
+        {
+            Imap im = Open();
+            im.Run("SELECT INBOX", true);
+            im.Run("STORE 1:* +FLAGS.SILENT (\\Deleted)", false);
+            im.Run("EXPUNGE", true);
+            return im;
+        }
+
+        static MailAccount TestAccount()
+        {
+            var a = new MailAccount { Email = "coreshield@localhost", Host = "127.0.0.1", Port = 993, User = "coreshield" };
+            a.SetPassword("coreshield-test");
+            return a;
+        }
+
         static void Append(Imap im, string mail)
         {
             mail = mail.Replace("\r\n", "\n").Replace("\n", "\r\n");
@@ -282,16 +299,8 @@ namespace DranoNia.CoreShield.Tests
         [ImapFact]
         public void AWatcherPassGoesOnToTheNextAccountWhileTheAccountsFileIsInUse()
         {
-            using (Imap im = Open())
-            {
-                im.Run("SELECT INBOX", true);
-                im.Run("STORE 1:* +FLAGS.SILENT (\\Deleted)", false);
-                im.Run("EXPUNGE", true);
-                Append(im, Phish());
-            }
-            var a = new MailAccount { Email = "coreshield@localhost", Host = "127.0.0.1", Port = 993, User = "coreshield" };
-            a.SetPassword("coreshield-test");
-            MailAccounts.Save(new List<MailAccount> { new MailAccount { Email = "ingen@localhost", Host = "127.0.0.1", Port = 1, User = "ingen" }, a });
+            using (Imap im = OpenEmpty()) Append(im, Phish());
+            MailAccounts.Save(new List<MailAccount> { new MailAccount { Email = "ingen@localhost", Host = "127.0.0.1", Port = 1, User = "ingen" }, TestAccount() });
 
             var found = new List<MailReport>();
             using (var done = new ManualResetEventSlim())
@@ -311,18 +320,13 @@ namespace DranoNia.CoreShield.Tests
         public void WatcherReportsAndMovesTheDangerousMailAndLeavesMailUnread()
         {
             string box = "\"" + Imap.MailboxName(MailWatch.QuarantineBox) + "\"";
-            using (Imap im = Open())
+            using (Imap im = OpenEmpty())
             {
                 im.Run("DELETE " + box, false);
-                im.Run("SELECT INBOX", true);
-                im.Run("STORE 1:* +FLAGS.SILENT (\\Deleted)", false);
-                im.Run("EXPUNGE", true);
                 Append(im, "From: Mor <mor@familie.example>\nSubject: Hej\n\nSes vi i morgen?\n");
                 Append(im, Phish());
             }
-            var a = new MailAccount { Email = "coreshield@localhost", Host = "127.0.0.1", Port = 993, User = "coreshield" };
-            a.SetPassword("coreshield-test");
-            MailAccounts.Save(new List<MailAccount> { a });
+            MailAccounts.Save(new List<MailAccount> { TestAccount() });
 
             var found = new List<Tuple<MailReport, bool>>();
             using (var done = new ManualResetEventSlim())
