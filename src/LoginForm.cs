@@ -23,7 +23,7 @@ namespace DranoNia.CoreShield
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MinimizeBox = MaximizeBox = ShowIcon = ShowInTaskbar = false;
-            BackColor = C.Bg; ForeColor = C.Text; Font = new Font("Segoe UI", 9.75f);
+            BackColor = Theme.Bg; ForeColor = Theme.Text; Font = new Font("Segoe UI", 9.75f);
             AutoScaleMode = AutoScaleMode.Dpi;
 
             int y = 20;
@@ -33,7 +33,7 @@ namespace DranoNia.CoreShield
                 return l;
             };
             Func<TextBox> box = () => {
-                var t = new TextBox { Location = new Point(150, y), Width = 270, BorderStyle = BorderStyle.FixedSingle, BackColor = C.Panel, ForeColor = C.Text };
+                var t = new TextBox { Location = new Point(150, y), Width = 270, BorderStyle = BorderStyle.FixedSingle, BackColor = Theme.Panel, ForeColor = Theme.Text };
                 Controls.Add(t); y += 36;
                 return t;
             };
@@ -42,7 +42,7 @@ namespace DranoNia.CoreShield
             // The code row is shown only when the server asks for it after the password.
             codeLabel = row("Kode"); code = box(); codeLabel.Visible = code.Visible = false;
 
-            note = new Label { Location = new Point(20, y + 4), Size = new Size(400, 70), ForeColor = C.Muted, UseMnemonic = false,
+            note = new Label { Location = new Point(20, y + 4), Size = new Size(400, 70), ForeColor = Theme.Muted, UseMnemonic = false,
                 Text = "Log ind med den konto, du købte CoreShield Pro med." };
             Controls.Add(note);
             login = new Button { Text = "Log ind", Location = new Point(242, 206), Width = 86, Height = 30 };
@@ -57,11 +57,11 @@ namespace DranoNia.CoreShield
             bool mfa = askCode;
             if (em.Length == 0 || pw.Length == 0 || (mfa && cd.Length == 0))
             {
-                note.ForeColor = C.Warn;
+                note.ForeColor = Theme.Warn;
                 note.Text = mfa ? "Skriv koden fra din godkendelsesapp." : "Skriv din e-mail og adgangskode.";
                 return;
             }
-            login.Enabled = false; UseWaitCursor = true; note.ForeColor = C.Muted; note.Text = "Logger ind …";
+            login.Enabled = false; UseWaitCursor = true; note.ForeColor = Theme.Muted; note.Text = "Logger ind …";
             // The server calls run off the UI thread; the result is true when the server wants the
             // code before the login is done.
             Task.Run(() => {
@@ -72,17 +72,17 @@ namespace DranoNia.CoreShield
                 return false;
             }).ContinueWith(t => {
                 UseWaitCursor = false; login.Enabled = true;
-                if (t.IsFaulted) { note.ForeColor = C.Err; note.Text = "Det lykkedes ikke: " + t.Exception.GetBaseException().Message; return; }
+                if (t.IsFaulted) { note.ForeColor = Theme.Err; note.Text = "Det lykkedes ikke: " + t.Exception.GetBaseException().Message; return; }
                 if (t.Result)
                 {
                     askCode = codeLabel.Visible = code.Visible = true;
-                    note.ForeColor = C.Muted; note.Text = "Din konto har to-faktor-godkendelse. Skriv koden fra din godkendelsesapp.";
+                    note.ForeColor = Theme.Muted; note.Text = "Din konto har to-faktor-godkendelse. Skriv koden fra din godkendelsesapp.";
                     code.Focus();
                     return;
                 }
                 if (Pro.Active) { DialogResult = DialogResult.OK; Close(); return; }
                 // Logged in, but the account has no Pro licence: the form stays open with the status.
-                note.ForeColor = C.Warn; note.Text = Pro.Status + ".";
+                note.ForeColor = Theme.Warn; note.Text = Pro.Status + ".";
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
     }

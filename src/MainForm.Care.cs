@@ -20,7 +20,7 @@ namespace DranoNia.CoreShield
 
             Func<string, Label> head = t => new Label
             {
-                Text = t, Font = fHead, ForeColor = C.Text, AutoSize = true, Margin = new Padding(0, 2, 0, 2),
+                Text = t, Font = fHead, ForeColor = Theme.Text, AutoSize = true, Margin = new Padding(0, 2, 0, 2),
             };
 
             // ── Windows: oprydning ────────────────────────────────────────────
@@ -28,7 +28,7 @@ namespace DranoNia.CoreShield
             p.Controls.Add(new Label
             {
                 Text = "Fjern filer, som Windows og programmerne kan undvære. Dine egne dokumenter, billeder og overførsler røres ikke. Gratis.",
-                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted,
+                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted,
                 UseMnemonic = false, Margin = new Padding(0, 0, 0, 8),
             });
 
@@ -37,12 +37,12 @@ namespace DranoNia.CoreShield
             p.Controls.Add(new Card { Size = new Size(W, 200), Padding = new Padding(10, 8, 10, 10), Margin = new Padding(0, 0, 0, 8), Controls = { kList } });
             kList.Dock = DockStyle.Fill;
 
-            var kb = new FlowLayoutPanel { Width = W, Height = 44, BackColor = C.Bg, Margin = new Padding(0, 0, 0, 14) };
+            var kb = new FlowLayoutPanel { Width = W, Height = 44, BackColor = Theme.Bg, Margin = new Padding(0, 0, 0, 14) };
             kClean = Wide(new Btn("Ryd op", Btn.Look.Primary), 110);
             kClean.Click += (s, e) => RunCleanup();
             var kAgain = Wide(new Btn("Analysér igen", Btn.Look.Plain), 130);
             kAgain.Click += (s, e) => FillCleanup(true);
-            kNote = new Label { AutoSize = true, ForeColor = C.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
+            kNote = new Label { AutoSize = true, ForeColor = Theme.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
             kb.Controls.AddRange(new Control[] { kClean, kAgain, kNote });
             p.Controls.Add(kb);
 
@@ -52,7 +52,7 @@ namespace DranoNia.CoreShield
             {
                 Text = "Programmer med kendte sikkerhedshuller eller uden opdateringer er en af de mest almindelige veje ind for angribere. "
                      + "CoreShield holder dine programmer op mod en liste, der opdateres løbende. Kræver CoreShield Pro.",
-                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted,
+                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted,
                 UseMnemonic = false, Margin = new Padding(0, 0, 0, 8),
             });
 
@@ -64,7 +64,7 @@ namespace DranoNia.CoreShield
             p.Controls.Add(new Card { Size = new Size(W, 200), Padding = new Padding(10, 8, 10, 10), Margin = new Padding(0, 0, 0, 8), Controls = { vList } });
             vList.Dock = DockStyle.Fill;
 
-            var vb = new FlowLayoutPanel { Width = W, Height = 44, BackColor = C.Bg, Margin = new Padding(0, 0, 0, 16) };
+            var vb = new FlowLayoutPanel { Width = W, Height = 44, BackColor = Theme.Bg, Margin = new Padding(0, 0, 0, 16) };
             vGet = Wide(new Btn("Opdatér", Btn.Look.Primary), 140);
             vGet.Click += (s, e) => FixApp();
             vGet.Enabled = false;
@@ -74,7 +74,7 @@ namespace DranoNia.CoreShield
             vAll.Enabled = false;
             var vAgain = Wide(new Btn("Tjek igen", Btn.Look.Plain), 100);
             vAgain.Click += (s, e) => FillApps(true);
-            vNote = new Label { AutoSize = true, ForeColor = C.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
+            vNote = new Label { AutoSize = true, ForeColor = Theme.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
             vb.Controls.AddRange(new Control[] { vGet, vAll, vAgain, vNote });
             p.Controls.Add(vb);
         }
@@ -106,7 +106,7 @@ namespace DranoNia.CoreShield
                         // Empty items and the recycle bin start unchecked; emptying the bin cannot
                         // be undone, so the user must opt in to it.
                         li.Checked = it.Size > 0 && it.Key != "recycle";
-                        li.ForeColor = it.Files == 0 ? C.Muted : C.Text;
+                        li.ForeColor = it.Files == 0 ? Theme.Muted : Theme.Text;
                         kList.Items.Add(li);
                     }
                     long total = t.Result.Sum(i => i.Size);
@@ -218,7 +218,7 @@ namespace DranoNia.CoreShield
                 vList.Items.Clear();
                 vList.Items.Add(new ListViewItem(new[]
                     { "Kræver CoreShield Pro", "", "Med Pro finder CoreShield programmer med kendte sikkerhedshuller og viser, hvor du henter en ny version." })
-                { ForeColor = C.Muted });
+                { ForeColor = Theme.Muted });
                 vNote.Text = "";
                 vGet.Enabled = vAll.Enabled = false;
                 return;
@@ -245,14 +245,14 @@ namespace DranoNia.CoreShield
                     // The tooltip carries the full problem text since the column is usually too
                     // narrow for it.
                     var li = new ListViewItem(new[] { f.App.Name, f.App.Version, f.Text }) { Tag = f, ToolTipText = f.Text };
-                    li.ForeColor = f.Rule.eol ? C.Err : C.Warn;
+                    li.ForeColor = f.Rule.eol ? Theme.Err : Theme.Warn;
                     vList.Items.Add(li);
                 }
                 // The "all fine" row has no tag, so SelectedFinding returns null for it and the
                 // buttons stay disabled.
                 if (t.Result.Item2.Count == 0)
                     vList.Items.Add(new ListViewItem(new[] { "Alt ser fint ud", "", "Ingen af dine programmer står på listen over forældede programmer." })
-                    { ForeColor = C.Ok });
+                    { ForeColor = Theme.Ok });
                 vNote.Text = t.Result.Item1 + " programmer tjekket · " +
                              (t.Result.Item2.Count == 0 ? "ingen problemer" : t.Result.Item2.Count + " bør opdateres eller fjernes");
                 GetButton();
@@ -282,13 +282,13 @@ namespace DranoNia.CoreShield
             vList.Items.Clear();
             var fw1 = new ListViewItem(new[] { "WinRAR 6.24 (64-bit)", "6.24.0",
                 "Version 6.24.0 er forældet – ældre versioner har et hul (CVE-2025-8088), som bruges i angreb med særlige arkiver (mindst 7.13)" });
-            fw1.ForeColor = C.Warn; vList.Items.Add(fw1);
+            fw1.ForeColor = Theme.Warn; vList.Items.Add(fw1);
             var fw5 = new ListViewItem(new[] { "VLC media player", "3.0.18",
                 "Version 3.0.18 er forældet – ældre versioner har huller, der kan misbruges med særlige videofiler (mindst 3.0.21)" });
-            fw5.ForeColor = C.Warn; vList.Items.Add(fw5);
+            fw5.ForeColor = Theme.Warn; vList.Items.Add(fw5);
             var fw2 = new ListViewItem(new[] { "Adobe Flash Player 32 NPAPI", "32.0.0.465",
                 "Flash Player er udgået siden 2020 og får ingen sikkerhedsopdateringer – afinstallér det" });
-            fw2.ForeColor = C.Err; vList.Items.Add(fw2);
+            fw2.ForeColor = Theme.Err; vList.Items.Add(fw2);
             vNote.Text = "142 programmer tjekket · 3 bør opdateres eller fjernes";
         }
     }

@@ -17,7 +17,7 @@ namespace DranoNia.CoreShield
                 AutoScroll = true, Padding = new Padding(28, 0, 20, 0),
             });
 
-            fState = new Label { AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted, UseMnemonic = false, Margin = new Padding(0, 0, 0, 8) };
+            fState = new Label { AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted, UseMnemonic = false, Margin = new Padding(0, 0, 0, 8) };
             p.Controls.Add(fState);
 
             fList = List(new[] { "Program", "Forbindelser", "Lytter", "Status" }, new[] { 220, 100, 70, 330 });
@@ -26,14 +26,14 @@ namespace DranoNia.CoreShield
             fList.Dock = DockStyle.Fill;
             p.Controls.Add(new Card { Size = new Size(W, 380), Padding = new Padding(10, 8, 10, 10), Margin = new Padding(0, 0, 0, 8), Controls = { fList } });
 
-            var b = new FlowLayoutPanel { Width = W, Height = 44, BackColor = C.Bg, Margin = new Padding(0, 0, 0, 8) };
+            var b = new FlowLayoutPanel { Width = W, Height = 44, BackColor = Theme.Bg, Margin = new Padding(0, 0, 0, 8) };
             fBlock = Wide(new Btn("Blokér", Btn.Look.Primary), 110);
             fBlock.Click += (s, e) => SetBlocked(true);
             fAllow = Wide(new Btn("Tillad igen", Btn.Look.Plain), 120);
             fAllow.Click += (s, e) => SetBlocked(false);
             var again = Wide(new Btn("Opdatér", Btn.Look.Plain), 100);
             again.Click += (s, e) => FillFw();
-            fNote = new Label { AutoSize = true, ForeColor = C.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
+            fNote = new Label { AutoSize = true, ForeColor = Theme.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
             b.Controls.AddRange(new Control[] { fBlock, fAllow, again, fNote });
             p.Controls.Add(b);
 
@@ -41,7 +41,7 @@ namespace DranoNia.CoreShield
             {
                 Text = "Et blokeret program kan hverken sende eller modtage noget på nettet – heller ikke, når det startes igen. " +
                        "Programmer i Windows-mappen kan ikke blokeres. Windows beder om administrator-lov, hver gang du blokerer eller tillader et program.",
-                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted, Font = new System.Drawing.Font("Segoe UI", 8.25f),
+                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted, Font = new System.Drawing.Font("Segoe UI", 8.25f),
                 UseMnemonic = false, Margin = new Padding(2, 0, 0, 16),
             });
             FwButtons();
@@ -90,7 +90,7 @@ namespace DranoNia.CoreShield
                 var fwOn = t.Result.Item2;
                 // Only an explicit false gives the warning; a null state from Firewall.Enabled is
                 // treated as on.
-                fState.ForeColor = fwOn == false ? C.Err : C.Muted;
+                fState.ForeColor = fwOn == false ? Theme.Err : Theme.Muted;
                 fState.Text = fwOn == false
                     ? "Windows Firewall er slået fra – blokeringer virker først, når den er slået til igen (Windows-sikkerhed → Firewall og netværksbeskyttelse)."
                     : "Programmer, der bruger nettet lige nu. Vælg et program, og klik Blokér for at lukke det ude.";
@@ -109,7 +109,7 @@ namespace DranoNia.CoreShield
                         Tag = prog,
                         ToolTipText = (prog.Path ?? prog.Name) + (prog.Remote.Count > 0 ? "\n" + string.Join(", ", prog.Remote.Take(8)) + (prog.Remote.Count > 8 ? " …" : "") : ""),
                     };
-                    li.ForeColor = prog.Blocked ? C.Muted : prog.Warning != null ? C.Err : C.Text;
+                    li.ForeColor = prog.Blocked ? Theme.Muted : prog.Warning != null ? Theme.Err : Theme.Text;
                     fList.Items.Add(li);
                 }
                 // The count of programs using the network excludes blocked rows, which are listed
@@ -164,7 +164,7 @@ namespace DranoNia.CoreShield
                 // The fifth demo field only picks the colour: "e" for warning, "b" for blocked; it
                 // is not shown as a column.
                 var li = new ListViewItem(r.Take(4).ToArray());
-                li.ForeColor = r[4] == "e" ? C.Err : r[4] == "b" ? C.Muted : C.Text;
+                li.ForeColor = r[4] == "e" ? Theme.Err : r[4] == "b" ? Theme.Muted : Theme.Text;
                 fList.Items.Add(li);
             }
             fState.Text = "Programmer, der bruger nettet lige nu. Vælg et program, og klik Blokér for at lukke det ude.";

@@ -98,7 +98,7 @@ namespace DranoNia.CoreShield
         T Page<T>(string name, T c) where T : Control
         {
             c.Dock = DockStyle.Fill;
-            c.BackColor = C.Bg;
+            c.BackColor = Theme.Bg;
             c.Visible = false;
             pages[name] = c;
             content.Controls.Add(c);
@@ -117,15 +117,15 @@ namespace DranoNia.CoreShield
         {
             var card = new Card { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, MinimumSize = new Size(W, 0),
                 MaximumSize = new Size(W, 0), Padding = new Padding(16, 14, 16, 14), Margin = new Padding(0, 0, 0, 12) };
-            var grid = new TableLayoutPanel { ColumnCount = 3, RowCount = 1, AutoSize = true, BackColor = C.Panel, Width = W - 32 };
+            var grid = new TableLayoutPanel { ColumnCount = 3, RowCount = 1, AutoSize = true, BackColor = Theme.Panel, Width = W - 32 };
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, iconSize + 18));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            var cell = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, BackColor = C.Panel, Margin = new Padding(0) };
-            cell.Controls.Add(new Label { Text = head, Font = fHead, ForeColor = C.Text, AutoSize = true, UseMnemonic = false, Margin = new Padding(0, 0, 0, 4) });
-            cell.Controls.Add(new Label { Text = text, ForeColor = C.Muted, AutoSize = true, MaximumSize = new Size(W - 150, 0), UseMnemonic = false, Margin = new Padding(0) });
+            var cell = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, BackColor = Theme.Panel, Margin = new Padding(0) };
+            cell.Controls.Add(new Label { Text = head, Font = fHead, ForeColor = Theme.Text, AutoSize = true, UseMnemonic = false, Margin = new Padding(0, 0, 0, 4) });
+            cell.Controls.Add(new Label { Text = text, ForeColor = Theme.Muted, AutoSize = true, MaximumSize = new Size(W - 150, 0), UseMnemonic = false, Margin = new Padding(0) });
             if (extra != null) cell.Controls.Add(extra);
-            grid.Controls.Add(new PictureBox { Image = Icons.Get(icon, iconSize, C.Accent), Size = new Size(iconSize, iconSize), Margin = new Padding(0, 2, 0, 0) }, 0, 0);
+            grid.Controls.Add(new PictureBox { Image = Icons.Get(icon, iconSize, Theme.Accent), Size = new Size(iconSize, iconSize), Margin = new Padding(0, 2, 0, 0) }, 0, 0);
             grid.Controls.Add(cell, 1, 0);
             if (toggle != null) { toggle.Margin = new Padding(12, 2, 0, 0); grid.Controls.Add(toggle, 2, 0); }
             card.Controls.Add(grid);
@@ -136,7 +136,7 @@ namespace DranoNia.CoreShield
         ListView List(string[] columns, int[] widths)
         {
             var l = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, BorderStyle = BorderStyle.None,
-                HeaderStyle = ColumnHeaderStyle.Nonclickable, BackColor = C.Panel, ForeColor = C.Text, Dock = DockStyle.Fill };
+                HeaderStyle = ColumnHeaderStyle.Nonclickable, BackColor = Theme.Panel, ForeColor = Theme.Text, Dock = DockStyle.Fill };
             for (int i = 0; i < columns.Length; i++) l.Columns.Add(columns[i], widths[i]);
             return l;
         }
@@ -145,23 +145,23 @@ namespace DranoNia.CoreShield
         Control InCard(Control c)
         {
             c.Dock = DockStyle.Fill;
-            var outer = new Panel { Dock = DockStyle.Fill, BackColor = C.Bg, Padding = new Padding(28, 0, 20, 4) };
+            var outer = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Padding = new Padding(28, 0, 20, 4) };
             outer.Controls.Add(new Card { Dock = DockStyle.Fill, Padding = new Padding(10, 8, 10, 10), Controls = { c } });
             return outer;
         }
 
         FlowLayoutPanel BottomBar()
         {
-            return new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, BackColor = C.Bg, WrapContents = false, Padding = new Padding(28, 8, 20, 4) };
+            return new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, BackColor = Theme.Bg, WrapContents = false, Padding = new Padding(28, 8, 20, 4) };
         }
 
         /// <summary>Et felt på oversigten; værdien står i ovRows under overskriften.</summary>
         Control Tile(string caption, string icon)
         {
             var tile = new Card { Size = new Size((W - 32) / 3, 78), Margin = new Padding(0, 0, 14, 14), Padding = new Padding(14, 12, 10, 10) };
-            var value = new Label { Dock = DockStyle.Fill, Font = fBold, ForeColor = C.Text, UseMnemonic = false, AutoEllipsis = true, Text = "–" };
-            var head = new Label { Dock = DockStyle.Top, Height = fSmall.Height + 8, Font = fSmall, ForeColor = C.Muted, Text = caption.ToUpperInvariant(), UseMnemonic = false };
-            var pic = new PictureBox { Dock = DockStyle.Left, Width = iconSize + 10, Image = Icons.Get(icon, iconSize, C.Accent) };
+            var value = new Label { Dock = DockStyle.Fill, Font = fBold, ForeColor = Theme.Text, UseMnemonic = false, AutoEllipsis = true, Text = "–" };
+            var head = new Label { Dock = DockStyle.Top, Height = fSmall.Height + 8, Font = fSmall, ForeColor = Theme.Muted, Text = caption.ToUpperInvariant(), UseMnemonic = false };
+            var pic = new PictureBox { Dock = DockStyle.Left, Width = iconSize + 10, Image = Icons.Get(icon, iconSize, Theme.Accent) };
             tile.Controls.Add(value); tile.Controls.Add(head); tile.Controls.Add(pic);
             ovRows[caption] = value;
             return tile;
@@ -169,7 +169,7 @@ namespace DranoNia.CoreShield
 
         ComboBox Combo(int width, IEnumerable<string> items)
         {
-            var c = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Width = width, BackColor = C.Panel, ForeColor = C.Text };
+            var c = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Width = width, BackColor = Theme.Panel, ForeColor = Theme.Text };
             c.Items.AddRange(items.Cast<object>().ToArray());
             return c;
         }
@@ -177,7 +177,7 @@ namespace DranoNia.CoreShield
         /// <summary>En lille knap nederst i menuen; teksten står som værktøjstip.</summary>
         Btn Tool(string text, string icon, EventHandler click)
         {
-            var b = new Btn("", Btn.Look.Ghost) { Size = new Size(66, 36), Margin = new Padding(0, 0, 6, 0), Image = Icons.Get(icon, iconSize, C.NavText) };
+            var b = new Btn("", Btn.Look.Ghost) { Size = new Size(66, 36), Margin = new Padding(0, 0, 6, 0), Image = Icons.Get(icon, iconSize, Theme.NavText) };
             b.Click += click;
             footTips.SetToolTip(b, text);
             return b;
@@ -187,9 +187,9 @@ namespace DranoNia.CoreShield
         Control ScanCard(string head, string sub, string icon, EventHandler click)
         {
             var card = new Card { Size = new Size(236, 86), Margin = new Padding(0, 0, 14, 0), Padding = new Padding(14, 14, 10, 10), Cursor = Cursors.Hand };
-            var text = new Label { Dock = DockStyle.Fill, Text = sub, ForeColor = C.Muted, UseMnemonic = false };
-            var top = new Label { Dock = DockStyle.Top, Height = fHead.Height + 6, Text = head, Font = fHead, ForeColor = C.Text, UseMnemonic = false };
-            var pic = new PictureBox { Dock = DockStyle.Left, Width = iconSize + 12, Image = Icons.Get(icon, iconSize, C.Accent) };
+            var text = new Label { Dock = DockStyle.Fill, Text = sub, ForeColor = Theme.Muted, UseMnemonic = false };
+            var top = new Label { Dock = DockStyle.Top, Height = fHead.Height + 6, Text = head, Font = fHead, ForeColor = Theme.Text, UseMnemonic = false };
+            var pic = new PictureBox { Dock = DockStyle.Left, Width = iconSize + 12, Image = Icons.Get(icon, iconSize, Theme.Accent) };
             card.Controls.Add(text); card.Controls.Add(top); card.Controls.Add(pic);
             card.Click += click;
             foreach (Control c in card.Controls) c.Click += click;
@@ -201,8 +201,8 @@ namespace DranoNia.CoreShield
         {
             var cc = new CheckCard { Card = new Card { Size = new Size(W, 84), Margin = new Padding(0, 0, 0, 10), Padding = new Padding(16, 12, 16, 12) } };
             cc.Icon = new PictureBox { Dock = DockStyle.Left, Width = fUi.Height + 29 };
-            cc.Text = new Label { Dock = DockStyle.Fill, ForeColor = C.Muted, UseMnemonic = false, Text = "Tjekkes …" };
-            var head = new Label { Dock = DockStyle.Top, Height = fHead.Height + 6, Font = fHead, ForeColor = C.Text, Text = Hardening.Titles[key], UseMnemonic = false };
+            cc.Text = new Label { Dock = DockStyle.Fill, ForeColor = Theme.Muted, UseMnemonic = false, Text = "Tjekkes …" };
+            var head = new Label { Dock = DockStyle.Top, Height = fHead.Height + 6, Font = fHead, ForeColor = Theme.Text, Text = Hardening.Titles[key], UseMnemonic = false };
             cc.Fix = Wide(new Btn("Ret", Btn.Look.Primary), 90);
             cc.Fix.Visible = false;
             cc.Fix.Click += (s, e) =>
@@ -211,7 +211,7 @@ namespace DranoNia.CoreShield
                 catch (Exception ex) { MessageBox.Show(this, ex.Message, "CoreShield", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 FillChecks(true);
             };
-            var right = new Panel { Dock = DockStyle.Right, Width = 100, BackColor = C.Panel };
+            var right = new Panel { Dock = DockStyle.Right, Width = 100, BackColor = Theme.Panel };
             right.Controls.Add(cc.Fix);
             cc.Fix.Location = new Point(10, 12);
             cc.Card.Controls.Add(cc.Text); cc.Card.Controls.Add(head); cc.Card.Controls.Add(right); cc.Card.Controls.Add(cc.Icon);
@@ -292,7 +292,7 @@ namespace DranoNia.CoreShield
             ovRows["Sidste scanning"].Text = lastScan == null ? "Ingen endnu"
                 : lastScan.When.ToString("dd-MM-yyyy HH:mm") + " · " + (lastScan.Threats.Count == 0 ? "ingen fund" : lastScan.Threats.Count + " fund");
             ovRows["Realtidsbeskyttelse"].Text = guarded ? "Slået til" : Pro.Active ? "Slået fra" : "Kræver Pro";
-            ovRows["Realtidsbeskyttelse"].ForeColor = guarded ? C.Ok : C.Warn;
+            ovRows["Realtidsbeskyttelse"].ForeColor = guarded ? Theme.Ok : Theme.Warn;
             int q = Quarantine.List().Count;
             ovRows["Karantæne"].Text = q == 0 ? "Tom" : q + (q == 1 ? " fil" : " filer");
             ovRows["Udgave"].Text = (Pro.Active ? "Pro" : "Gratis") + " · " + Program.Version;
@@ -370,12 +370,12 @@ namespace DranoNia.CoreShield
             var cam = Page<Panel>("Kamera og mikrofon", new Panel());
             var note = new Label {
                 Text = "Apps, der har brugt kameraet eller mikrofonen, ifølge Windows. CoreShield giver besked, når en app begynder at bruge dem.",
-                Dock = DockStyle.Top, Height = 34, ForeColor = C.Muted, Padding = new Padding(28, 0, 24, 0), UseMnemonic = false };
+                Dock = DockStyle.Top, Height = 34, ForeColor = Theme.Muted, Padding = new Padding(28, 0, 24, 0), UseMnemonic = false };
             camList = List(new[] { "App", "Kamera", "Mikrofon", "Placering" }, new[] { 190, 150, 150, 260 });
             var bottom = BottomBar();
             var refresh = Wide(new Btn("Opdatér", Btn.Look.Plain), 100);
             refresh.Click += (s, e) => FillCam(DeviceUse.Load());
-            camNote = new Label { AutoSize = true, ForeColor = C.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
+            camNote = new Label { AutoSize = true, ForeColor = Theme.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
             bottom.Controls.AddRange(new Control[] { refresh, camNote });
             cam.Controls.Add(InCard(camList));
             cam.Controls.Add(bottom);
@@ -390,7 +390,7 @@ namespace DranoNia.CoreShield
             camList.Items.Clear();
             foreach (var u in uses)
                 camList.Items.Add(new ListViewItem(new[] { u.Name, when(u.CamNow, u.CamLast), when(u.MicNow, u.MicLast), u.Path ?? "" })
-                    { Tag = u, ForeColor = u.InUse ? C.Warn : C.Text });
+                    { Tag = u, ForeColor = u.InUse ? Theme.Warn : Theme.Text });
             int now = uses.Count(u => u.InUse);
             camNote.Text = uses.Count + " apps · " + (now == 0 ? "ingen bruger kameraet eller mikrofonen nu" : now + " bruger dem nu");
         }
@@ -430,7 +430,7 @@ namespace DranoNia.CoreShield
             base.OnHandleCreated(e);
             if (begun) return;
             begun = true;
-            foreach (var b in navButtons) b.Image = Icons.Get(NavIcons[(string)b.Tag], iconSize, C.NavText);
+            foreach (var b in navButtons) b.Image = Icons.Get(NavIcons[(string)b.Tag], iconSize, Theme.NavText);
             ApplyGuard();
             if (Offline) return;
             var ui = TaskScheduler.FromCurrentSynchronizationContext();

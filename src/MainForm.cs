@@ -18,17 +18,17 @@ namespace DranoNia.CoreShield
 
             var check = Wide(new Btn("Vælg e-mail …", Btn.Look.Primary), 140);
             check.Click += (s, e) => PickMail();
-            var mailRow = new FlowLayoutPanel { AutoSize = true, BackColor = C.Panel, Margin = new Padding(0, 10, 0, 0), WrapContents = false };
+            var mailRow = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel, Margin = new Padding(0, 10, 0, 0), WrapContents = false };
             mailRow.Controls.Add(check);
-            mailRow.Controls.Add(new Label { Text = "eller træk en .eml- eller .msg-fil herind", AutoSize = true, ForeColor = C.Muted, Padding = new Padding(4, 9, 0, 0) });
+            mailRow.Controls.Add(new Label { Text = "eller træk en .eml- eller .msg-fil herind", AutoSize = true, ForeColor = Theme.Muted, Padding = new Padding(4, 9, 0, 0) });
             panel.Controls.Add(Setting(null, "mail", "Tjek en e-mail",
                 "CoreShield scanner de vedhæftede filer – også inde i zip – og tjekker afsender, links og tekst for phishing. Gem mailen fra Outlook (Filer → Gem som) eller træk den til skrivebordet først. Gratis.",
                 mailRow));
 
             mWatch = new Toggle();
-            var accRow = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = C.Panel, Margin = new Padding(0, 8, 0, 0), WrapContents = false };
-            mAccounts = new Label { AutoSize = true, MaximumSize = new Size(634, 0), ForeColor = C.Text, UseMnemonic = false };
-            var accBtns = new FlowLayoutPanel { AutoSize = true, BackColor = C.Panel, Margin = new Padding(0, 8, 0, 0), WrapContents = false };
+            var accRow = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = Theme.Panel, Margin = new Padding(0, 8, 0, 0), WrapContents = false };
+            mAccounts = new Label { AutoSize = true, MaximumSize = new Size(634, 0), ForeColor = Theme.Text, UseMnemonic = false };
+            var accBtns = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel, Margin = new Padding(0, 8, 0, 0), WrapContents = false };
             var addAcc = Wide(new Btn("Tilføj konto …", Btn.Look.Plain), 130);
             addAcc.Click += (s, e) => AddMailAccount();
             var delAcc = Wide(new Btn("Fjern konto …", Btn.Look.Plain), 130);
@@ -65,10 +65,10 @@ namespace DranoNia.CoreShield
             panel.Controls.Add(Setting(mOutlook, "scan", "Outlook-vedhæftninger",
                 "Scanner vedhæftede filer, så snart du åbner dem fra Outlook – sammen med realtidsbeskyttelsen. Det nye Outlook gemmer dem i Overførsler, som realtidsbeskyttelsen også holder øje med.", null));
 
-            mProNote = new Label { AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted, UseMnemonic = false, Margin = new Padding(2, 0, 0, 10) };
+            mProNote = new Label { AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted, UseMnemonic = false, Margin = new Padding(2, 0, 0, 10) };
             panel.Controls.Add(mProNote);
 
-            panel.Controls.Add(new Label { Text = "Seneste fund i indbakken", Font = fHead, ForeColor = C.Text, AutoSize = true, Margin = new Padding(0, 4, 0, 8) });
+            panel.Controls.Add(new Label { Text = "Seneste fund i indbakken", Font = fHead, ForeColor = Theme.Text, AutoSize = true, Margin = new Padding(0, 4, 0, 8) });
             mList = List(new[] { "Tidspunkt", "Konto", "Fra", "Emne", "Vurdering" }, new[] { 120, 150, 160, 190, 120 });
             mList.Dock = DockStyle.Fill;
             mList.DoubleClick += (s, e) =>
@@ -248,7 +248,7 @@ namespace DranoNia.CoreShield
                 it.Tag = ev;
                 // Every event is either "Farlig" or suspicious, so anything other than "Farlig" is
                 // shown in the warning colour.
-                it.ForeColor = ev.Verdict == "Farlig" ? C.Err : C.Warn;
+                it.ForeColor = ev.Verdict == "Farlig" ? Theme.Err : Theme.Warn;
                 mList.Items.Add(it);
             }
             // The status line is left alone while a scan (cts) is running so its progress text is
@@ -356,13 +356,13 @@ namespace DranoNia.CoreShield
                 MaximizeBox = false,
                 ShowIcon = false,
                 ShowInTaskbar = false,
-                BackColor = C.Bg,
-                ForeColor = C.Text,
+                BackColor = Theme.Bg,
+                ForeColor = Theme.Text,
                 Font = fUi,
                 AutoScaleMode = AutoScaleMode.Dpi,
             })
             {
-                var pick = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(20, 24), Width = 380, FlatStyle = FlatStyle.Flat, BackColor = C.Panel, ForeColor = C.Text };
+                var pick = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(20, 24), Width = 380, FlatStyle = FlatStyle.Flat, BackColor = Theme.Panel, ForeColor = Theme.Text };
                 pick.Items.AddRange(accs.Select(a => (object)a.Email).ToArray());
                 // Index 0 is safe because the empty list returned earlier.
                 pick.SelectedIndex = 0;

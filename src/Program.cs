@@ -35,7 +35,7 @@ namespace DranoNia.CoreShield
                         if (other) { send.Join(); return 0; }
                         break;
                 }
-                C.Init();
+                Theme.Init();
                 Defs.LoadBest();
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);

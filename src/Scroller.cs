@@ -10,7 +10,7 @@ namespace DranoNia.CoreShield
 
         public Scroller()
         {
-            BackColor = Body.BackColor = C.Bg;
+            BackColor = Body.BackColor = Theme.Bg;
             Controls.Add(Body);
         }
     }

@@ -13,7 +13,7 @@ namespace DranoNia.CoreShield.Tests
     [Collection("Stub")]
     public class WidgetTests
     {
-        public WidgetTests(Stub stub) { C.Init(); }
+        public WidgetTests(Stub stub) { Theme.Init(); }
 
         [Fact]
         public void LoginFormShowsTheLicenceServersRefusal()

@@ -16,7 +16,7 @@ namespace DranoNia.CoreShield.Tests
     [Collection("Stub")]
     public class WindowTests
     {
-        public WindowTests(Stub stub) { C.Init(); MainForm.Offline = true; }
+        public WindowTests(Stub stub) { Theme.Init(); MainForm.Offline = true; }
 
         static T Field<T>(object o, string name)
         {

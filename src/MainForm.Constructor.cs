@@ -75,24 +75,24 @@ namespace DranoNia.CoreShield {
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(1100, 700); MinimumSize = new Size(1000, 660);
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = C.Bg; ForeColor = C.Text;
+            BackColor = Theme.Bg; ForeColor = Theme.Text;
             // If icon extraction fails, the form keeps its default icon. The tray icon copies Icon
             // further down, so it gets the same fallback.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
 
-            content = new Panel { Dock = DockStyle.Fill, BackColor = C.Bg };
-            side = new Panel { Dock = DockStyle.Left, Width = 260, BackColor = C.Nav };
+            content = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg };
+            side = new Panel { Dock = DockStyle.Left, Width = 260, BackColor = Theme.Nav };
             // WinForms docks controls in reverse z-order, so the later-added side panel takes the
             // left edge first. The content panel then fills what is left.
             Controls.Add(content); Controls.Add(side);
 
-            nav = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = C.Nav,
+            nav = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Nav,
                 Padding = new Padding(14, 4, 14, 0) };
-            var brand = new Panel { Dock = DockStyle.Top, Height = 78, BackColor = C.Nav };
-            var logo = new PictureBox { BackColor = C.Nav };
-            var ver = new Label { Text = "ANTIVIRUS · 0.7.2", Font = fSmall, ForeColor = C.NavMuted, AutoSize = true, BackColor = C.Nav };
+            var brand = new Panel { Dock = DockStyle.Top, Height = 78, BackColor = Theme.Nav };
+            var logo = new PictureBox { BackColor = Theme.Nav };
+            var ver = new Label { Text = "ANTIVIRUS · 0.7.2", Font = fSmall, ForeColor = Theme.NavMuted, AutoSize = true, BackColor = Theme.Nav };
             brand.Controls.Add(logo); brand.Controls.Add(brandName = new Label {
-                Text = "CoreShield", Font = new Font("Segoe UI", 14.25f, FontStyle.Bold), ForeColor = Color.White, AutoSize = true, BackColor = C.Nav });
+                Text = "CoreShield", Font = new Font("Segoe UI", 14.25f, FontStyle.Bold), ForeColor = Color.White, AutoSize = true, BackColor = Theme.Nav });
             brand.Controls.Add(ver);
             brand.Layout += (s, e) => {
                 // ls is the height of the logo square, which spans the name and version lines with
@@ -101,14 +101,14 @@ namespace DranoNia.CoreShield {
                 int ls = brandName.Height + ver.Height - 6, top = (brand.Height - ls) / 2;
                 // The bitmap is rebuilt only when the size changes. The old image is disposed
                 // first so its GDI handle is not leaked on each relayout.
-                if (logo.Height != ls) { if (logo.Image != null) logo.Image.Dispose(); logo.Image = Icons.Logo(ls, C.Accent2, Color.White); }
+                if (logo.Height != ls) { if (logo.Image != null) logo.Image.Dispose(); logo.Image = Icons.Logo(ls, Theme.Accent2, Color.White); }
                 // The left edge is 1.5 times the nav padding, so 14 * 3 / 2 = 21 px.
                 logo.Bounds = new Rectangle(nav.Padding.Left * 3 / 2, top, ls, ls);
                 brandName.Location = new Point(logo.Right + ls / 5, top - 2);
                 ver.Location = new Point(brandName.Left + 2, top + ls - ver.Height + 2);
             };
             var foot = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, FlowDirection = FlowDirection.LeftToRight,
-                WrapContents = false, BackColor = C.Nav, Padding = new Padding(14, 10, 14, 10) };
+                WrapContents = false, BackColor = Theme.Nav, Padding = new Padding(14, 10, 14, 10) };
             foot.Paint += (s, e) => { using (var line = new Pen(Color.FromArgb(30, 255, 255, 255))) e.Graphics.DrawLine(line, 22, 2, foot.Width - 22, 2); };
             // Fill is added first, so foot and brand dock at the bottom and top before nav takes
             // the remaining middle.
@@ -117,7 +117,7 @@ namespace DranoNia.CoreShield {
             foot.Controls.Add(Tool("Opdateringer", "update", (s, e) => CheckUpdate(true)));
             foot.Controls.Add(Tool("Om CoreShield", "info", (s, e) => { using (var about = new AboutForm()) about.ShowDialog(this); Go(page); }));
 
-            nav.Controls.Add(new Label { Text = "MENU", Font = fSmall, ForeColor = C.NavMuted, AutoSize = true, BackColor = C.Nav,
+            nav.Controls.Add(new Label { Text = "MENU", Font = fSmall, ForeColor = Theme.NavMuted, AutoSize = true, BackColor = Theme.Nav,
                 Margin = new Padding(12, 2, 0, 4) });
             // Tool pages become hidden sub-buttons under a single "Værktøjer" button. That button
             // is inserted only once, just before the first tool page in Pages.
@@ -139,11 +139,11 @@ namespace DranoNia.CoreShield {
                 navButtons.Add(btn);
             }
 
-            updateBar = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = C.Accent, Visible = false };
+            updateBar = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = Theme.Accent, Visible = false };
             updateText = new Label { Dock = DockStyle.Fill, ForeColor = Color.White, Font = fBold, UseMnemonic = false,
                 TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(28, 0, 0, 0) };
             var ubRight = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 380, FlowDirection = FlowDirection.RightToLeft,
-                BackColor = C.Accent, Padding = new Padding(0, 9, 14, 0) };
+                BackColor = Theme.Accent, Padding = new Padding(0, 9, 14, 0) };
             updateLater = Wide(new Btn("Senere", Btn.Look.Ghost), 90); updateLater.Click += (s, e) => { updateBar.Visible = false; };
             var changelog = Wide(new Btn("Hvad er nyt?", Btn.Look.Ghost), 110);
             changelog.Click += (s, e) => OpenUrl("https://www.vendor.example/coreshield-versionslog.html");
@@ -154,8 +154,8 @@ namespace DranoNia.CoreShield {
             ubRight.Controls.AddRange(new Control[] { updateLater, changelog, updateNow });
             updateBar.Controls.Add(updateText); updateBar.Controls.Add(ubRight);
 
-            title = new Header { Dock = DockStyle.Top, Height = 92, BackColor = C.Bg, TitleFont = fTitle, PillFont = fSmall };
-            status = new Label { Dock = DockStyle.Bottom, Height = 32, ForeColor = C.Muted, TextAlign = ContentAlignment.MiddleLeft,
+            title = new Header { Dock = DockStyle.Top, Height = 92, BackColor = Theme.Bg, TitleFont = fTitle, PillFont = fSmall };
+            status = new Label { Dock = DockStyle.Bottom, Height = 32, ForeColor = Theme.Muted, TextAlign = ContentAlignment.MiddleLeft,
                 Padding = new Padding(28, 0, 0, 0), UseMnemonic = false };
 
             var oversigt = Page<FlowLayoutPanel>("Oversigt", new FlowLayoutPanel {
@@ -170,7 +170,7 @@ namespace DranoNia.CoreShield {
             bQ.Location = new Point(28, 152); bF.Location = new Point(188, 152);
             ovHero.Controls.AddRange(new Control[] { bQ, bF });
             oversigt.Controls.Add(ovHero);
-            var tiles = new FlowLayoutPanel { Width = W, MaximumSize = new Size(W, 0), AutoSize = true, BackColor = C.Bg, Margin = new Padding(0, 0, 0, 10) };
+            var tiles = new FlowLayoutPanel { Width = W, MaximumSize = new Size(W, 0), AutoSize = true, BackColor = Theme.Bg, Margin = new Padding(0, 0, 0, 10) };
             string[] ticon = { "refresh", "scan", "shield", "quarantine", "info", "web" };
             string[] tcap = { "Virusdefinitioner", "Sidste scanning", "Realtidsbeskyttelse", "Karantæne", "Udgave", "Windows-sikkerhed" };
             for (int i = 0; i < tcap.Length; i++) {
@@ -183,31 +183,31 @@ namespace DranoNia.CoreShield {
             oversigt.Controls.Add(tiles);
             oversigt.Controls.Add(new Label {
                 Text = "CoreShield finder kendt malware ud fra virusdefinitioner og advarer om filer, der opfører sig mistænkeligt: forklædte programmer, scripts og genveje, der henter og kører kode, og Office-makroer, der starter programmer – også inde i zip-filer. Brug det sammen med Microsoft Defender, som er indbygget i Windows – CoreShield er et ekstra lag, ikke en erstatning.",
-                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted, UseMnemonic = false, Margin = new Padding(2, 0, 0, 20) });
+                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted, UseMnemonic = false, Margin = new Padding(2, 0, 0, 20) });
 
             var scan = Page<Panel>("Scanning", new Panel());
-            var choices = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 104, BackColor = C.Bg, Padding = new Padding(28, 0, 0, 0) };
+            var choices = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 104, BackColor = Theme.Bg, Padding = new Padding(28, 0, 0, 0) };
             bQuick = ScanCard("Hurtig scanning", "Hvor malware oftest lander", "scan", (s, e) => StartScan("Hurtig scanning", Scanner.QuickRoots(), false, false));
             bFull = ScanCard("Fuld scanning", "Alle filer på dine diske", "shield", (s, e) => StartScan("Fuld scanning", Scanner.FullRoots(), true, false));
             bFolder = ScanCard("Vælg mappe …", "En mappe eller et drev", "folder", (s, e) => PickFolder());
             choices.Controls.AddRange(new Control[] { bQuick, bFull, bFolder });
-            var mon = new Panel { Dock = DockStyle.Top, Height = 108, BackColor = C.Bg, Padding = new Padding(28, 0, 20, 14) };
+            var mon = new Panel { Dock = DockStyle.Top, Height = 108, BackColor = Theme.Bg, Padding = new Padding(28, 0, 20, 14) };
             var card = new Card { Dock = DockStyle.Fill, Padding = new Padding(20, 14, 20, 12) };
-            scanHead = new Label { Dock = DockStyle.Top, Height = fHead.Height + 6, Font = fHead, ForeColor = C.Text, UseMnemonic = false, AutoEllipsis = true,
+            scanHead = new Label { Dock = DockStyle.Top, Height = fHead.Height + 6, Font = fHead, ForeColor = Theme.Text, UseMnemonic = false, AutoEllipsis = true,
                 Text = "Klar til at scanne" };
-            scanFile = new Label { Dock = DockStyle.Top, Height = fUi.Height + 8, ForeColor = C.Muted, AutoEllipsis = true, UseMnemonic = false,
+            scanFile = new Label { Dock = DockStyle.Top, Height = fUi.Height + 8, ForeColor = Theme.Muted, AutoEllipsis = true, UseMnemonic = false,
                 Text = "Hurtig scanning tager et par minutter. Fuld scanning kan tage lang tid på store diske." };
-            scanBar = new Bar { Dock = DockStyle.Bottom, Height = 8, BackColor = C.Panel };
+            scanBar = new Bar { Dock = DockStyle.Bottom, Height = 8, BackColor = Theme.Panel };
             bStop = Wide(new Btn("Stop", Btn.Look.Plain), 90);
             bStop.Location = new Point(0, 6);
-            var stopCol = new Panel { Dock = DockStyle.Right, Width = 90, BackColor = C.Panel };
+            var stopCol = new Panel { Dock = DockStyle.Right, Width = 90, BackColor = Theme.Panel };
             stopCol.Controls.Add(bStop);
             // cts is null when no scan is running, so Stop does nothing then.
             bStop.Click += (s, e) => { if (cts != null) cts.Cancel(); };
             bStop.Enabled = false;
             card.Controls.Add(scanFile);
             card.Controls.Add(scanHead);
-            card.Controls.Add(new Panel { Dock = DockStyle.Right, Width = 12, BackColor = C.Panel });
+            card.Controls.Add(new Panel { Dock = DockStyle.Right, Width = 12, BackColor = Theme.Panel });
             card.Controls.Add(stopCol);
             card.Controls.Add(scanBar);
             // Keeping scanFile frontmost makes it dock last among the top-docked labels, so it
@@ -234,7 +234,7 @@ namespace DranoNia.CoreShield {
                 // The bytes are passed as a delegate, so the file is read only when the sandbox
                 // asks for it.
                 Sandbox.Run(this, Path.GetFileName(t.Path), () => File.ReadAllBytes(t.Path)); };
-            scanNote = new Label { AutoSize = true, ForeColor = C.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
+            scanNote = new Label { AutoSize = true, ForeColor = Theme.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
             scanBottom.Controls.AddRange(new Control[] { bQuarantine, show, sand, scanNote });
             scan.Controls.Add(InCard(results));
             scan.Controls.Add(scanBottom);
@@ -245,7 +245,7 @@ namespace DranoNia.CoreShield {
             qList = List(new[] { "Fil", "Fund", "Sat i karantæne" }, new[] { 360, 260, 130 });
             var qNote = new Label {
                 Text = "Filer i karantæne er pakket ned, så de ikke kan starte. Gendan kun en fil, hvis du er sikker på, at den er ufarlig.",
-                Dock = DockStyle.Top, Height = 34, ForeColor = C.Muted, Padding = new Padding(28, 0, 24, 0), UseMnemonic = false };
+                Dock = DockStyle.Top, Height = 34, ForeColor = Theme.Muted, Padding = new Padding(28, 0, 24, 0), UseMnemonic = false };
             var qBottom = BottomBar();
             var rest = Wide(new Btn("Gendan", Btn.Look.Plain), 110);
             rest.Click += (s, e) => QAction(true);
@@ -266,7 +266,7 @@ namespace DranoNia.CoreShield {
             var prot = Page<FlowLayoutPanel>("Beskyttelse", new FlowLayoutPanel {
                 FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(28, 0, 20, 0) });
             cRealtime = new Toggle(); cUsb = new Toggle(); cAuto = new Toggle();
-            watchList = new Label { AutoSize = true, MaximumSize = new Size(634, 0), ForeColor = C.Muted, Font = new Font("Segoe UI", 9f),
+            watchList = new Label { AutoSize = true, MaximumSize = new Size(634, 0), ForeColor = Theme.Muted, Font = new Font("Segoe UI", 9f),
                 Margin = new Padding(0, 6, 0, 0), UseMnemonic = false };
             prot.Controls.Add(Setting(cRealtime, "shield", "Realtidsbeskyttelse",
                 "Scanner nye filer i Overførsler, på Skrivebordet og i Opstart, så snart de er gemt.", watchList));
@@ -276,8 +276,8 @@ namespace DranoNia.CoreShield {
                 "Skadelige filer sættes i karantæne med det samme. Mistænkelige filer bliver kun vist.", null));
             planBox = Combo(130, new[] { "Fra", "Dagligt", "Ugentligt" });
             hourBox = Combo(80, Enumerable.Range(0, 24).Select(h => h.ToString("00") + ":00"));
-            var schedule = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = C.Panel, Margin = new Padding(0, 8, 0, 0) };
-            schedule.Controls.AddRange(new Control[] { planBox, new Label { Text = "efter kl.", AutoSize = true, ForeColor = C.Muted, Padding = new Padding(6, 6, 0, 0) }, hourBox });
+            var schedule = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Theme.Panel, Margin = new Padding(0, 8, 0, 0) };
+            schedule.Controls.AddRange(new Control[] { planBox, new Label { Text = "efter kl.", AutoSize = true, ForeColor = Theme.Muted, Padding = new Padding(6, 6, 0, 0) }, hourBox });
             prot.Controls.Add(Setting(null, "history", "Planlagt scanning", "En hurtig scanning, der kører, mens CoreShield er åben eller ligger ved systembakken.", schedule));
             // filling is set while controls are populated from settings. Without this guard,
             // loading values would write them straight back and restart the guard.
@@ -298,13 +298,13 @@ namespace DranoNia.CoreShield {
             aList.SelectedIndexChanged += (s, e) => StartButtons();
             var aNote0 = new Label {
                 Text = "Det samme som Jobliste → Startapps. Usignerede og mistænkelige står øverst. Deaktiver kun det, du kender – det kan aktiveres igen.",
-                Dock = DockStyle.Top, Height = 34, ForeColor = C.Muted, Padding = new Padding(28, 0, 24, 0), UseMnemonic = false };
+                Dock = DockStyle.Top, Height = 34, ForeColor = Theme.Muted, Padding = new Padding(28, 0, 24, 0), UseMnemonic = false };
             var aBottom = BottomBar();
             aOff = Wide(new Btn("Deaktiver", Btn.Look.Plain), 100); aOff.Click += (s, e) => SetStart(false);
             aOn = Wide(new Btn("Aktivér", Btn.Look.Plain), 100); aOn.Click += (s, e) => SetStart(true);
             var aLoc = Wide(new Btn("Åbn filplacering", Btn.Look.Plain), 140); aLoc.Click += (s, e) => ShowStartFile();
             var aRef = Wide(new Btn("Opdatér", Btn.Look.Plain), 100); aRef.Click += (s, e) => FillAutostart(true);
-            aNote = new Label { AutoSize = true, ForeColor = C.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
+            aNote = new Label { AutoSize = true, ForeColor = Theme.Muted, Padding = new Padding(4, 8, 0, 0), UseMnemonic = false };
             var aMenu = new ContextMenuStrip();
             var mOn = aMenu.Items.Add("Aktivér", null, (s, e) => SetStart(true));
             var mOff = aMenu.Items.Add("Deaktiver", null, (s, e) => SetStart(false));
@@ -325,9 +325,9 @@ namespace DranoNia.CoreShield {
 
             var fix = Page<FlowLayoutPanel>("Sikkerhedstjek", new FlowLayoutPanel {
                 FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(28, 0, 20, 0) });
-            var fBar = new FlowLayoutPanel { Width = W, Height = 44, BackColor = C.Bg, Margin = new Padding(0, 0, 0, 6) };
+            var fBar = new FlowLayoutPanel { Width = W, Height = 44, BackColor = Theme.Bg, Margin = new Padding(0, 0, 0, 6) };
             var check = Wide(new Btn("Tjek igen", Btn.Look.Plain), 110); check.Click += (s, e) => FillChecks(true);
-            checkSummary = new Label { AutoSize = true, Font = fHead, ForeColor = C.Text, Padding = new Padding(10, 7, 0, 0), UseMnemonic = false };
+            checkSummary = new Label { AutoSize = true, Font = fHead, ForeColor = Theme.Text, Padding = new Padding(10, 7, 0, 0), UseMnemonic = false };
             fBar.Controls.AddRange(new Control[] { check, checkSummary });
             fix.Controls.Add(fBar);
             foreach (string c in Hardening.Keys) fix.Controls.Add(MakeCheckCard(c));
@@ -360,7 +360,7 @@ namespace DranoNia.CoreShield {
                 "Når en fil sættes i karantæne, sendes kun dens fingeraftryk (SHA-256), navnet på fundet og størrelsen – aldrig filnavn eller indhold. Når DranoNia har tjekket et fund, beskytter det alle Pro-computere og kommer med i CoreShields offentlige fund-feed.", null));
             cShare.CheckedChanged += (s, e) => { if (!filling) Settings.Community = cShare.Checked; };
             opts.Controls.Add(new Label {
-                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted, UseMnemonic = false, Margin = new Padding(2, 4, 0, 0),
+                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted, UseMnemonic = false, Margin = new Padding(2, 4, 0, 0),
                 Text = "Alt her er gratis. Med CoreShield Pro holder den også øje med nye filer og USB-drev, mens den ligger ved systembakken." });
             cStartup.CheckedChanged += (s, e) => {
                 if (filling) return;
@@ -380,7 +380,7 @@ namespace DranoNia.CoreShield {
             hist.Controls.Add(hBottom);
 
             // Pro-side, til brugere uden en gyldig nøgle.
-            lockPage = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = C.Bg, FlowDirection = FlowDirection.TopDown,
+            lockPage = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Theme.Bg, FlowDirection = FlowDirection.TopDown,
                 WrapContents = false, Padding = new Padding(28, 0, 20, 0), Visible = false };
             lockHero = new Hero { Size = new Size(W, 300), Kind = "lock", PillFont = fSmall,
                 HeadFont = new Font("Segoe UI", 16f, FontStyle.Bold), SubFont = fUi, TextWidth = 500 };

@@ -15,11 +15,11 @@ namespace DranoNia.CoreShield
     {
         public Form MailReportForm(MailReport r)
         {
-            Form f = new Form { Text = "E-mail – CoreShield", ClientSize = new Size(1000, 720), StartPosition = FormStartPosition.CenterParent, BackColor = C.Bg, ForeColor = C.Text,
+            Form f = new Form { Text = "E-mail – CoreShield", ClientSize = new Size(1000, 720), StartPosition = FormStartPosition.CenterParent, BackColor = Theme.Bg, ForeColor = Theme.Text,
                 Font = fUi, MinimizeBox = false, ShowIcon = false, ShowInTaskbar = false, AutoScaleMode = AutoScaleMode.Dpi, MinimumSize = new Size(640, 480) };
             // Verdict 2 is red, 1 is yellow, and anything else is green. The same choice drives
             // the header texts below.
-            Color fc = r.Verdict == 2 ? C.Err : r.Verdict == 1 ? C.Warn : C.Ok;
+            Color fc = r.Verdict == 2 ? Theme.Err : r.Verdict == 1 ? Theme.Warn : Theme.Ok;
             Panel header = new Panel { Dock = DockStyle.Top, Height = 104, BackColor = fc, Padding = new Padding(20, 14, 20, 10) };
             header.Controls.Add(new Label { Dock = DockStyle.Top, AutoSize = false, Height = 26, Text = "Fra: " + r.From + "     Emne: " + r.Subject,
                 ForeColor = Color.White, AutoEllipsis = true, UseMnemonic = false });
@@ -43,12 +43,12 @@ namespace DranoNia.CoreShield
                 // and 0 or less as info.
                 why.Items.Add(new ListViewItem(new[] { no > 0 ? no.ToString() : "",
                     e.Points == 99 ? "Farlig" : e.Points >= 3 ? "Stærkt tegn" : e.Points > 0 ? "Tegn" : "Info", e.Text })
-                { ForeColor = e.Points == 99 ? C.Err : e.Points >= 3 ? C.Warn : e.Points > 0 ? C.Text : C.Muted });
+                { ForeColor = e.Points == 99 ? Theme.Err : e.Points >= 3 ? Theme.Warn : e.Points > 0 ? Theme.Text : Theme.Muted });
             }
             // The empty-list rows are added only when there is nothing to show, so the lists never
             // look blank.
             if (r.Findings.Count == 0)
-                why.Items.Add(new ListViewItem(new[] { "", "", "Intet at bemærke ved afsender, links, tekst eller vedhæftede filer." }) { ForeColor = C.Muted });
+                why.Items.Add(new ListViewItem(new[] { "", "", "Intet at bemærke ved afsender, links, tekst eller vedhæftede filer." }) { ForeColor = Theme.Muted });
 
             ListView files = List(new[] { "Vedhæftet fil", "Størrelse", "Resultat" }, new[] { 300, 90, 320 });
             foreach (MailAttachment a in r.Attachments)
@@ -56,10 +56,10 @@ namespace DranoNia.CoreShield
                 {
                     // Red wins over yellow. An attachment with a Threat of kind Virus is red even
                     // if it also has a note.
-                    ForeColor = a.Threat != null && a.Threat.Kind == Kind.Virus ? C.Err : a.Note != null ? C.Warn : C.Text
+                    ForeColor = a.Threat != null && a.Threat.Kind == Kind.Virus ? Theme.Err : a.Note != null ? Theme.Warn : Theme.Text
                 });
             if (r.Attachments.Count == 0)
-                files.Items.Add(new ListViewItem(new[] { "Ingen vedhæftede filer", "", "" }) { ForeColor = C.Muted });
+                files.Items.Add(new ListViewItem(new[] { "Ingen vedhæftede filer", "", "" }) { ForeColor = Theme.Muted });
 
             ListView linksL = List(new[] { "Linktekst", "Adresse", "Vurdering" }, new[] { 220, 300, 200 });
             linksL.ShowItemToolTips = true;
@@ -69,12 +69,12 @@ namespace DranoNia.CoreShield
             foreach (MailLink l in r.Links.OrderByDescending(l => l.Issue.Length > 0).Take(150))
             {
                 linksL.Items.Add(new ListViewItem(new[] { l.Text, l.Url, l.Issue.Length > 0 ? l.Issue : "" })
-                { ToolTipText = l.Url, ForeColor = l.Issue.Length > 0 ? C.Warn : C.Text });
+                { ToolTipText = l.Url, ForeColor = l.Issue.Length > 0 ? Theme.Warn : Theme.Text });
             }
             if (r.Links.Count == 0)
-                linksL.Items.Add(new ListViewItem(new[] { "Ingen links", "", "" }) { ForeColor = C.Muted });
+                linksL.Items.Add(new ListViewItem(new[] { "Ingen links", "", "" }) { ForeColor = Theme.Muted });
 
-            TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, BackColor = C.Bg,
+            TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, BackColor = Theme.Bg,
                 Padding = new Padding(16, 4, 16, 0) };
             grid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             grid.RowStyles.Add(new RowStyle(SizeType.Percent, 40));
@@ -82,7 +82,7 @@ namespace DranoNia.CoreShield
             grid.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
             grid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             grid.RowStyles.Add(new RowStyle(SizeType.Percent, 35));
-            Func<string, Label> heading = s => new Label { Text = s, Font = fHead, AutoSize = true, ForeColor = C.Text,
+            Func<string, Label> heading = s => new Label { Text = s, Font = fHead, AutoSize = true, ForeColor = Theme.Text,
                 Margin = new Padding(0, 10, 0, 6) };
             Func<ListView, Card> boxed = l => { l.Dock = DockStyle.Fill; return new Card { Dock = DockStyle.Fill, Padding = new Padding(10, 6, 10, 8), Controls = { l } }; };
             grid.Controls.Add(heading("Hvorfor"), 0, 0);
@@ -125,12 +125,12 @@ namespace DranoNia.CoreShield
             picHost.Resize += delegate { resizeTimer.Stop(); resizeTimer.Start(); };
             // The timer and the last rendered image belong to this form and are released with it.
             f.Disposed += delegate { resizeTimer.Stop(); resizeTimer.Dispose(); if (pic.Image != null) pic.Image.Dispose(); };
-            Panel tab = new Panel { Dock = DockStyle.Fill, BackColor = C.Bg };
+            Panel tab = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg };
             tab.Controls.Add(picHost);
             // grid and picHost both fill the same tab. show() keeps exactly one of them visible.
             tab.Controls.Add(grid);
 
-            FlowLayoutPanel toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 52, BackColor = C.Bg, Padding = new Padding(16, 10, 16, 0), WrapContents = false };
+            FlowLayoutPanel toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 52, BackColor = Theme.Bg, Padding = new Padding(16, 10, 16, 0), WrapContents = false };
             Btn tPic = Wide(new Btn("Billede af mailen", Btn.Look.Primary), 170);
             Btn tInfo = Wide(new Btn("Detaljer", Btn.Look.Plain), 120);
             Btn tSave = Wide(new Btn("Gem billede …", Btn.Look.Plain), 140);
@@ -159,7 +159,7 @@ namespace DranoNia.CoreShield
             // would render for a wrong width.
             f.Shown += delegate { show(true); };
 
-            FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, BackColor = C.Bg, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(16, 12, 8, 0) };
+            FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, BackColor = Theme.Bg, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(16, 12, 8, 0) };
             Btn close = Wide(new Btn("Luk", Btn.Look.Plain), 90);
             close.Click += delegate { f.Close(); };
             buttons.Controls.Add(close);
@@ -175,7 +175,7 @@ namespace DranoNia.CoreShield
                 };
                 buttons.Controls.Add(q);
             }
-            Label note = new Label { AutoSize = true, ForeColor = C.Muted, Padding = new Padding(0, 9, 12, 0),
+            Label note = new Label { AutoSize = true, ForeColor = Theme.Muted, Padding = new Padding(0, 9, 12, 0),
                 Text = "Ingen kan garantere, at en mail er sikker – vær altid varsom." };
             buttons.Controls.Add(note);
 
@@ -206,7 +206,7 @@ namespace DranoNia.CoreShield
             foreach (MailEvent e in mEvents)
             {
                 mList.Items.Add(new ListViewItem(new[] { e.When.ToString("dd-MM-yyyy HH:mm"), e.Account, e.From, e.Subject,
-                    e.Verdict + (e.Moved ? " · flyttet" : "") }) { ForeColor = e.Verdict == "Farlig" ? C.Err : C.Warn });
+                    e.Verdict + (e.Moved ? " · flyttet" : "") }) { ForeColor = e.Verdict == "Farlig" ? Theme.Err : Theme.Warn });
             }
             MailMessage m = new MailMessage {
                 FromName = "PayPal Service", FromAddr = "service@paypa1-secure.xyz",
@@ -228,10 +228,10 @@ namespace DranoNia.CoreShield
         void BuildNetPage()
         {
             Panel np = Page("Netværk", new Panel());
-            FlowLayoutPanel tool = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 46, BackColor = C.Bg, Padding = new Padding(28, 0, 20, 0), WrapContents = false };
+            FlowLayoutPanel tool = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 46, BackColor = Theme.Bg, Padding = new Padding(28, 0, 20, 0), WrapContents = false };
             netStart = Wide(new Btn("Start optagelse", Btn.Look.Primary), 140);
             netStart.Click += delegate { ToggleCapture(); };
-            netFilter = new TextBox { Width = 250, BorderStyle = BorderStyle.FixedSingle, BackColor = C.Panel, ForeColor = C.Text,
+            netFilter = new TextBox { Width = 250, BorderStyle = BorderStyle.FixedSingle, BackColor = Theme.Panel, ForeColor = Theme.Text,
                 Margin = new Padding(0, 6, 10, 0) };
             netFilter.HandleCreated += delegate{ SendMessage(netFilter.Handle, 0x1501, (IntPtr)1, "Filter – fx dns, tcp.port == 443 eller program == chrome"); };
             netFilterTimer = new System.Windows.Forms.Timer { Interval = 350 };
@@ -256,19 +256,19 @@ namespace DranoNia.CoreShield
             // null.
             netList.RetrieveVirtualItem += delegate(object s, RetrieveVirtualItemEventArgs e) { e.Item = NetItem(e.ItemIndex < netShown.Count ? netShown[e.ItemIndex] : null); };
             netList.SelectedIndexChanged += delegate { ShowPacket(); };
-            netTree = new TreeView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = C.Panel, ForeColor = C.Text,
-                HideSelection = false, ShowRootLines = true, LineColor = C.Muted };
+            netTree = new TreeView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = Theme.Panel, ForeColor = Theme.Text,
+                HideSelection = false, ShowRootLines = true, LineColor = Theme.Muted };
             netTree.AfterSelect += delegate(object s, TreeViewEventArgs e) { MarkHex(e.Node.Tag as Node); };
             netHex = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
-                WordWrap = false, Font = new Font("Consolas", 8.25f), BorderStyle = BorderStyle.None, BackColor = C.Panel, ForeColor = C.Text,
+                WordWrap = false, Font = new Font("Consolas", 8.25f), BorderStyle = BorderStyle.None, BackColor = Theme.Panel, ForeColor = Theme.Text,
                 HideSelection = false };
             // Detaljer til venstre, bytes til højre.
-            SplitContainer lower = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, BackColor = C.Bg, SplitterWidth = 8 };
+            SplitContainer lower = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, BackColor = Theme.Bg, SplitterWidth = 8 };
             lower.Panel1.Controls.Add(new Card { Dock = DockStyle.Fill, Padding = new Padding(10, 8, 6, 8), Controls = { netTree } });
             lower.Panel2.Controls.Add(new Card { Dock = DockStyle.Fill, Padding = new Padding(10, 8, 6, 8), Controls = { netHex } });
-            netSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = C.Bg, SplitterWidth = 8 };
+            netSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Theme.Bg, SplitterWidth = 8 };
             netSplit.Panel1.Controls.Add(InCard(netList));
-            netSplit.Panel2.Controls.Add(new Panel { Dock = DockStyle.Fill, BackColor = C.Bg, Padding = new Padding(28, 0, 20, 0),
+            netSplit.Panel2.Controls.Add(new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Padding = new Padding(28, 0, 20, 0),
                 Controls = { lower } });
             bool sized = false;
             // The splitters are set only once, the first time the page is visible and at least 200
@@ -276,7 +276,7 @@ namespace DranoNia.CoreShield
             np.VisibleChanged += delegate { if (!sized && np.Visible && netSplit.Height >= 200) {
                 sized = true;
                 try { netSplit.SplitterDistance = netSplit.Height * 56 / 100; lower.SplitterDistance = lower.Width * 40 / 100; } catch { } } };
-            netNote = new Label { Dock = DockStyle.Bottom, Height = 26, ForeColor = C.Muted, Padding = new Padding(28, 5, 0, 0),
+            netNote = new Label { Dock = DockStyle.Bottom, Height = 26, ForeColor = Theme.Muted, Padding = new Padding(28, 5, 0, 0),
                 UseMnemonic = false, Text = "Optag kun på netværk, du selv har ansvaret for. HTTPS er krypteret – CoreShield ser hvem du taler med, ikke hvad der bliver sagt." };
             np.Controls.Add(netSplit);
             np.Controls.Add(netNote);
@@ -391,7 +391,7 @@ namespace DranoNia.CoreShield
                 : netAll.Count.ToString("N0") + " pakker" + (netShown.Count != netAll.Count ? " · " + netShown.Count.ToString("N0") + " vist" : "")
                   + " · " + (netShown.Sum(PacketLength) / 1024.0).ToString("N0") + " KB"
                   + (bad > 0 ? " · " + bad + " mistænkelige (filter: advarsel)" : "");
-            netNote.ForeColor = bad > 0 ? C.Warn : C.Muted;
+            netNote.ForeColor = bad > 0 ? Theme.Warn : Theme.Muted;
         }
     }
 }

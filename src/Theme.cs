@@ -9,7 +9,7 @@ using System.Management;
 
 namespace DranoNia.CoreShield
 {
-    static class C
+    static class Theme
     {
         public static Color Bg, Side, Panel, Border, Text, Muted, Accent, Accent2, Sel, Off, Ok, Warn, Err, OnAccent;
         public static Color Nav, NavText, NavMuted;

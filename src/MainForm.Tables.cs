@@ -39,7 +39,7 @@ namespace DranoNia.CoreShield
         static string ProgramName(Packet p) { return p.Program.Length > 0 ? p.Program : "(ukendt)"; }
 
         Label SectionLabel(string s)
-        { return new Label { Text = s, Font = fHead, AutoSize = true, ForeColor = C.Text, Margin = new Padding(0, 8, 0, 6) }; }
+        { return new Label { Text = s, Font = fHead, AutoSize = true, ForeColor = Theme.Text, Margin = new Padding(0, 8, 0, 6) }; }
 
         static readonly string[] Pages = { "Oversigt", "Scanning", "Karantæne", "Beskyttelse", "Autostart", "Sikkerhedstjek",
             "E-mail", "Web", "Adgangskoder", "Netværk", "Firewall", "Kamera og mikrofon", "Vedligehold", "Historik", "Indstillinger" };
@@ -109,7 +109,7 @@ namespace DranoNia.CoreShield
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MinimizeBox = MaximizeBox = ShowIcon = ShowInTaskbar = false;
-            BackColor = C.Bg; ForeColor = C.Text; Font = ui;
+            BackColor = Theme.Bg; ForeColor = Theme.Text; Font = ui;
             AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
 
             int y = 18;
@@ -117,7 +117,7 @@ namespace DranoNia.CoreShield
             // pixels, so the order of the calls below fixes the order of the fields.
             Func<string, TextBox> row = label => {
                 Controls.Add(new Label { Text = label, AutoSize = true, Location = new Point(20, y + 3) });
-                var t = new TextBox { Location = new Point(170, y), Width = 330, BorderStyle = BorderStyle.FixedSingle, BackColor = C.Panel, ForeColor = C.Text };
+                var t = new TextBox { Location = new Point(170, y), Width = 330, BorderStyle = BorderStyle.FixedSingle, BackColor = Theme.Panel, ForeColor = Theme.Text };
                 Controls.Add(t); y += 36;
                 return t;
             };
@@ -129,7 +129,7 @@ namespace DranoNia.CoreShield
                 if (user.Text.Trim().Length == 0) user.Text = email.Text.Trim(); Explain(); };
             email.TextChanged += (s, e) => Explain();
 
-            note = new Label { Location = new Point(20, y + 4), Size = new Size(480, 150), ForeColor = C.Muted, UseMnemonic = false };
+            note = new Label { Location = new Point(20, y + 4), Size = new Size(480, 150), ForeColor = Theme.Muted, UseMnemonic = false };
             Controls.Add(note);
 
             // Not added as DialogResult.OK: the dialog only closes with OK after the connection
@@ -148,12 +148,12 @@ namespace DranoNia.CoreShield
             // any other address enables it again.
             if (MailAccount.IsMicrosoft(em))
             {
-                note.ForeColor = C.Warn;
+                note.ForeColor = Theme.Warn;
                 note.Text = "Microsoft-konti (Outlook.com, Hotmail, Live) kan ikke bruges endnu: Microsoft har lukket for login med adgangskode og kræver Microsoft-login (OAuth).\n\n" +
                     "Brug i stedet \"Outlook-vedhæftninger\" og \"Tjek en e-mail\".";
                 save.Enabled = false; return;
             }
-            save.Enabled = true; note.ForeColor = C.Muted;
+            save.Enabled = true; note.ForeColor = Theme.Muted;
             note.Text = "Brug en app-adgangskode, ikke din normale adgangskode:\n" +
                 "• Gmail: Google-konto → Sikkerhed → Totrinsbekræftelse → App-adgangskoder\n" +
                 "• iCloud: appleid.apple.com → Log ind og sikkerhed → App-specifikke adgangskoder\n" +
@@ -170,14 +170,14 @@ namespace DranoNia.CoreShield
             // Username falls back to the e-mail address when left blank.
             var a = new MailAccount { Email = email.Text.Trim(), Host = host.Text.Trim(), Port = portNo, User = user.Text.Trim().Length > 0 ? user.Text.Trim() : email.Text.Trim() };
             a.SetPassword(pass.Text);
-            save.Enabled = false; UseWaitCursor = true; note.ForeColor = C.Muted; note.Text = "Forbinder til " + a.Host + " …";
+            save.Enabled = false; UseWaitCursor = true; note.ForeColor = Theme.Muted; note.Text = "Forbinder til " + a.Host + " …";
             // Connection, login and SELECT INBOX run off the UI thread, so a slow server doesn't
             // freeze the dialog. Success means all three steps got through.
             System.Threading.Tasks.Task.Run(delegate {
                 using (var im = new Imap()) { im.Connect(a.Host, a.Port, true); im.Login(a.User, a.GetPassword()); im.Run("SELECT INBOX", true); }
             }).ContinueWith(delegate(System.Threading.Tasks.Task t) {
                 UseWaitCursor = false; save.Enabled = true;
-                if (t.IsFaulted) { note.ForeColor = C.Err; note.Text = "Det virkede ikke: " + t.Exception.GetBaseException().Message + "\n\nTjek adgangskoden (app-adgangskode) og serveren."; return; }
+                if (t.IsFaulted) { note.ForeColor = Theme.Err; note.Text = "Det virkede ikke: " + t.Exception.GetBaseException().Message + "\n\nTjek adgangskoden (app-adgangskode) og serveren."; return; }
                 a.Status = "Forbundet"; Account = a; DialogResult = DialogResult.OK; Close();
             }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
         }

@@ -86,11 +86,11 @@ namespace DranoNia.CoreShield
             var f = new Form
             {
                 Text = "Ransomware-skjold – CoreShield", ClientSize = new Size(760, 540),
-                StartPosition = FormStartPosition.CenterScreen, BackColor = C.Bg,
-                ForeColor = C.Text, Font = fUi, MinimizeBox = false, ShowIcon = false, TopMost = true,
+                StartPosition = FormStartPosition.CenterScreen, BackColor = Theme.Bg,
+                ForeColor = Theme.Text, Font = fUi, MinimizeBox = false, ShowIcon = false, TopMost = true,
                 AutoScaleMode = AutoScaleMode.Dpi, MinimumSize = new Size(600, 420)
             };
-            var banner = new Panel { Dock = DockStyle.Top, Height = 112, BackColor = C.Err, Padding = new Padding(20, 14, 20, 10) };
+            var banner = new Panel { Dock = DockStyle.Top, Height = 112, BackColor = Theme.Err, Padding = new Padding(20, 14, 20, 10) };
             // Both banner labels dock to the top, and the later-added control docks first. So the
             // title added next ends up above this reason line.
             banner.Controls.Add(new Label { Text = a.Reason + ".", Dock = DockStyle.Top, AutoSize = false, Height = 40, ForeColor = Color.White, UseMnemonic = false, AutoEllipsis = true });
@@ -100,23 +100,23 @@ namespace DranoNia.CoreShield
             var sus = List(new[] { "Program", "Sti", "Skrevet", "Status" }, new[] { 150, 330, 80, 120 });
             foreach (var s in a.Suspects)
                 sus.Items.Add(new ListViewItem(new[] { s.Name, s.Path, Cleanup.Size(s.Written), s.Suspended ? "Sat på pause" : "Kunne ikke stoppes" })
-                { Tag = s, ForeColor = C.Err });
+                { Tag = s, ForeColor = Theme.Err });
             // With no suspects, a placeholder row tells the user what to do by hand, so the list
             // is never empty.
             if (a.Suspects.Count == 0)
-                sus.Items.Add(new ListViewItem(new[] { "Ukendt", "CoreShield kunne ikke se, hvilket program der gør det. Luk programmer, du ikke kender, og slå netværket fra.", "", "" }) { ForeColor = C.Warn });
+                sus.Items.Add(new ListViewItem(new[] { "Ukendt", "CoreShield kunne ikke se, hvilket program der gør det. Luk programmer, du ikke kender, og slå netværket fra.", "", "" }) { ForeColor = Theme.Warn });
 
             var fil = List(new[] { "Berørte filer" }, new[] { 700 });
             foreach (var p in a.Files) fil.Items.Add(p);
 
             // Rows alternate between a heading and a list card. The two lists share the free
             // height 40/60.
-            var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, BackColor = C.Bg, Padding = new Padding(16, 4, 16, 0) };
+            var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, BackColor = Theme.Bg, Padding = new Padding(16, 4, 16, 0) };
             body.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             body.RowStyles.Add(new RowStyle(SizeType.Percent, 40));
             body.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             body.RowStyles.Add(new RowStyle(SizeType.Percent, 60));
-            Func<string, Label> head = s => new Label { Text = s, Font = fHead, AutoSize = true, ForeColor = C.Text, Margin = new Padding(0, 10, 0, 6) };
+            Func<string, Label> head = s => new Label { Text = s, Font = fHead, AutoSize = true, ForeColor = Theme.Text, Margin = new Padding(0, 10, 0, 6) };
             Func<ListView, Card> card = l =>
             {
                 l.Dock = DockStyle.Fill;
@@ -127,7 +127,7 @@ namespace DranoNia.CoreShield
             body.Controls.Add(head("Berørte filer (" + a.Files.Count + ")"), 0, 2);
             body.Controls.Add(card(fil), 0, 3);
 
-            var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, BackColor = C.Bg, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(16, 12, 8, 0) };
+            var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, BackColor = Theme.Bg, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(16, 12, 8, 0) };
             // Set by either action button, so closing the window afterwards does not ask for
             // confirmation.
             bool decided = false;
@@ -220,29 +220,29 @@ namespace DranoNia.CoreShield
             // updates from user clicks.
             var scroll = Page("Web", new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(28, 0, 20, 0) });
 
-            var rowp = new FlowLayoutPanel { AutoSize = true, BackColor = C.Panel, Margin = new Padding(0, 10, 0, 0), WrapContents = false };
-            wLink = new TextBox { Width = 440, BorderStyle = BorderStyle.FixedSingle, BackColor = C.Bg, ForeColor = C.Text, Margin = new Padding(0, 4, 8, 0) };
+            var rowp = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel, Margin = new Padding(0, 10, 0, 0), WrapContents = false };
+            wLink = new TextBox { Width = 440, BorderStyle = BorderStyle.FixedSingle, BackColor = Theme.Bg, ForeColor = Theme.Text, Margin = new Padding(0, 4, 8, 0) };
             Cue(wLink, "Indsæt et link, fx https://eksempel.dk/login");
             var check = Wide(new Btn("Tjek", Btn.Look.Primary), 90);
             check.Click += (s, e) => CheckLink();
             // Enter runs the check, and SuppressKeyPress stops the single-line box from beeping.
             wLink.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; CheckLink(); } };
             rowp.Controls.AddRange(new Control[] { wLink, check });
-            wResult = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = C.Muted, Margin = new Padding(0, 8, 0, 0), UseMnemonic = false };
-            var rowl = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = C.Panel, WrapContents = false, Margin = new Padding(0) };
+            wResult = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = Theme.Muted, Margin = new Padding(0, 8, 0, 0), UseMnemonic = false };
+            var rowl = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = Theme.Panel, WrapContents = false, Margin = new Padding(0) };
             rowl.Controls.Add(rowp); rowl.Controls.Add(wResult);
             scroll.Controls.Add(Setting(null, "link", "Tjek et link",
                 "Er du i tvivl om et link fra en sms, mail eller annonce? Indsæt det her, før du åbner det. " +
                 "CoreShield slår det op på listen over kendte phishing- og malware-sider og tjekker de typiske tegn på svindel. Gratis.", rowl));
 
             wWarn = new Toggle();
-            wWarnInfo = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = C.Muted, Font = new Font("Segoe UI", 9f), Margin = new Padding(0, 6, 0, 0), UseMnemonic = false };
+            wWarnInfo = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = Theme.Muted, Font = new Font("Segoe UI", 9f), Margin = new Padding(0, 6, 0, 0), UseMnemonic = false };
             scroll.Controls.Add(Setting(wWarn, "web", "Advar om farlige sider",
                 "CoreShield holder øje med, hvilke adresser pc'en slår op – i alle browsere og programmer – og advarer, " +
                 "hvis en af dem står på listen. Windows beder om administrator-lov én gang, fordi det kører i baggrunden " +
                 "for hele pc'en. Gratis. Vil du kun have advarsler i én browser, så slå det her fra, og brug browserudvidelsen nedenfor.", wWarnInfo));
 
-            var setup = new FlowLayoutPanel { AutoSize = true, BackColor = C.Panel, WrapContents = false, Margin = new Padding(0, 10, 0, 0) };
+            var setup = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel, WrapContents = false, Margin = new Padding(0, 10, 0, 0) };
             foreach (var b in new[] { new[] { "Chrome", "chrome" }, new[] { "Edge", "edge" }, new[] { "Firefox", "firefox" } })
             {
                 var up = Wide(new Btn(b[0], Btn.Look.Plain), 110);
@@ -255,21 +255,21 @@ namespace DranoNia.CoreShield
                 "kun i den browser, du installerer den i. Den bruger samme liste og sender intet fra din browser. Vælg din browser:", setup));
 
             wBlock = new Toggle();
-            wBlockInfo = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = C.Muted, Font = new Font("Segoe UI", 9f), Margin = new Padding(0, 6, 0, 0), UseMnemonic = false };
+            wBlockInfo = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = Theme.Muted, Font = new Font("Segoe UI", 9f), Margin = new Padding(0, 6, 0, 0), UseMnemonic = false };
             scroll.Controls.Add(Setting(wBlock, "shield", "Blokér farlige sider",
                 "Siderne på listen blokeres i hele Windows, så de slet ikke kan åbnes – heller ikke fra et link i en mail. " +
                 "Windows beder om administrator-lov, når du slår det til eller fra. Listen holdes opdateret automatisk.", wBlockInfo));
 
-            wProNote = new Label { AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted, UseMnemonic = false, Margin = new Padding(2, 0, 0, 10) };
+            wProNote = new Label { AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted, UseMnemonic = false, Margin = new Padding(2, 0, 0, 10) };
             scroll.Controls.Add(wProNote);
 
-            scroll.Controls.Add(new Label { Text = "Seneste advarsler", Font = fHead, ForeColor = C.Text, AutoSize = true, Margin = new Padding(0, 4, 0, 8) });
+            scroll.Controls.Add(new Label { Text = "Seneste advarsler", Font = fHead, ForeColor = Theme.Text, AutoSize = true, Margin = new Padding(0, 4, 0, 8) });
             wList = List(new[] { "Tidspunkt", "Adresse", "Hvorfor" }, new[] { 130, 330, 260 });
             wList.Dock = DockStyle.Fill;
             scroll.Controls.Add(new Card { Size = new Size(W, 190), Padding = new Padding(10, 8, 10, 10), Margin = new Padding(0, 0, 0, 10), Controls = { wList } });
             scroll.Controls.Add(new Label
             {
-                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted, Font = new Font("Segoe UI", 8.25f), UseMnemonic = false,
+                AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted, Font = new Font("Segoe UI", 8.25f), UseMnemonic = false,
                 Margin = new Padding(2, 0, 0, 16),
                 Text = "Listerne kommer fra malware-filter (URLhaus – CC0, OpenPhish og PhishTank – CC BY-SA 4.0). Ingen liste er komplet – nye svindelsider dukker op hver dag."
             });
@@ -313,17 +313,17 @@ namespace DranoNia.CoreShield
             // The text is read on the UI thread before the task starts. The worker never touches
             // the control.
             var link = wLink.Text;
-            wResult.ForeColor = C.Muted; wResult.Text = "Tjekker …";
+            wResult.ForeColor = Theme.Muted; wResult.Text = "Tjekker …";
             // The list is only fetched when empty, and fetch errors are swallowed. The result then
             // says that only the address itself was checked.
             Task.Run(() => { if (WebList.Count == 0) { try { WebList.Refresh(true); } catch (Exception) { } } return LinkReport.Check(link); })
                 .ContinueWith(t =>
                 {
-                    if (t.IsFaulted) { wResult.ForeColor = C.Warn; wResult.Text = t.Exception.GetBaseException().Message; return; }
+                    if (t.IsFaulted) { wResult.ForeColor = Theme.Warn; wResult.Text = t.Exception.GetBaseException().Message; return; }
                     var r = t.Result;
                     // Verdict 2 is dangerous, 1 is suspicious, and anything else counts as no sign
                     // of danger.
-                    wResult.ForeColor = r.Verdict == 2 ? C.Err : r.Verdict == 1 ? C.Warn : C.Ok;
+                    wResult.ForeColor = r.Verdict == 2 ? Theme.Err : r.Verdict == 1 ? Theme.Warn : Theme.Ok;
                     wResult.Text = (r.Verdict == 2 ? "Farlig: " : r.Verdict == 1 ? "Mistænkelig: " : "Ingen tegn på fare: ") + r.Text +
                         (WebList.Count == 0 ? " (Listen kunne ikke hentes – kun adressen er tjekket.)" : "");
                 }, TaskScheduler.FromCurrentSynchronizationContext());
@@ -374,7 +374,7 @@ namespace DranoNia.CoreShield
             wList.Items.Clear();
             // Only the 200 entries returned first are shown, to keep the list short.
             foreach (var ev in WebEvent.Load().Take(200))
-                wList.Items.Add(new ListViewItem(new[] { ev.When.ToString("dd-MM-yyyy HH:mm"), ev.Host, ev.KindText + (ev.Listed != ev.Host ? " (" + ev.Listed + ")" : "") }) { ForeColor = C.Err, Tag = ev });
+                wList.Items.Add(new ListViewItem(new[] { ev.When.ToString("dd-MM-yyyy HH:mm"), ev.Host, ev.KindText + (ev.Listed != ev.Host ? " (" + ev.Listed + ")" : "") }) { ForeColor = Theme.Err, Tag = ev });
             // The status bar is only overwritten on the Web page, and only when cts is null.
             if (page == "Web" && cts == null) status.Text = wList.Items.Count == 0 ? "Ingen advarsler endnu." : wList.Items.Count + " advarsler.";
         }
@@ -406,14 +406,14 @@ namespace DranoNia.CoreShield
         {
             filling = true; wWarn.Checked = true; wBlock.Checked = true; filling = false;
             wLink.Text = "http://mitid-bekraeft-konto.top/login";
-            wResult.ForeColor = C.Err;
+            wResult.ForeColor = Theme.Err;
             wResult.Text = "Farlig: mitid-bekraeft-konto.top står på listen over phishing-sider. Åbn den ikke.";
             wWarnInfo.Text = "Listen: 22.418 farlige domæner, opdateret 05-11-2026 12:00. Mens blokeringen er slået til, er advarslerne ikke nødvendige.";
             wBlockInfo.Text = "Slået til – opdateret 2026-11-05 12:00 · 22418 domæner.";
             wProNote.Visible = false;
             wList.Items.Clear();
             foreach (var r in new[] { new[] { "05-11-2026 09:14", "postnord-levering.click", "Kendt phishing-side" }, new[] { "04-11-2026 21:40", "cdn.free-codecs-download.xyz", "Kendt malware-side" } })
-                wList.Items.Add(new ListViewItem(r) { ForeColor = C.Err });
+                wList.Items.Add(new ListViewItem(r) { ForeColor = Theme.Err });
             status.Text = "2 advarsler.";
         }
     }

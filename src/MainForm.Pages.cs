@@ -102,7 +102,7 @@ namespace DranoNia.CoreShield
             // Only Kind.Virus rows start checked. Suspicious ones need the user to opt in before
             // they are quarantined.
             it.Checked = t.Kind == Kind.Virus;          // virusfund er markeret som standard
-            it.ForeColor = t.Kind == Kind.Virus ? C.Err : C.Warn;
+            it.ForeColor = t.Kind == Kind.Virus ? Theme.Err : Theme.Warn;
             results.Items.Add(it);
         }
 
@@ -267,7 +267,7 @@ namespace DranoNia.CoreShield
             var i = (StartItem)it.Tag;
             // Disabled entries are greyed whatever their Level. Otherwise Level 2 shows as an
             // error, Level 1 as a warning, and anything else as normal text.
-            it.ForeColor = !i.Enabled ? C.Muted : i.Level == 2 ? C.Err : i.Level == 1 ? C.Warn : C.Text;
+            it.ForeColor = !i.Enabled ? Theme.Muted : i.Level == 2 ? Theme.Err : i.Level == 1 ? Theme.Warn : Theme.Text;
         }
 
         private void StartSummary()
@@ -353,9 +353,9 @@ namespace DranoNia.CoreShield
                 card.Check = c;
                 // State values are 0 for ok, 1 for warning, 2 for error, and anything else for
                 // info.
-                var col = c.State == 0 ? C.Ok : c.State == 1 ? C.Warn : c.State == 2 ? C.Err : C.Muted;
+                var col = c.State == 0 ? Theme.Ok : c.State == 1 ? Theme.Warn : c.State == 2 ? Theme.Err : Theme.Muted;
                 var old = card.Icon.Image;
-                card.Icon.Image = Icons.Badge(c.State == 0 ? "ok" : c.State == 1 ? "warn" : c.State == 2 ? "bad" : "info", s, col, C.Tint);
+                card.Icon.Image = Icons.Badge(c.State == 0 ? "ok" : c.State == 1 ? "warn" : c.State == 2 ? "bad" : "info", s, col, Theme.Tint);
                 if (old != null) old.Dispose();
                 card.Text.Text = c.Text;
                 card.Fix.Visible = c.Fix != null;
@@ -366,7 +366,7 @@ namespace DranoNia.CoreShield
             // and 2 warnings the text reads "7 af 9 i orden".
             var rest = list.Count(c => c.State != 3);
             checkSummary.Text = ok + " af " + rest + " i orden";
-            checkSummary.ForeColor = list.Any(c => c.State == 2) ? C.Err : ok < rest ? C.Warn : C.Ok;
+            checkSummary.ForeColor = list.Any(c => c.State == 2) ? Theme.Err : ok < rest ? Theme.Warn : Theme.Ok;
         }
 
         // ---------- Realtidsbeskyttelsen starter og stopper efter de gemte valg ----------
@@ -393,7 +393,7 @@ namespace DranoNia.CoreShield
             {
                 var it = new ListViewItem(new[] { s.When.ToString("dd-MM-yyyy HH:mm"), s.Type, s.Files.ToString("N0"),
                     s.Threats.Count == 0 ? "Ingen" : string.Join(", ", s.Threats.Select(t => t.Name).Distinct().Take(3)) + (s.Threats.Count > 3 ? " …" : "") }) { Tag = s };
-                it.ForeColor = s.Threats.Count > 0 ? C.Err : C.Text;
+                it.ForeColor = s.Threats.Count > 0 ? Theme.Err : Theme.Text;
                 hList.Items.Add(it);
             }
             status.Text = hItems.Count + " scanninger gemt";

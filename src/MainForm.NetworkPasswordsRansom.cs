@@ -55,7 +55,7 @@ namespace DranoNia.CoreShield {
             string warning = p.Warning;   // den dyre opslag én gang pr. pakke og visning – den ses hver gang den vises
             var it = new ListViewItem(new[] { p.No.ToString(), (p.Time - netFirst).TotalSeconds.ToString("0.000"), p.Src, p.Dst,
                 p.Proto, p.Length.ToString(), p.Program, warning != null ? "⚠ " + warning + " · " + p.Info : p.Info });
-            it.ForeColor = warning != null ? C.Warn : C.Text;
+            it.ForeColor = warning != null ? Theme.Warn : Theme.Text;
             return it;
         }
 
@@ -64,8 +64,8 @@ namespace DranoNia.CoreShield {
             // An invalid filter only colours the box and shows the error; the current filter and
             // the shown list stay as they were.
             try { match = PacketFilter.Parse(netFilter.Text); }
-            catch (FormatException e) { netFilter.BackColor = Mix(C.Panel, C.Err, 0.25f); status.Text = "Filter: " + e.Message; return; }
-            netFilter.BackColor = netFilter.Text.Trim().Length == 0 ? C.Panel : Mix(C.Panel, C.Ok, 0.18f);
+            catch (FormatException e) { netFilter.BackColor = Mix(Theme.Panel, Theme.Err, 0.25f); status.Text = "Filter: " + e.Message; return; }
+            netFilter.BackColor = netFilter.Text.Trim().Length == 0 ? Theme.Panel : Mix(Theme.Panel, Theme.Ok, 0.18f);
             netMatch = match;
             // The selection is cleared before the shown list is rebuilt, because old indices may
             // be out of range in the new list.
@@ -204,14 +204,14 @@ namespace DranoNia.CoreShield {
             Text = "Statistik – CoreShield",
             ClientSize = new Size(760, 560),
             StartPosition = FormStartPosition.CenterParent,
-            BackColor = C.Bg, ForeColor = C.Text, Font = fUi,
+            BackColor = Theme.Bg, ForeColor = Theme.Text, Font = fUi,
             MinimizeBox = false, ShowIcon = false, ShowInTaskbar = false, AutoScaleMode = AutoScaleMode.Dpi }) {
                 var lvHost = List(new[] { "Adresse", "Pakker", "Bytes", "Programmer" }, new[] { 260, 80, 100, 280 });
                 foreach (var r in byHost) lvHost.Items.Add(new ListViewItem(new[] { r.Addr, r.N.ToString("N0"), Size_(r.Bytes), r.Progs }));
                 var lvProg = List(new[] { "Program", "Pakker", "Bytes", "Adresser" }, new[] { 260, 80, 100, 280 });
                 foreach (var r in byProg) lvProg.Items.Add(new ListViewItem(new[] { r.Name, r.N.ToString("N0"), Size_(r.Bytes), r.Peers.ToString("N0") }));
-                Func<string, Label> head = t => new Label { Text = t, AutoSize = false, Height = 22, Dock = DockStyle.Top, Font = fBold, ForeColor = C.Text, BackColor = Color.Transparent, UseMnemonic = false };
-                var box = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, ColumnCount = 1, BackColor = C.Bg, Padding = new Padding(16, 8, 16, 16) };
+                Func<string, Label> head = t => new Label { Text = t, AutoSize = false, Height = 22, Dock = DockStyle.Top, Font = fBold, ForeColor = Theme.Text, BackColor = Color.Transparent, UseMnemonic = false };
+                var box = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, ColumnCount = 1, BackColor = Theme.Bg, Padding = new Padding(16, 8, 16, 16) };
                 box.RowStyles.Add(new RowStyle(SizeType.AutoSize));
                 box.RowStyles.Add(new RowStyle(SizeType.Percent, 55));
                 box.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -277,9 +277,9 @@ namespace DranoNia.CoreShield {
 
         void BuildPassPage() {
             var page = Page("Adgangskoder", new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(28, 0, 20, 0) });
-            var inputLine = new FlowLayoutPanel { AutoSize = true, BackColor = C.Panel, Margin = new Padding(0, 10, 0, 0), WrapContents = false };
+            var inputLine = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel, Margin = new Padding(0, 10, 0, 0), WrapContents = false };
 
-            pBox = new TextBox { Width = 360, BorderStyle = BorderStyle.FixedSingle, BackColor = C.Bg, ForeColor = C.Text, Margin = new Padding(0, 4, 8, 0), UseSystemPasswordChar = true };
+            pBox = new TextBox { Width = 360, BorderStyle = BorderStyle.FixedSingle, BackColor = Theme.Bg, ForeColor = Theme.Text, Margin = new Padding(0, 4, 8, 0), UseSystemPasswordChar = true };
             Cue(pBox, "Skriv adgangskoden her");
             pShow = Wide(new Btn("Vis", Btn.Look.Plain), 70);
             pShow.Click += delegate { pBox.UseSystemPasswordChar = !pBox.UseSystemPasswordChar; pShow.Text = pBox.UseSystemPasswordChar ? "Vis" : "Skjul"; };
@@ -288,8 +288,8 @@ namespace DranoNia.CoreShield {
             pBox.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; CheckPassword(); } };
             inputLine.Controls.AddRange(new Control[] { pBox, pShow, pCheck });
 
-            pResult = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = C.Muted, Margin = new Padding(0, 8, 0, 0), UseMnemonic = false };
-            var checkCell = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = C.Panel, WrapContents = false, Margin = new Padding(0) };
+            pResult = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = Theme.Muted, Margin = new Padding(0, 8, 0, 0), UseMnemonic = false };
+            var checkCell = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = Theme.Panel, WrapContents = false, Margin = new Padding(0) };
             checkCell.Controls.Add(inputLine);
             checkCell.Controls.Add(pResult);
 
@@ -299,20 +299,20 @@ namespace DranoNia.CoreShield {
             page.Controls.Add(Setting(null, "lock", "Gode vaner",
             "Brug en lang adgangskode – gerne en sætning på mindst 12–16 tegn – og aldrig den samme to steder. En adgangskode-manager husker dem for dig. Slå totrinsbekræftelse til (fx MitID, en app eller sms) på mail, bank og sociale medier: så hjælper en lækket adgangskode ikke alene.", null));
             page.Controls.Add(new Label {
-            AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = C.Muted, Font = new Font("Segoe UI", 8.25f), UseMnemonic = false, Margin = new Padding(2, 4, 0, 16),
+            AutoSize = true, MaximumSize = new Size(W, 0), ForeColor = Theme.Muted, Font = new Font("Segoe UI", 8.25f), UseMnemonic = false, Margin = new Padding(2, 4, 0, 16),
             Text = "Lækkede adgangskoder fra Have I Been Pwned (Pwned Passwords, CC BY 4.0). CoreShield gemmer aldrig de adgangskoder, du tjekker." });
         }
 
         void CheckPassword() {
             string pw = pBox.Text;
-            if (pw.Length == 0) { pResult.ForeColor = C.Muted; pResult.Text = "Skriv en adgangskode først."; return; }
+            if (pw.Length == 0) { pResult.ForeColor = Theme.Muted; pResult.Text = "Skriv en adgangskode først."; return; }
             // The box is cleared at once so the password does not stay on screen while the check
             // runs.
             pBox.Clear();
             // The button is turned off until the result comes back, so the same password cannot be
             // checked twice at the same time.
             pCheck.Enabled = false;
-            pResult.ForeColor = C.Muted;
+            pResult.ForeColor = Theme.Muted;
             pResult.Text = "Tjekker …";
             // The strength rating is worked out locally before the network call, so it can still
             // be shown if the lookup fails.
@@ -320,12 +320,12 @@ namespace DranoNia.CoreShield {
             Task.Run(() => Pwned.Count(pw)).ContinueWith(t => {
                 pCheck.Enabled = true;
                 if (t.IsFaulted) {
-                    pResult.ForeColor = C.Warn;
+                    pResult.ForeColor = Theme.Warn;
                     pResult.Text = "Kunne ikke tjekke lige nu (" + t.Exception.GetBaseException().Message + "). " + strength;
                     return;
                 }
                 int count = t.Result;
-                pResult.ForeColor = count > 0 ? C.Err : C.Ok;
+                pResult.ForeColor = count > 0 ? Theme.Err : Theme.Ok;
                 pResult.Text = count > 0
                     ? "Lækket: adgangskoden er set " + count.ToString("N0") + " gange i lækkede lister. Skift den alle steder, hvor du bruger den."
                     : "Ikke fundet i lækkede lister. " + strength;
@@ -338,9 +338,9 @@ namespace DranoNia.CoreShield {
 
         void BuildRansom(FlowLayoutPanel pr) {
             cRansom = new Toggle();
-            var cell = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = C.Panel, WrapContents = false, Margin = new Padding(0) };
-            rInfo = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = C.Muted, Font = new Font("Segoe UI", 9f), Margin = new Padding(0, 6, 0, 0), UseMnemonic = false };
-            var bar = new FlowLayoutPanel { AutoSize = true, BackColor = C.Panel, Margin = new Padding(0, 8, 0, 0), WrapContents = false };
+            var cell = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = Theme.Panel, WrapContents = false, Margin = new Padding(0) };
+            rInfo = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = Theme.Muted, Font = new Font("Segoe UI", 9f), Margin = new Padding(0, 6, 0, 0), UseMnemonic = false };
+            var bar = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel, Margin = new Padding(0, 8, 0, 0), WrapContents = false };
             Btn point = Wide(new Btn("Opret gendannelsespunkt", Btn.Look.Plain), 190);
             point.Click += delegate { MakeRestorePoint(); };
             Btn help = Wide(new Btn("Gendan filer …", Btn.Look.Plain), 130);
