@@ -19,19 +19,19 @@ namespace DranoNia.CoreShield
         /// program list keeps only non-empty names, without duplicates, capped at the first 3
         /// found.
         /// </summary>
-        static dk<string, int, long, string> GroupSummary(IGrouping<string, Pair<string, Packet>> g)
-        { return new dk<string, int, long, string>(g.Key, g.Count(), g.Sum(x => (long)x.P.Length),
+        static AddressRow<string, int, long, string> GroupSummary(IGrouping<string, Pair<string, Packet>> g)
+        { return new AddressRow<string, int, long, string>(g.Key, g.Count(), g.Sum(x => (long)x.P.Length),
             string.Join(", ", g.Select(x => x.P.Program).Where(s => s.Length > 0).Distinct().Take(3))); }
-        static long GroupBytes(dk<string, int, long, string> x) { return x.Bytes; }
+        static long GroupBytes(AddressRow<string, int, long, string> x) { return x.Bytes; }
 
         /// <summary>
         /// Counts distinct peers from both directions: destinations and sources of the group's
         /// packets go into one set, so an address seen as both is counted once.
         /// </summary>
-        static dl<string, int, long, int> ProgramSummary(IGrouping<string, Packet> g)
-        { return new dl<string, int, long, int>(g.Key, g.Count(), g.Sum(p => (long)p.Length),
+        static ProgramRow<string, int, long, int> ProgramSummary(IGrouping<string, Packet> g)
+        { return new ProgramRow<string, int, long, int>(g.Key, g.Count(), g.Sum(p => (long)p.Length),
             g.Select(p => p.Dst).Concat(g.Select(p => p.Src)).Distinct().Count()); }
-        static long ProgramBytes(dl<string, int, long, int> x) { return x.Bytes; }
+        static long ProgramBytes(ProgramRow<string, int, long, int> x) { return x.Bytes; }
 
         /// <summary>
         /// Packets with an empty program name are shown under "(ukendt)" instead of a blank label.
@@ -79,16 +79,16 @@ namespace DranoNia.CoreShield
         /// <summary>A key and its packet: each packet once under its source and once under its destination.</summary>
         class Pair<TA, TP> { public readonly TA A; public readonly TP P; public Pair(TA a, TP p) { A = a; P = p; } }
         /// <summary>A statistics row per address: packets, bytes and the programs seen.</summary>
-        class dk<TA, TN, TB, TP>
+        class AddressRow<TA, TN, TB, TP>
         {
             public readonly TA Addr; public readonly TN N; public readonly TB Bytes; public readonly TP Progs;
-            public dk(TA addr, TN n, TB bytes, TP progs) { Addr = addr; N = n; Bytes = bytes; Progs = progs; }
+            public AddressRow(TA addr, TN n, TB bytes, TP progs) { Addr = addr; N = n; Bytes = bytes; Progs = progs; }
         }
         /// <summary>A statistics row per program: packets, bytes and the number of addresses.</summary>
-        class dl<TA, TN, TB, TP>
+        class ProgramRow<TA, TN, TB, TP>
         {
             public readonly TA Name; public readonly TN N; public readonly TB Bytes; public readonly TP Peers;
-            public dl(TA name, TN n, TB bytes, TP peers) { Name = name; N = n; Bytes = bytes; Peers = peers; }
+            public ProgramRow(TA name, TN n, TB bytes, TP peers) { Name = name; N = n; Bytes = bytes; Peers = peers; }
         }
 
         class CheckCard { public Card Card; public PictureBox Icon; public Label Text; public Btn Fix; public SecCheck Check; }
