@@ -166,17 +166,17 @@ namespace DranoNia.CoreShield
                 stop.Click += (s, e) =>
                 {
                     decided = true;
-                    var ods = new List<string>(); bool failed = false;
+                    var ended = new List<string>(); bool failed = false;
                     foreach (var x in a.Suspects)
                     {
                         // The process is killed before the file is quarantined. If quarantine
                         // throws, the name is still reported with a note instead of aborting the
                         // loop.
                         Proc.Kill(x.Pid);
-                        try { Quarantine.Add(new Threat { Path = x.Path, Name = "Ransomware (adfærd): " + a.Reason, Kind = Kind.Virus }); ods.Add(x.Name); }
-                        catch (Exception) { ods.Add(x.Name + " (afsluttet, men filen kunne ikke flyttes)"); failed = true; }
+                        try { Quarantine.Add(new Threat { Path = x.Path, Name = "Ransomware (adfærd): " + a.Reason, Kind = Kind.Virus }); ended.Add(x.Name); }
+                        catch (Exception) { ended.Add(x.Name + " (afsluttet, men filen kunne ikke flyttes)"); failed = true; }
                     }
-                    status.Text = "Afsluttet og sat i karantæne: " + string.Join(", ", ods) + ".";
+                    status.Text = "Afsluttet og sat i karantæne: " + string.Join(", ", ended) + ".";
                     // The "and quarantined" wording is dropped when any quarantine failed.
                     MessageBox.Show(f, "Programmet er afsluttet" + (failed ? "." : " og sat i karantæne.") +
                         "\n\nKør en fuld scanning, og hent ødelagte filer tilbage med Gendan filer.", "CoreShield", MessageBoxButtons.OK, MessageBoxIcon.Information);
