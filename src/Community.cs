@@ -20,7 +20,7 @@ namespace DranoNia.CoreShield {
 
     static HttpWebRequest Request(string action, string token) {
       HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(SiteConfig.At("https://www.dranonia.dk/api/coreshield.php?action=" + action));
-      rq.UserAgent = "DranoNia-CoreShield/0.7.2";
+      rq.UserAgent = "DranoNia-CoreShield/" + Program.Version;
       rq.Timeout = 30000;
       rq.Headers["X-CC-Token"] = token;
       return rq;

@@ -94,11 +94,11 @@ namespace DranoNia.CoreShield
                 status["id"] = Id();
                 status["computer"] = Environment.MachineName;
                 status["windows"] = Windows();
-                status["version"] = "0.7.2";
+                status["version"] = Program.Version;
 
                 HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(SiteConfig.At("https://api.vendor.example/api/coreshield.php?action=beat"));
                 wr.Method = "POST";
-                wr.UserAgent = "DranoNia-CoreShield/0.7.2";
+                wr.UserAgent = "DranoNia-CoreShield/" + Program.Version;
                 // The call blocks for up to 20 seconds per request stage if the server does not
                 // answer.
                 wr.Timeout = 20000;

@@ -25,7 +25,7 @@ namespace DranoNia.CoreShield
             // default.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             var req = (HttpWebRequest)WebRequest.Create(SiteConfig.PwnedUrl + "range/" + hash.Substring(0, 5));
-            req.UserAgent = "DranoNia-CoreShield/0.7.2";
+            req.UserAgent = "DranoNia-CoreShield/" + Program.Version;
             req.Headers["Add-Padding"] = "true"; // fylder svaret op, så længden afslører mindre om hvilken adgangskode det er
             req.Timeout = 15000;
             using (var resp = req.GetResponse())
