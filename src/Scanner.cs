@@ -189,7 +189,7 @@ namespace DranoNia.CoreShield
                 bool exe = n >= 2 && head[0] == 0x4D && head[1] == 0x5A;       // MZ — en Windows-fil
 
                 // Mønstre for ondsindet kode (Yara), når Pro-funktionen er aktiv
-                if (Pro.Active && Yara.Loaded && length <= 32L * 1024 * 1024 && (exe || Risky.Contains(low)))
+                if (Pro.Active && Yara.Loaded && length <= Yara.MaxSize && (exe || Risky.Contains(low)))
                 {
                     string yara = Yara.Match(name, ReadAll(open));
                     if (yara != null) return new Threat { Path = path, Name = yara + inner, Sha = hex, Kind = Kind.Virus, Source = "yara" };
