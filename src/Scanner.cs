@@ -112,8 +112,7 @@ namespace DranoNia.CoreShield
         {
             try
             {
-                Threat t = Content(path);
-                return t ?? ByName(path);
+                return Content(path) ?? ByName(path);
             }
             catch (Exception ex)
             {
