@@ -108,7 +108,7 @@ namespace DranoNia.CoreShield {
             if (!Pro.Active || token == null) return false;
             try {
                 var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(SiteConfig.At(SiteConfig.Url + "api/coreshield.php?action=yara_pro&have=" + Version));
-                req.UserAgent = "DranoNia-CoreShield/0.7.2"; req.Timeout = 120000;
+                req.UserAgent = "DranoNia-CoreShield/" + Program.Version; req.Timeout = 120000;
                 req.Headers["X-CC-Token"] = token;
                 using (var resp = (System.Net.HttpWebResponse)req.GetResponse()) {
                     if (resp.StatusCode != System.Net.HttpStatusCode.OK) return false;      // 204: nyeste har vi
