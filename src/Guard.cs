@@ -132,8 +132,8 @@ namespace DranoNia.CoreShield
         void CheckOne(string path, string label)
         {
             if (!File.Exists(path)) return;
-            // Up to five attempts, with 800 ms between locked-file retries, which waits about 3.2
-            // s at most.
+            // Up to five attempts, with 800 ms between locked-file retries, which waits about 4 s
+            // at most (a sleep follows each locked attempt, the last one too).
             for (int tries = 0; tries < 5; tries++)
             {
                 try
