@@ -11,7 +11,7 @@ namespace DranoNia.CoreShield
         public string Key;                         // unik nøgle
         public string Head, Text = "", FixLabel;   // titel / besked / tekst på knappen med ekstra handling
         public Action Fix;                         // udføres af knappen med ekstra handling
-        public int  State = 3;
+        public int  State = Sev.Info;
     }
 
     /// <summary>SecCheck.State: ok, råd, advarsel, kun til orientering.</summary>
