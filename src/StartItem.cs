@@ -5,7 +5,7 @@ namespace DranoNia.CoreShield
         public string Name, Where, Command, File;
         public bool Missing, Signed, Windows, Machine;
         public Threat Threat;
-        public string Approved;   // den malware-hash brugeren har godkendt
+        public string Approved;   // kilden under StartupApproved (Run, Run32, StartupFolder)
         public string ValueName;  // registry-navnet (hvis det finnes)
         public string TaskPath;   // planlagt opgave
         public string PackageKey;
