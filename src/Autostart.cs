@@ -161,13 +161,13 @@ namespace DranoNia.CoreShield
                         // Several installed versions can match name and publisher; the highest
                         // version (the part after the name) is taken as the current one.
                         Version pv;
-                        var ie = all.Where(p => p.StartsWith(pkgName + "_", StringComparison.OrdinalIgnoreCase)
+                        var pkgFull = all.Where(p => p.StartsWith(pkgName + "_", StringComparison.OrdinalIgnoreCase)
                             && p.EndsWith("_" + pubId, StringComparison.OrdinalIgnoreCase))
                             .OrderByDescending(p => Version.TryParse(p.Substring(pkgName.Length + 1).Split('_')[0], out pv) ? pv : new Version()).FirstOrDefault();
-                        if (ie == null) continue; // pakken er væk, resten er historik
+                        if (pkgFull == null) continue; // pakken er væk, resten er historik
 
                         string root = null, label = null;
-                        using (var pk = packages.OpenSubKey(ie))
+                        using (var pk = packages.OpenSubKey(pkgFull))
                         {
                             root = pk == null ? null : pk.GetValue("PackageRootFolder") as string;
                             label = pk == null ? null : pk.GetValue("DisplayName") as string;
@@ -201,8 +201,8 @@ namespace DranoNia.CoreShield
                         var s = (int)state;
                         list.Add(new StartItem
                         {
-                            Name = Resource(ie, pkgName, opgave) ?? Resource(ie, pkgName, label) ?? pkgName.Split('.').Last(),
-                            Where = "Store-app", Command = file ?? ie, File = file,
+                            Name = Resource(pkgFull, pkgName, opgave) ?? Resource(pkgFull, pkgName, label) ?? pkgName.Split('.').Last(),
+                            Where = "Store-app", Command = file ?? pkgFull, File = file,
                             PackageKey = AppModel + @"SystemAppData\" + full + "\\" + tid,
                             Enabled = s == 2 || s == 4, Policy = s == 3 || s == 4,
                             Signed = true, Signer = udgiver ?? "Microsoft Store"
