@@ -98,11 +98,11 @@ namespace DranoNia.CoreShield {
                 var stack = new Stack<string>();
                 stack.Push(dir);
                 while (stack.Count > 0) {
-                    string d2 = stack.Pop();
+                    string folder = stack.Pop();
                     string[] subs, fs;
                     // An unreadable folder is skipped whole; the walk continues with the rest of
                     // the stack.
-                    try { subs = Directory.GetDirectories(d2); fs = Directory.GetFiles(d2); }
+                    try { subs = Directory.GetDirectories(folder); fs = Directory.GetFiles(folder); }
                     catch (Exception) { continue; }
                     foreach (string s in subs)
                         try { if ((File.GetAttributes(s) & FileAttributes.ReparsePoint) == 0) stack.Push(s); }
