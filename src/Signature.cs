@@ -17,7 +17,7 @@ namespace DranoNia.CoreShield
         static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref TrustData data);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        struct FileInfo_ { public int Size; public string Path; public IntPtr Handle; public IntPtr KnownSubject; }
+        struct TrustFileInfo { public int Size; public string Path; public IntPtr Handle; public IntPtr KnownSubject; }
 
         struct TrustData
         {
@@ -38,7 +38,7 @@ namespace DranoNia.CoreShield
         {
             // Size must be the marshalled size, because WinVerifyTrust checks it against the
             // struct it expects.
-            var f = new FileInfo_ { Size = Marshal.SizeOf(typeof(FileInfo_)), Path = path };
+            var f = new TrustFileInfo { Size = Marshal.SizeOf(typeof(TrustFileInfo)), Path = path };
             var p = Marshal.AllocHGlobal(f.Size);
             try
             {
@@ -61,7 +61,7 @@ namespace DranoNia.CoreShield
             {
                 // DestroyStructure frees the unmanaged copy of the path string before the block
                 // itself is released.
-                Marshal.DestroyStructure(p, typeof(FileInfo_));
+                Marshal.DestroyStructure(p, typeof(TrustFileInfo));
                 Marshal.FreeHGlobal(p);
             }
         }
