@@ -161,14 +161,14 @@ namespace DranoNia.CoreShield
         {
             Open(c, "Åbn", "windowsdefender://network/");
 
-            List<Tuple<string, int>> policy;
+            List<Tuple<string, int>> active;
             try
             {
                 // A failed WMI query only drops the third-party explanation; the registry check
                 // still runs.
-                policy = Products("FirewallProduct").Where(p => ((p.Item2 >> 12) & 0xF) == 1).ToList();
+                active = Products("FirewallProduct").Where(p => ((p.Item2 >> 12) & 0xF) == 1).ToList();
             }
-            catch (Exception) { policy = new List<Tuple<string, int>>(); }
+            catch (Exception) { active = new List<Tuple<string, int>>(); }
 
             List<string> off = new List<string>();
             foreach (Tuple<string, string> prof in new[] {
@@ -179,10 +179,10 @@ namespace DranoNia.CoreShield
                         "EnableFirewall") ?? 1) == 0) off.Add(prof.Item2);
 
             if (off.Count == 0) { c.State = Sev.Ok; c.Text = "Windows Firewall er slået til for både private og offentlige netværk."; c.Fix = null; return; }
-            else if (policy.Count > 0)
+            else if (active.Count > 0)
             {
                 c.State = Sev.Ok;
-                c.Text = string.Join(", ", policy.Select(p => p.Item1)) + " er slået til."; c.Fix = null;
+                c.Text = string.Join(", ", active.Select(p => p.Item1)) + " er slået til."; c.Fix = null;
             }
             else
             {
