@@ -437,8 +437,8 @@ namespace DranoNia.CoreShield
                 {
                     if (t.IsFaulted) { if (manual) status.Text = "Kunne ikke søge efter opdateringer. Tjek din internetforbindelse."; return; }
                     release = t.Result;
-                    if (release != null) ShowUpdate("CoreShield " + release.Version + " er klar – du har 0.7.2.");
-                    else if (manual) status.Text = "Du har den nyeste version (0.7.2).";
+                    if (release != null) ShowUpdate("CoreShield " + release.Version + " er klar – du har " + Program.Version + ".");
+                    else if (manual) status.Text = "Du har den nyeste version (" + Program.Version + ").";
                 }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
