@@ -280,15 +280,15 @@ namespace DranoNia.CoreShield
             kClean.Enabled = true;
 
             vList.Items.Clear();
-            var fw1 = new ListViewItem(new[] { "WinRAR 6.24 (64-bit)", "6.24.0",
+            var winrar = new ListViewItem(new[] { "WinRAR 6.24 (64-bit)", "6.24.0",
                 "Version 6.24.0 er forældet – ældre versioner har et hul (CVE-2025-8088), som bruges i angreb med særlige arkiver (mindst 7.13)" });
-            fw1.ForeColor = Theme.Warn; vList.Items.Add(fw1);
-            var fw5 = new ListViewItem(new[] { "VLC media player", "3.0.18",
+            winrar.ForeColor = Theme.Warn; vList.Items.Add(winrar);
+            var vlc = new ListViewItem(new[] { "VLC media player", "3.0.18",
                 "Version 3.0.18 er forældet – ældre versioner har huller, der kan misbruges med særlige videofiler (mindst 3.0.21)" });
-            fw5.ForeColor = Theme.Warn; vList.Items.Add(fw5);
-            var fw2 = new ListViewItem(new[] { "Adobe Flash Player 32 NPAPI", "32.0.0.465",
+            vlc.ForeColor = Theme.Warn; vList.Items.Add(vlc);
+            var flash = new ListViewItem(new[] { "Adobe Flash Player 32 NPAPI", "32.0.0.465",
                 "Flash Player er udgået siden 2020 og får ingen sikkerhedsopdateringer – afinstallér det" });
-            fw2.ForeColor = Theme.Err; vList.Items.Add(fw2);
+            flash.ForeColor = Theme.Err; vList.Items.Add(flash);
             vNote.Text = "142 programmer tjekket · 3 bør opdateres eller fjernes";
         }
     }
