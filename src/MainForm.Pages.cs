@@ -82,18 +82,16 @@ namespace DranoNia.CoreShield
 
         private void ShowProgress()
         {
-            {
-                // The field is copied once, so a scan ending mid-method cannot turn it null
-                // between the check and its use.
-                var s = scanner;
-                if (s == null) return;
-                int found;
-                // Found is filled by the scanning side, so it is read under the same lock that
-                // guards it.
-                lock (s.Found) found = s.Found.Count;
-                status.Text = s.Files.ToString("N0") + " filer scannet" + (found > 0 ? " · " + found + " fund" : "");
-                scanFile.Text = s.Current;
-            }
+            // The field is copied once, so a scan ending mid-method cannot turn it null
+            // between the check and its use.
+            var s = scanner;
+            if (s == null) return;
+            int found;
+            // Found is filled by the scanning side, so it is read under the same lock that
+            // guards it.
+            lock (s.Found) found = s.Found.Count;
+            status.Text = s.Files.ToString("N0") + " filer scannet" + (found > 0 ? " · " + found + " fund" : "");
+            scanFile.Text = s.Current;
         }
 
         private void AddResult(Threat t)
