@@ -60,7 +60,7 @@ namespace DranoNia.CoreShield
             // Hele problemet i en tooltip.
             vList.ShowItemToolTips = true;
             vList.DoubleClick += (s, e) => FixApp();
-            vList.SelectedIndexChanged += (s, e) => GetButton();
+            vList.SelectedIndexChanged += (s, e) => AppButtons();
             p.Controls.Add(new Card { Size = new Size(W, 200), Padding = new Padding(10, 8, 10, 10), Margin = new Padding(0, 0, 0, 8), Controls = { vList } });
             vList.Dock = DockStyle.Fill;
 
@@ -155,7 +155,7 @@ namespace DranoNia.CoreShield
         /// </summary>
         private static bool Updatable(AppFinding f) => !f.Rule.eol && f.Rule.winget.Length > 0 && Winget.Exe != null;
 
-        private void GetButton()
+        private void AppButtons()
         {
             var f = SelectedFinding();
             // The button text follows the action FixApp will take: update, open the uninstall page
@@ -171,7 +171,7 @@ namespace DranoNia.CoreShield
         {
             var f = SelectedFinding();
             if (f == null || vBusy) return;
-            // The order matches GetButton: winget update first, then end-of-life uninstall, then
+            // The order matches AppButtons: winget update first, then end-of-life uninstall, then
             // the download link.
             if (Updatable(f)) { UpdateApps(new List<AppFinding> { f }); return; }
             if (f.Rule.eol)
@@ -188,7 +188,7 @@ namespace DranoNia.CoreShield
         private void UpdateApps(List<AppFinding> list)
         {
             if (list.Count == 0 || vBusy) return;
-            vBusy = true; GetButton();
+            vBusy = true; AppButtons();
             // done is filled on the worker and read in the continuation, which runs only after the
             // worker has finished.
             var done = new List<string>();
@@ -255,7 +255,7 @@ namespace DranoNia.CoreShield
                     { ForeColor = Theme.Ok });
                 vNote.Text = t.Result.Item1 + " programmer tjekket · " +
                              (t.Result.Item2.Count == 0 ? "ingen problemer" : t.Result.Item2.Count + " bør opdateres eller fjernes");
-                GetButton();
+                AppButtons();
             }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
         }
 
