@@ -60,7 +60,7 @@ namespace DranoNia.CoreShield
             // Hele problemet i en tooltip.
             vList.ShowItemToolTips = true;
             vList.DoubleClick += (s, e) => FixApp();
-            vList.SelectedIndexChanged += (s, e) => GetButton();
+            vList.SelectedIndexChanged += (s, e) => AppButtons();
             p.Controls.Add(new Card { Size = new Size(W, 200), Padding = new Padding(10, 8, 10, 10), Margin = new Padding(0, 0, 0, 8), Controls = { vList } });
             vList.Dock = DockStyle.Fill;
 
@@ -155,7 +155,7 @@ namespace DranoNia.CoreShield
         /// </summary>
         private static bool Updatable(AppFinding f) => !f.Rule.eol && f.Rule.winget.Length > 0 && Winget.Exe != null;
 
-        private void GetButton()
+        private void AppButtons()
         {
             var f = SelectedFinding();
             // The button text follows the action FixApp will take: update, open the uninstall page
@@ -171,7 +171,7 @@ namespace DranoNia.CoreShield
         {
             var f = SelectedFinding();
             if (f == null || vBusy) return;
-            // The order matches GetButton: winget update first, then end-of-life uninstall, then
+            // The order matches AppButtons: winget update first, then end-of-life uninstall, then
             // the download link.
             if (Updatable(f)) { UpdateApps(new List<AppFinding> { f }); return; }
             if (f.Rule.eol)
@@ -188,7 +188,7 @@ namespace DranoNia.CoreShield
         private void UpdateApps(List<AppFinding> list)
         {
             if (list.Count == 0 || vBusy) return;
-            vBusy = true; GetButton();
+            vBusy = true; AppButtons();
             // done is filled on the worker and read in the continuation, which runs only after the
             // worker has finished.
             var done = new List<string>();
@@ -255,7 +255,7 @@ namespace DranoNia.CoreShield
                     { ForeColor = Theme.Ok });
                 vNote.Text = t.Result.Item1 + " programmer tjekket · " +
                              (t.Result.Item2.Count == 0 ? "ingen problemer" : t.Result.Item2.Count + " bør opdateres eller fjernes");
-                GetButton();
+                AppButtons();
             }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
         }
 
@@ -280,15 +280,15 @@ namespace DranoNia.CoreShield
             kClean.Enabled = true;
 
             vList.Items.Clear();
-            var fw1 = new ListViewItem(new[] { "WinRAR 6.24 (64-bit)", "6.24.0",
+            var winrar = new ListViewItem(new[] { "WinRAR 6.24 (64-bit)", "6.24.0",
                 "Version 6.24.0 er forældet – ældre versioner har et hul (CVE-2025-8088), som bruges i angreb med særlige arkiver (mindst 7.13)" });
-            fw1.ForeColor = Theme.Warn; vList.Items.Add(fw1);
-            var fw5 = new ListViewItem(new[] { "VLC media player", "3.0.18",
+            winrar.ForeColor = Theme.Warn; vList.Items.Add(winrar);
+            var vlc = new ListViewItem(new[] { "VLC media player", "3.0.18",
                 "Version 3.0.18 er forældet – ældre versioner har huller, der kan misbruges med særlige videofiler (mindst 3.0.21)" });
-            fw5.ForeColor = Theme.Warn; vList.Items.Add(fw5);
-            var fw2 = new ListViewItem(new[] { "Adobe Flash Player 32 NPAPI", "32.0.0.465",
+            vlc.ForeColor = Theme.Warn; vList.Items.Add(vlc);
+            var flash = new ListViewItem(new[] { "Adobe Flash Player 32 NPAPI", "32.0.0.465",
                 "Flash Player er udgået siden 2020 og får ingen sikkerhedsopdateringer – afinstallér det" });
-            fw2.ForeColor = Theme.Err; vList.Items.Add(fw2);
+            flash.ForeColor = Theme.Err; vList.Items.Add(flash);
             vNote.Text = "142 programmer tjekket · 3 bør opdateres eller fjernes";
         }
     }

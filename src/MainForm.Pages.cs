@@ -82,18 +82,16 @@ namespace DranoNia.CoreShield
 
         private void ShowProgress()
         {
-            {
-                // The field is copied once, so a scan ending mid-method cannot turn it null
-                // between the check and its use.
-                var s = scanner;
-                if (s == null) return;
-                int found;
-                // Found is filled by the scanning side, so it is read under the same lock that
-                // guards it.
-                lock (s.Found) found = s.Found.Count;
-                status.Text = s.Files.ToString("N0") + " filer scannet" + (found > 0 ? " · " + found + " fund" : "");
-                scanFile.Text = s.Current;
-            }
+            // The field is copied once, so a scan ending mid-method cannot turn it null
+            // between the check and its use.
+            var s = scanner;
+            if (s == null) return;
+            int found;
+            // Found is filled by the scanning side, so it is read under the same lock that
+            // guards it.
+            lock (s.Found) found = s.Found.Count;
+            status.Text = s.Files.ToString("N0") + " filer scannet" + (found > 0 ? " · " + found + " fund" : "");
+            scanFile.Text = s.Current;
         }
 
         private void AddResult(Threat t)
@@ -437,8 +435,8 @@ namespace DranoNia.CoreShield
                 {
                     if (t.IsFaulted) { if (manual) status.Text = "Kunne ikke søge efter opdateringer. Tjek din internetforbindelse."; return; }
                     release = t.Result;
-                    if (release != null) ShowUpdate("CoreShield " + release.Version + " er klar – du har 0.7.2.");
-                    else if (manual) status.Text = "Du har den nyeste version (0.7.2).";
+                    if (release != null) ShowUpdate("CoreShield " + release.Version + " er klar – du har " + Program.Version + ".");
+                    else if (manual) status.Text = "Du har den nyeste version (" + Program.Version + ").";
                 }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
