@@ -19,12 +19,12 @@ namespace DranoNia.CoreShield
                 Font = fUi, MinimizeBox = false, ShowIcon = false, ShowInTaskbar = false, AutoScaleMode = AutoScaleMode.Dpi, MinimumSize = new Size(640, 480) };
             // Verdict 2 is red, 1 is yellow, and anything else is green. The same choice drives
             // the header texts below.
-            Color fc = r.Verdict == 2 ? Theme.Err : r.Verdict == 1 ? Theme.Warn : Theme.Ok;
+            Color fc = r.Verdict == MailVerdict.Bad ? Theme.Err : r.Verdict == 1 ? Theme.Warn : Theme.Ok;
             Panel header = new Panel { Dock = DockStyle.Top, Height = 104, BackColor = fc, Padding = new Padding(20, 14, 20, 10) };
             header.Controls.Add(new Label { Dock = DockStyle.Top, AutoSize = false, Height = 26, Text = "Fra: " + r.From + "     Emne: " + r.Subject,
                 ForeColor = Color.White, AutoEllipsis = true, UseMnemonic = false });
             header.Controls.Add(new Label { Dock = DockStyle.Top, AutoSize = false, Height = 26, ForeColor = Color.White, UseMnemonic = false,
-                Text = r.Verdict == 2 ? "Åbn ikke vedhæftede filer, og klik ikke på links. Slet mailen."
+                Text = r.Verdict == MailVerdict.Bad ? "Åbn ikke vedhæftede filer, og klik ikke på links. Slet mailen."
                      : r.Verdict == 1 ? "Vær forsigtig – tjek afsenderen, før du klikker eller svarer."
                      : "CoreShield fandt ingen tegn på virus eller phishing." });
             header.Controls.Add(new Label { Dock = DockStyle.Top, AutoSize = false, Height = 38, Text = r.VerdictText, ForeColor = Color.White,
@@ -169,7 +169,7 @@ namespace DranoNia.CoreShield
             {
                 Btn q = Wide(new Btn("Sæt mailen i karantæne", Btn.Look.Primary), 200);
                 q.Click += delegate {
-                    try { Quarantine.Add(new Threat { Path = r.File, Name = "E-mail: " + r.Summary, Kind = r.Verdict == 2 ? Kind.Virus : Kind.Suspicious });
+                    try { Quarantine.Add(new Threat { Path = r.File, Name = "E-mail: " + r.Summary, Kind = r.Verdict == MailVerdict.Bad ? Kind.Virus : Kind.Suspicious });
                           status.Text = Path.GetFileName(r.File) + " er sat i karantæne."; f.Close(); }
                     catch (Exception x) { MessageBox.Show(f, "Kunne ikke sætte mailen i karantæne: " + x.Message, "CoreShield", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 };
