@@ -334,7 +334,7 @@ namespace DranoNia.CoreShield
                     ApplyGuard();
                     mailWatch.CheckNow();
                     FillMail();
-                    status.Text = f.Account.Email + " er tilføjet – de " + 20 + " nyeste mails tjekkes nu.";
+                    status.Text = f.Account.Email + " er tilføjet – de " + MailWatch.FirstRun + " nyeste mails tjekkes nu.";
                 }
         }
 
