@@ -74,12 +74,12 @@ namespace DranoNia.CoreShield
             mList.DoubleClick += (s, e) =>
             {
                 if (mList.SelectedItems.Count == 0) return;
-                var e2 = (MailEvent)mList.SelectedItems[0].Tag;
-                var rep = e2.LoadReport();
+                var ev = (MailEvent)mList.SelectedItems[0].Tag;
+                var rep = ev.LoadReport();
                 if (rep != null)
                     using (var f = MailReportForm(rep)) f.ShowDialog(this);
                 else
-                    MessageBox.Show(this, e2.Verdict + ": " + e2.Summary + "\n\nFra: " + e2.From + "\nEmne: " + e2.Subject + "\nKonto: " + e2.Account + (e2.Moved ? "\n\nMailen er flyttet til mappen \"CoreShield karantæne\"." : ""),
+                    MessageBox.Show(this, ev.Verdict + ": " + ev.Summary + "\n\nFra: " + ev.From + "\nEmne: " + ev.Subject + "\nKonto: " + ev.Account + (ev.Moved ? "\n\nMailen er flyttet til mappen \"CoreShield karantæne\"." : ""),
                         "CoreShield", MessageBoxButtons.OK, MessageBoxIcon.Information);
             };
             panel.Controls.Add(new Card { Size = new Size(W, 210), Padding = new Padding(10, 8, 10, 10), Margin = new Padding(0, 0, 0, 16), Controls = { mList } });
@@ -206,7 +206,7 @@ namespace DranoNia.CoreShield
                 }
                 var rep = x.Result;
                 status.Text = "Mailen er tjekket: " + rep.VerdictText.ToLowerInvariant() + ".";
-                using (var f2 = MailReportForm(rep)) f2.ShowDialog(this);
+                using (var f = MailReportForm(rep)) f.ShowDialog(this);
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
