@@ -52,7 +52,7 @@ namespace DranoNia.CoreShield
 
             ListView files = List(new[] { "Vedhæftet fil", "Størrelse", "Resultat" }, new[] { 300, 90, 320 });
             foreach (MailAttachment a in r.Attachments)
-                files.Items.Add(new ListViewItem(new[] { a.Name, Size_(a.Data.Length), a.Note ?? "Intet fundet" })
+                files.Items.Add(new ListViewItem(new[] { a.Name, SizeText(a.Data.Length), a.Note ?? "Intet fundet" })
                 {
                     // Red wins over yellow. An attachment with a Threat of kind Virus is red even
                     // if it also has a note.

@@ -207,9 +207,9 @@ namespace DranoNia.CoreShield {
             BackColor = Theme.Bg, ForeColor = Theme.Text, Font = fUi,
             MinimizeBox = false, ShowIcon = false, ShowInTaskbar = false, AutoScaleMode = AutoScaleMode.Dpi }) {
                 var lvHost = List(new[] { "Adresse", "Pakker", "Bytes", "Programmer" }, new[] { 260, 80, 100, 280 });
-                foreach (var r in byHost) lvHost.Items.Add(new ListViewItem(new[] { r.Addr, r.N.ToString("N0"), Size_(r.Bytes), r.Progs }));
+                foreach (var r in byHost) lvHost.Items.Add(new ListViewItem(new[] { r.Addr, r.N.ToString("N0"), SizeText(r.Bytes), r.Progs }));
                 var lvProg = List(new[] { "Program", "Pakker", "Bytes", "Adresser" }, new[] { 260, 80, 100, 280 });
-                foreach (var r in byProg) lvProg.Items.Add(new ListViewItem(new[] { r.Name, r.N.ToString("N0"), Size_(r.Bytes), r.Peers.ToString("N0") }));
+                foreach (var r in byProg) lvProg.Items.Add(new ListViewItem(new[] { r.Name, r.N.ToString("N0"), SizeText(r.Bytes), r.Peers.ToString("N0") }));
                 Func<string, Label> head = t => new Label { Text = t, AutoSize = false, Height = 22, Dock = DockStyle.Top, Font = fBold, ForeColor = Theme.Text, BackColor = Color.Transparent, UseMnemonic = false };
                 var box = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, ColumnCount = 1, BackColor = Theme.Bg, Padding = new Padding(16, 8, 16, 16) };
                 box.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -230,7 +230,7 @@ namespace DranoNia.CoreShield {
         /// Uses 1024-based steps. For example, 1536 gives "1.5 KB" (with culture-specific
         /// separators), and any value under 1024 is shown in whole bytes.
         /// </summary>
-        static string Size_(long b) { return b >= 1024 ? (b >= 1048576 ? (b / 1048576.0).ToString("N1") + " MB" : (b / 1024.0).ToString("N1") + " KB") : b + " B"; }
+        static string SizeText(long b) { return b >= 1024 ? (b >= 1048576 ? (b / 1048576.0).ToString("N1") + " MB" : (b / 1024.0).ToString("N1") + " KB") : b + " B"; }
 
         public void DemoNet() {
             ClearNet();
