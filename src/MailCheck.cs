@@ -377,7 +377,7 @@ namespace DranoNia.CoreShield
 
                 string host = u.Host.ToLowerInvariant();
                 bool thisLink = false;
-                string issue = Strong(u, out int bphs);
+                string issue = Strong(u, out int points);
                 // Weak is tried only when Strong found nothing and the shown text raised no
                 // mismatch, so each link gets at most one issue.
                 if (issue == null && l.Text.Length > 0 && LooksLikeDomain.IsMatch(l.Text)) // teksten ligner en adresse
@@ -390,26 +390,26 @@ namespace DranoNia.CoreShield
                         bool ismark = Brands.Keys.Any(delegate (string b) { return OfBrand(shown.Host.ToLowerInvariant(), b); });
                         // A shown address that belongs to a known brand but leads elsewhere weighs
                         // 3. Any other mismatch weighs 2.
-                        bphs = ismark ? 3 : 2;
+                        points = ismark ? 3 : 2;
                         issue = "Viser " + shown.Host + ", men fører til " + host;
                         thisLink = true;
                         // Only the first mismatched link to a non-brand address scores 2. Later
                         // ones get 0, so many ordinary tracking links don't pile up.
-                        if (!ismark) { if (phishy) bphs = 0; phishy = true; }
+                        if (!ismark) { if (phishy) points = 0; phishy = true; }
                     }
                 }
-                if (issue == null) issue = Weak(u, out bphs);
+                if (issue == null) issue = Weak(u, out points);
                 if (issue == null) continue;
                 l.Issue = issue;
-                if (bphs >= 3) strongLink = true;
+                if (points >= 3) strongLink = true;
                 // The issue is still stored on the link for display, but a 0-point link adds no
                 // finding.
-                if (bphs <= 0) continue;                                     // indlagt som information
+                if (points <= 0) continue;                                   // indlagt som information
                 // The key is the first word of the issue plus the host, so the same kind of
                 // problem on the same host is counted once. Different hosts still count
                 // separately.
                 if (!counted.Add(issue.Split(' ')[0] + host)) continue;       // samme mistanke + adresse
-                MailFinding fi = Add(r, bphs, "Link: " + issue);
+                MailFinding fi = Add(r, points, "Link: " + issue);
                 // A link is "hidden" when its text looks like an address that does not contain the
                 // real host. Then the host is not highlighted and the text is struck through
                 // instead.
