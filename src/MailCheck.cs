@@ -149,7 +149,7 @@ namespace DranoNia.CoreShield
             // Findings worth 99 are a marker for a known virus. They are left out of the score but
             // force verdict 2 on their own. Otherwise the verdict is 2 from 6 points, 1 from 3 to
             // 5, and 0 below 3. For example, findings of 3 + 2 give 5, which is suspicious.
-            r.Verdict = r.Findings.Any(f => f.Points == 99) || r.Score >= 6 ? 2 : (r.Score >= 3 ? 1 : 0);
+            r.Verdict = r.Findings.Any(f => f.Points == 99) || r.Score >= 6 ? MailVerdict.Bad : (r.Score >= 3 ? 1 : 0);
             return r;
         }
 

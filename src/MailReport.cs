@@ -33,7 +33,7 @@ namespace DranoNia.CoreShield
         public string VerdictText
         {
             // Any value other than 1 or 2 reads as clean.
-            get { return Verdict == 2 ? "Farlig" : (Verdict == 1 ? "Mistænkelig" : "Ingen tegn på fare"); }
+            get { return Verdict == MailVerdict.Bad ? "Farlig" : (Verdict == 1 ? "Mistænkelig" : "Ingen tegn på fare"); }
         }
         public string Summary
         {

@@ -421,7 +421,7 @@ namespace DranoNia.CoreShield
 						var raw=r.Literals.OrderByDescending(b=>b.Length).First();
 						var rep=MailCheck.Check(Mail.Mime(raw));
 						var moved=false;
-						if(move && rep.Verdict==2)
+						if(move && rep.Verdict==MailVerdict.Bad)
 						{
 							// Far from every server implements MOVE (most still only know IMAP4rev1).
 							try
