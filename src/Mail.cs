@@ -266,10 +266,10 @@ namespace DranoNia.CoreShield
             }
             string cs;
             // The charset defaults to UTF-8 when the part declares none.
-            string Text = Charset(cp.TryGetValue("charset", out cs) ? cs : "utf-8").GetString(data);
+            string text = Charset(cp.TryGetValue("charset", out cs) ? cs : "utf-8").GetString(data);
             // Several HTML parts are concatenated directly. Text parts are separated by a line
             // break.
-            if (type == "text/html") m.Html += Text; else m.Text += (m.Text.Length > 0 ? "\n" : "") + Text;
+            if (type == "text/html") m.Html += text; else m.Text += (m.Text.Length > 0 ? "\n" : "") + text;
         }
 
         private static string Ext(string type)
