@@ -413,15 +413,15 @@ namespace DranoNia.CoreShield
                 int o = Off(id);
                 for (int i = 0; i < sec / 4 && o + i * 4 + 4 <= d.Length; i++) fat.Add(I(o + i * 4));
             }
-            byte[] dname = Chain(dirC, -1);
-            for (int o = 0; o + 128 <= dname.Length; o += 128)
+            byte[] dirBytes = Chain(dirC, -1);
+            for (int o = 0; o + 128 <= dirBytes.Length; o += 128)
             {
-                int nl = BitConverter.ToUInt16(dname, o + 64);
+                int nl = BitConverter.ToUInt16(dirBytes, o + 64);
                 // The name length in bytes includes the terminating null, which is why 2 is
                 // subtracted. The length is capped at the 64-byte field.
-                dir.Add(new Entry { Index = o / 128, Name = nl >= 2 ? Encoding.Unicode.GetString(dname, o, Math.Min(nl, 64) - 2) : "",
-                    Type = dname[o + 66], Left = BitConverter.ToInt32(dname, o + 68), Right = BitConverter.ToInt32(dname, o + 72),
-                    Child = BitConverter.ToInt32(dname, o + 76), Start = BitConverter.ToInt32(dname, o + 116), Size = BitConverter.ToUInt32(dname, o + 120) });
+                dir.Add(new Entry { Index = o / 128, Name = nl >= 2 ? Encoding.Unicode.GetString(dirBytes, o, Math.Min(nl, 64) - 2) : "",
+                    Type = dirBytes[o + 66], Left = BitConverter.ToInt32(dirBytes, o + 68), Right = BitConverter.ToInt32(dirBytes, o + 72),
+                    Child = BitConverter.ToInt32(dirBytes, o + 76), Start = BitConverter.ToInt32(dirBytes, o + 116), Size = BitConverter.ToUInt32(dirBytes, o + 120) });
             }
             if (dir.Count == 0) throw new InvalidDataException("Tom .msg-fil.");
             // The root entry's stream is the mini stream, which holds every stream smaller than
