@@ -90,7 +90,7 @@ namespace DranoNia.CoreShield {
                 Padding = new Padding(14, 4, 14, 0) };
             var brand = new Panel { Dock = DockStyle.Top, Height = 78, BackColor = Theme.Nav };
             var logo = new PictureBox { BackColor = Theme.Nav };
-            var ver = new Label { Text = "ANTIVIRUS · 0.7.2", Font = fSmall, ForeColor = Theme.NavMuted, AutoSize = true, BackColor = Theme.Nav };
+            var ver = new Label { Text = "ANTIVIRUS · " + Program.Version, Font = fSmall, ForeColor = Theme.NavMuted, AutoSize = true, BackColor = Theme.Nav };
             brand.Controls.Add(logo); brand.Controls.Add(brandName = new Label {
                 Text = "CoreShield", Font = new Font("Segoe UI", 14.25f, FontStyle.Bold), ForeColor = Color.White, AutoSize = true, BackColor = Theme.Nav });
             brand.Controls.Add(ver);
