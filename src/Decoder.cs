@@ -23,7 +23,7 @@ namespace DranoNia.CoreShield
             Node root = tree ? new Node() : null;
             const string BYTES = " bytes";
             const string FLAG_NONE = "ingen";
-            const string AHT_TRUNCATED = "Afkortet eller ugyldig pakke";
+            const string TRUNCATED = "Afkortet eller ugyldig pakke";
 
             byte[] d = p.Data;
             try
@@ -127,7 +127,7 @@ namespace DranoNia.CoreShield
                     default: p.Proto = ProtoName(proto); p.Info = "Protokol " + proto; break;
                 }
             }
-            catch (Exception) { if (p.Info.Length == 0) p.Info = AHT_TRUNCATED; }
+            catch (Exception) { if (p.Info.Length == 0) p.Info = TRUNCATED; }
             return Kids(root);
         }
 
