@@ -282,17 +282,17 @@ namespace DranoNia.CoreShield
                 int rs = pos; string nm = Name(d, b, ref pos);
                 // After the name, a record holds type (2 bytes), class (2), TTL (4) and data
                 // length (2), 10 bytes in all. This is also why the loop needs pos + 10 <= end.
-                int t2 = U16(d, pos), rl = U16(d, pos + 8); long ttl = U32(d, pos + 4);
+                int rtype = U16(d, pos), rl = U16(d, pos + 8); long ttl = U32(d, pos + 4);
                 pos += 10; Need(d, pos, rl);
                 int data = pos; string val;
-                if (t2 == 1 && rl == 4) val = Ip(d, pos, 4);
-                else if (t2 == 28 && rl == 16) val = Ip(d, pos, 16);
-                else if (t2 == 5 || t2 == 12 || t2 == 2 || t2 == 15) { int dp = data; if (t2 == 15) dp += 2; val = dp > 0 ? Name(d, b, ref dp) : ""; }
-                else if (t2 == 16 && rl > 0) val = "\"" + Encoding.UTF8.GetString(d, pos + 1, Math.Min(d[pos], rl - 1)) + "\"";
+                if (rtype == 1 && rl == 4) val = Ip(d, pos, 4);
+                else if (rtype == 28 && rl == 16) val = Ip(d, pos, 16);
+                else if (rtype == 5 || rtype == 12 || rtype == 2 || rtype == 15) { int dp = data; if (rtype == 15) dp += 2; val = dp > 0 ? Name(d, b, ref dp) : ""; }
+                else if (rtype == 16 && rl > 0) val = "\"" + Encoding.UTF8.GetString(d, pos + 1, Math.Min(d[pos], rl - 1)) + "\"";
                 else val = rl + " bytes";
                 pos += rl;
-                ans.Add(RType(t2) + " " + val);
-                if (an2 != null) { an2.Add(nm + ": " + RType(t2) + " " + val + " (TTL " + ttl + " s)", rs, pos - rs); an2.Len = pos - an2.Start; }
+                ans.Add(RType(rtype) + " " + val);
+                if (an2 != null) { an2.Add(nm + ": " + RType(rtype) + " " + val + " (TTL " + ttl + " s)", rs, pos - rs); an2.Len = pos - an2.Start; }
             }
             // At most four answers go into the summary line, and "…" marks that there are more.
             if (ans.Count > 0) sb.Append(" → ").Append(string.Join(", ", ans.Take(4))).Append(ans.Count > 4 ? " …" : "");
