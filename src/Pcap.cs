@@ -52,13 +52,13 @@ namespace DranoNia.CoreShield
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             int pos = 24;
             while (pos + 16 <= b.Length) {
-                long sec = u(pos), xx = u(pos + 4);
+                long sec = u(pos), frac = u(pos + 4);
                 int incl = (int)u(pos + 8);
                 pos += 16;
                 // A truncated last record ends reading, and the packets already read are kept.
                 if (incl < 0 || pos + incl > b.Length) break;
                 // Nanoseconds / 100 or microseconds * 10 converts to 100 ns ticks.
-                Add(list, b, pos, incl, link, epoch.AddTicks(sec * 10000000 + (nano ? xx / 100 : xx * 10)));
+                Add(list, b, pos, incl, link, epoch.AddTicks(sec * 10000000 + (nano ? frac / 100 : frac * 10)));
                 pos += incl;
             }
             return list;
