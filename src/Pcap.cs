@@ -45,7 +45,7 @@ namespace DranoNia.CoreShield
             // With swap, the fields are read big-endian; BitConverter reads them in the machine's
             // little-endian order.
             Func<int, uint> u = o => swap
-                ? (uint)((uint)b[o] << 24 | (uint)b[o + 1] << 16 | (uint)b[o + 2] << 8 | b[o + 3]) : BitConverter.ToUInt32(b, o);
+                ? (uint)b[o] << 24 | (uint)b[o + 1] << 16 | (uint)b[o + 2] << 8 | b[o + 3] : BitConverter.ToUInt32(b, o);
             // Only the low 16 bits of the link-type field carry the link type.
             int link = (int)(u(20) & 0xFFFF);
             var list = new List<Packet>();
