@@ -119,16 +119,16 @@ namespace DranoNia.CoreShield
                 if (!block) return 0;
 
                 // Produces two rules named "... (ud)" and "... (ind)" for the same program.
-                foreach (int dir in new[] { 2, 1 })                           // outbound, then inbound
+                foreach (int dir in new[] { Out, In })                         // outbound, then inbound
                 {
                     object rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
                     // The full path keeps the name unique, because Remove goes by name and two
                     // programs may share a file name.
-                    Set(rule, "Name", "CoreShield: blokér " + exe + (dir == 2 ? " (ud)" : " (ind)"));
+                    Set(rule, "Name", "CoreShield: blokér " + exe + (dir == Out ? " (ud)" : " (ind)"));
                     Set(rule, "Description", "Oprettet af CoreShield – fjernes under Værktøjer → Firewall eller ved afinstallation.");
                     Set(rule, "ApplicationName", exe);
                     Set(rule, "Direction", dir);
-                    Set(rule, "Action", 0);             // NET_FW_ACTION_BLOCK
+                    Set(rule, "Action", Block);         // NET_FW_ACTION_BLOCK
                     // Setting every bit covers domain, private, public and any future profile.
                     Set(rule, "Profiles", 0x7FFFFFFF);  // all profiles
                     Set(rule, "Grouping", Group);       // so a restore can erase the lot
