@@ -50,8 +50,7 @@ namespace DranoNia.CoreShield {
     /// </summary>
     public static void Ports(Packet p) {
       string why;
-      int[] ports = new int[] { p.DstPort, p.SrcPort };
-      foreach (int port in ports) {
+      foreach (int port in new int[] { p.DstPort, p.SrcPort }) {
         if (port < 0) {
           continue;
         }
