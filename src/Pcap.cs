@@ -45,20 +45,20 @@ namespace DranoNia.CoreShield
             // With swap, the fields are read big-endian; BitConverter reads them in the machine's
             // little-endian order.
             Func<int, uint> u = o => swap
-                ? (uint)((uint)b[o] << 24 | (uint)b[o + 1] << 16 | (uint)b[o + 2] << 8 | b[o + 3]) : BitConverter.ToUInt32(b, o);
+                ? (uint)b[o] << 24 | (uint)b[o + 1] << 16 | (uint)b[o + 2] << 8 | b[o + 3] : BitConverter.ToUInt32(b, o);
             // Only the low 16 bits of the link-type field carry the link type.
             int link = (int)(u(20) & 0xFFFF);
             var list = new List<Packet>();
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             int pos = 24;
             while (pos + 16 <= b.Length) {
-                long sec = u(pos), xx = u(pos + 4);
+                long sec = u(pos), frac = u(pos + 4);
                 int incl = (int)u(pos + 8);
                 pos += 16;
                 // A truncated last record ends reading, and the packets already read are kept.
                 if (incl < 0 || pos + incl > b.Length) break;
                 // Nanoseconds / 100 or microseconds * 10 converts to 100 ns ticks.
-                Add(list, b, pos, incl, link, epoch.AddTicks(sec * 10000000 + (nano ? xx / 100 : xx * 10)));
+                Add(list, b, pos, incl, link, epoch.AddTicks(sec * 10000000 + (nano ? frac / 100 : frac * 10)));
                 pos += incl;
             }
             return list;
