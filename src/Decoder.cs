@@ -275,7 +275,7 @@ namespace DranoNia.CoreShield
                 if (qn != null) { qn.Add(nm + ": type " + RType(qt), qs, pos - qs); qn.Len = pos - qn.Start; }
             }
             if (rc != 0) sb.Append(" – ").Append(Rcode(rc));
-            Node an2 = n == null || an == 0 ? null : n.Add("Svar", pos, 0);
+            Node answerNode = n == null || an == 0 ? null : n.Add("Svar", pos, 0);
             List<string> ans = new List<string>();
             for (int i = 0; i < an && pos + 10 <= end; i++)
             {
@@ -292,7 +292,7 @@ namespace DranoNia.CoreShield
                 else val = rl + " bytes";
                 pos += rl;
                 ans.Add(RType(rtype) + " " + val);
-                if (an2 != null) { an2.Add(nm + ": " + RType(rtype) + " " + val + " (TTL " + ttl + " s)", rs, pos - rs); an2.Len = pos - an2.Start; }
+                if (answerNode != null) { answerNode.Add(nm + ": " + RType(rtype) + " " + val + " (TTL " + ttl + " s)", rs, pos - rs); answerNode.Len = pos - answerNode.Start; }
             }
             // At most four answers go into the summary line, and "…" marks that there are more.
             if (ans.Count > 0) sb.Append(" → ").Append(string.Join(", ", ans.Take(4))).Append(ans.Count > 4 ? " …" : "");

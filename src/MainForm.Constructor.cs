@@ -296,7 +296,7 @@ namespace DranoNia.CoreShield {
             aList.MultiSelect = false; aList.ShowItemToolTips = true;
             aList.DoubleClick += (s, e) => ShowStartFile();
             aList.SelectedIndexChanged += (s, e) => StartButtons();
-            var aNote0 = new Label {
+            var aIntro = new Label {
                 Text = "Det samme som Jobliste → Startapps. Usignerede og mistænkelige står øverst. Deaktiver kun det, du kender – det kan aktiveres igen.",
                 Dock = DockStyle.Top, Height = 34, ForeColor = Theme.Muted, Padding = new Padding(28, 0, 24, 0), UseMnemonic = false };
             var aBottom = BottomBar();
@@ -321,7 +321,7 @@ namespace DranoNia.CoreShield {
             aBottom.Controls.AddRange(new Control[] { aOff, aOn, aLoc, aRef, aNote });
             startup.Controls.Add(InCard(aList));
             startup.Controls.Add(aBottom);
-            startup.Controls.Add(aNote0);
+            startup.Controls.Add(aIntro);
 
             var fix = Page<FlowLayoutPanel>("Sikkerhedstjek", new FlowLayoutPanel {
                 FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(28, 0, 20, 0) });
