@@ -324,7 +324,7 @@ namespace DranoNia.CoreShield
         public List<RansomSuspect> Suspects(HashSet<string> allowed)
         {
             // Prev is kept as the baseline because Take replaces it: after the swap, "last" holds
-            // fresh counters and "before" holds the reading from up to two seconds earlier, so the
+            // fresh counters and "before" holds the reading from at least two seconds earlier, so the
             // growth spans at least one sampling interval. If no earlier reading exists, the
             // single previous reading is used instead.
             var before = prev.Count > 0 ? prev : last; Take();               // før/efter i samme tick
