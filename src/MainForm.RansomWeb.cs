@@ -220,20 +220,20 @@ namespace DranoNia.CoreShield
             // updates from user clicks.
             var scroll = Page("Web", new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(28, 0, 20, 0) });
 
-            var rowp = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel, Margin = new Padding(0, 10, 0, 0), WrapContents = false };
+            var linkRow = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Panel, Margin = new Padding(0, 10, 0, 0), WrapContents = false };
             wLink = new TextBox { Width = 440, BorderStyle = BorderStyle.FixedSingle, BackColor = Theme.Bg, ForeColor = Theme.Text, Margin = new Padding(0, 4, 8, 0) };
             Cue(wLink, "Indsæt et link, fx https://eksempel.dk/login");
             var check = Wide(new Btn("Tjek", Btn.Look.Primary), 90);
             check.Click += (s, e) => CheckLink();
             // Enter runs the check, and SuppressKeyPress stops the single-line box from beeping.
             wLink.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; CheckLink(); } };
-            rowp.Controls.AddRange(new Control[] { wLink, check });
+            linkRow.Controls.AddRange(new Control[] { wLink, check });
             wResult = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = Theme.Muted, Margin = new Padding(0, 8, 0, 0), UseMnemonic = false };
-            var rowl = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = Theme.Panel, WrapContents = false, Margin = new Padding(0) };
-            rowl.Controls.Add(rowp); rowl.Controls.Add(wResult);
+            var linkPanel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = Theme.Panel, WrapContents = false, Margin = new Padding(0) };
+            linkPanel.Controls.Add(linkRow); linkPanel.Controls.Add(wResult);
             scroll.Controls.Add(Setting(null, "link", "Tjek et link",
                 "Er du i tvivl om et link fra en sms, mail eller annonce? Indsæt det her, før du åbner det. " +
-                "CoreShield slår det op på listen over kendte phishing- og malware-sider og tjekker de typiske tegn på svindel. Gratis.", rowl));
+                "CoreShield slår det op på listen over kendte phishing- og malware-sider og tjekker de typiske tegn på svindel. Gratis.", linkPanel));
 
             wWarn = new Toggle();
             wWarnInfo = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = Theme.Muted, Font = new Font("Segoe UI", 9f), Margin = new Padding(0, 6, 0, 0), UseMnemonic = false };
