@@ -81,7 +81,7 @@ namespace DranoNia.CoreShield {
     /// </summary>
     static string Clean(IPAddress a) { return new IPAddress(a.GetAddressBytes()).ToString(); }
 
-    const int TCP_TABLE_OWNER_PID_CONNECTIONS = 5, UDP_TABLE_OWNER_PID = 1;
+    const int TCP_TABLE_OWNER_PID_ALL = 5, UDP_TABLE_OWNER_PID = 1;
     const int AF_INET = 2, AF_INET6 = 23;
 
     [DllImport("iphlpapi.dll")]
@@ -255,7 +255,7 @@ namespace DranoNia.CoreShield {
     void Table(bool tcp, int af) {
       int size = 0;
       Func<IntPtr, int> get = buf => tcp
-        ? GetExtendedTcpTable(buf, ref size, false, af, TCP_TABLE_OWNER_PID_CONNECTIONS, 0)
+        ? GetExtendedTcpTable(buf, ref size, false, af, TCP_TABLE_OWNER_PID_ALL, 0)
         : GetExtendedUdpTable(buf, ref size, false, af, UDP_TABLE_OWNER_PID, 0);
       get(IntPtr.Zero);
       // Up to three tries, because the table can grow between the size query and the read. A
