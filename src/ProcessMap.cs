@@ -227,9 +227,9 @@ namespace DranoNia.CoreShield {
         if (x != null) {
           return x.KindText + ": " + x.Name;
         }
-        string[] tmp = new string[] { "\\appdata\\local\\temp\\", "\\appdata\\roaming\\", "\\downloads\\", "\\overførsler\\", "\\users\\public\\", "\\programdata\\" };
+        string[] folders = new string[] { "\\appdata\\local\\temp\\", "\\appdata\\roaming\\", "\\downloads\\", "\\overførsler\\", "\\users\\public\\", "\\programdata\\" };
         string low = path.ToLowerInvariant();
-        foreach (string t in tmp) {
+        foreach (string t in folders) {
           // Only unsigned programs are flagged. A result of null from Valid also counts as
           // unsigned.
           if (low.Contains(t) && Signature.Valid(path) != true) {
