@@ -355,9 +355,9 @@ namespace DranoNia.CoreShield
                     r.Links.Add(new MailLink { Url = url, Text = text });
             }
             // Ren tekst inden for hrefs blev nævnt ovenfor – her samles resten.
-            foreach (Match m2 in Bare.Matches(m.Text))
-                if (seen.Add(m2.Value + "\n") && !r.Links.Any(l => l.Url == m2.Value) && r.Links.Count < 300)
-                    r.Links.Add(new MailLink { Url = m2.Value });
+            foreach (Match u in Bare.Matches(m.Text))
+                if (seen.Add(u.Value + "\n") && !r.Links.Any(l => l.Url == u.Value) && r.Links.Count < 300)
+                    r.Links.Add(new MailLink { Url = u.Value });
 
             bool phishy = false;       // et link er reelt forklædt
             bool strongLink = false;   // et link er rigtig farligt – resten så tæller mindre
