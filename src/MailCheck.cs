@@ -387,15 +387,15 @@ namespace DranoNia.CoreShield
                     Uri shown;
                     if (Uri.TryCreate(shownRaw, UriKind.Absolute, out shown) && Registrable(shown.Host) != Registrable(host))
                     {
-                        bool ismark = Brands.Keys.Any(delegate (string b) { return OfBrand(shown.Host.ToLowerInvariant(), b); });
+                        bool isBrand = Brands.Keys.Any(delegate (string b) { return OfBrand(shown.Host.ToLowerInvariant(), b); });
                         // A shown address that belongs to a known brand but leads elsewhere weighs
                         // 3. Any other mismatch weighs 2.
-                        points = ismark ? 3 : 2;
+                        points = isBrand ? 3 : 2;
                         issue = "Viser " + shown.Host + ", men fører til " + host;
                         thisLink = true;
                         // Only the first mismatched link to a non-brand address scores 2. Later
                         // ones get 0, so many ordinary tracking links don't pile up.
-                        if (!ismark) { if (phishy) points = 0; phishy = true; }
+                        if (!isBrand) { if (phishy) points = 0; phishy = true; }
                     }
                 }
                 if (issue == null) issue = Weak(u, out points);
