@@ -38,8 +38,8 @@ namespace DranoNia.CoreShield
 		{
 			// LastIndexOf takes the last @, so a quoted local part containing @ still gives the
 			// domain.
-			var at=email.Contains("@")?email.Substring(email.LastIndexOf('@')+1).ToLowerInvariant():"";
-			switch(at)
+			var domain=email.Contains("@")?email.Substring(email.LastIndexOf('@')+1).ToLowerInvariant():"";
+			switch(domain)
 			{
 				case "gmail.com": case "googlemail.com": return "imap.gmail.com";
 				case "yahoo.com": case "yahoo.dk": return "imap.mail.yahoo.com";
@@ -48,13 +48,13 @@ namespace DranoNia.CoreShield
 				case "proton.me": case "protonmail.com": return "127.0.0.1"; // needs the Proton Bridge app
 			}
 			// Unknown domains fall back to "imap." plus the domain; no @ gives an empty host.
-			return at.Length>0?"imap."+at:"";
+			return domain.Length>0?"imap."+domain:"";
 		}
 		// Microsoft disabled password IMAP (BasicAuth) in 2024/2025 — only OAuth2 remains.
 		public static bool IsMicrosoft(string email)
 		{
-			var at=email.Contains("@")?email.Substring(email.LastIndexOf('@')+1).ToLowerInvariant():"";
-			return new[]{"outlook.com","outlook.dk","hotmail.com","hotmail.dk","live.com","live.dk","msn.com"}.Contains(at);
+			var domain=email.Contains("@")?email.Substring(email.LastIndexOf('@')+1).ToLowerInvariant():"";
+			return new[]{"outlook.com","outlook.dk","hotmail.com","hotmail.dk","live.com","live.dk","msn.com"}.Contains(domain);
 		}
 	}
 
