@@ -355,9 +355,9 @@ namespace DranoNia.CoreShield
                     r.Links.Add(new MailLink { Url = url, Text = text });
             }
             // Ren tekst inden for hrefs blev nævnt ovenfor – her samles resten.
-            foreach (Match m2 in Bare.Matches(m.Text))
-                if (seen.Add(m2.Value + "\n") && !r.Links.Any(l => l.Url == m2.Value) && r.Links.Count < 300)
-                    r.Links.Add(new MailLink { Url = m2.Value });
+            foreach (Match u in Bare.Matches(m.Text))
+                if (seen.Add(u.Value + "\n") && !r.Links.Any(l => l.Url == u.Value) && r.Links.Count < 300)
+                    r.Links.Add(new MailLink { Url = u.Value });
 
             bool phishy = false;       // et link er reelt forklædt
             bool strongLink = false;   // et link er rigtig farligt – resten så tæller mindre
@@ -387,15 +387,15 @@ namespace DranoNia.CoreShield
                     Uri shown;
                     if (Uri.TryCreate(shownRaw, UriKind.Absolute, out shown) && Registrable(shown.Host) != Registrable(host))
                     {
-                        bool ismark = Brands.Keys.Any(delegate (string b) { return OfBrand(shown.Host.ToLowerInvariant(), b); });
+                        bool isBrand = Brands.Keys.Any(delegate (string b) { return OfBrand(shown.Host.ToLowerInvariant(), b); });
                         // A shown address that belongs to a known brand but leads elsewhere weighs
                         // 3. Any other mismatch weighs 2.
-                        points = ismark ? 3 : 2;
+                        points = isBrand ? 3 : 2;
                         issue = "Viser " + shown.Host + ", men fører til " + host;
                         thisLink = true;
                         // Only the first mismatched link to a non-brand address scores 2. Later
                         // ones get 0, so many ordinary tracking links don't pile up.
-                        if (!ismark) { if (phishy) points = 0; phishy = true; }
+                        if (!isBrand) { if (phishy) points = 0; phishy = true; }
                     }
                 }
                 if (issue == null) issue = Weak(u, out points);
