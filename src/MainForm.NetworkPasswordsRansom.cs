@@ -336,7 +336,7 @@ namespace DranoNia.CoreShield {
 
         #region Ransomware (under Skærmilleder og Indstillinger)
 
-        void BuildRansom(FlowLayoutPanel pr) {
+        void BuildRansom(FlowLayoutPanel prot) {
             cRansom = new Toggle();
             var cell = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, BackColor = Theme.Panel, WrapContents = false, Margin = new Padding(0) };
             rInfo = new Label { AutoSize = true, MaximumSize = new Size(W - 150, 0), ForeColor = Theme.Muted, Font = new Font("Segoe UI", 9f), Margin = new Padding(0, 6, 0, 0), UseMnemonic = false };
@@ -348,7 +348,7 @@ namespace DranoNia.CoreShield {
             bar.Controls.AddRange(new Control[] { point, help });
             cell.Controls.Add(rInfo);
             cell.Controls.Add(bar);
-            pr.Controls.Add(Setting(cRansom, "lock", "Ransomware-skjold",
+            prot.Controls.Add(Setting(cRansom, "lock", "Ransomware-skjold",
             "Stopper programmer, der begynder at kryptere eller ødelægge dine filer i Dokumenter, Billeder, Skrivebord, Musik og Videoer. Programmet sættes på pause, og du vælger, om det skal fjernes. CoreShield lægger skjulte lokkefiler i mapperne – lad dem ligge.", cell));
 
             // The filling flag keeps FillRansom's own setting of Checked from being taken as a
