@@ -36,7 +36,7 @@ namespace DranoNia.CoreShield {
             netShown = new List<Packet>();
             // The selection is cleared before VirtualListSize drops to 0, so no selected index
             // points past the end of the new, empty list.
-            netList.SelectedIndices.Clear();   // undgå at knappen "Næste" husker en linje fra den optagelse, der lige blev smidt ud
+            netList.SelectedIndices.Clear();
             netList.VirtualListSize = 0;
             netTree.Nodes.Clear();
             netHex.Clear();
@@ -48,7 +48,7 @@ namespace DranoNia.CoreShield {
         ListViewItem NetItem(Packet p) {
             // The virtual list can ask for an index whose packet is gone; an empty row with all
             // eight columns keeps the list from failing.
-            if (p == null) return new ListViewItem(new[] { "", "", "", "", "", "", "", "" });   // pakken blev overhalet af ringbufferen (sjældent)
+            if (p == null) return new ListViewItem(new[] { "", "", "", "", "", "", "", "" });
             // Warning is read once into a local and used for both the text and the colour of the
             // row, since the getter is costly and runs every time the virtual list asks for the
             // row.
