@@ -19,11 +19,11 @@ namespace DranoNia.CoreShield
     /// uden at fjerne selve posten, så det altid kan angres.</summary>
     static class Autostart
     {
+        const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
         /// <summary>
         /// Both hives are read through their 64-bit view, so this path reaches the 32-bit Run
         /// values explicitly instead of relying on registry redirection.
         /// </summary>
-        const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
         const string Run32 = @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run";
         /// <summary>
         /// Trailing backslash: the source name ("Run", "Run32", "StartupFolder") is appended
