@@ -351,20 +351,20 @@ namespace DranoNia.CoreShield
                 card.Check = c;
                 // State values are 0 for ok, 1 for warning, 2 for error, and anything else for
                 // info.
-                var col = c.State == 0 ? Theme.Ok : c.State == 1 ? Theme.Warn : c.State == 2 ? Theme.Err : Theme.Muted;
+                var col = c.State == Sev.Ok ? Theme.Ok : c.State == Sev.Advice ? Theme.Warn : c.State == Sev.Warn ? Theme.Err : Theme.Muted;
                 var old = card.Icon.Image;
-                card.Icon.Image = Icons.Badge(c.State == 0 ? "ok" : c.State == 1 ? "warn" : c.State == 2 ? "bad" : "info", s, col, Theme.Tint);
+                card.Icon.Image = Icons.Badge(c.State == Sev.Ok ? "ok" : c.State == Sev.Advice ? "warn" : c.State == Sev.Warn ? "bad" : "info", s, col, Theme.Tint);
                 if (old != null) old.Dispose();
                 card.Text.Text = c.Text;
                 card.Fix.Visible = c.Fix != null;
                 if (c.Fix != null) { card.Fix.Text = c.FixLabel; card.Fix.Style = c.FixLabel == "Ret" ? Btn.Look.Primary : Btn.Look.Flat; card.Fix.Invalidate(); }
             }
-            var ok = list.Count(c => c.State == 0);
+            var ok = list.Count(c => c.State == Sev.Ok);
             // State 3 checks are informational and are left out of the "x af y" total. With 7 ok
             // and 2 warnings the text reads "7 af 9 i orden".
-            var rest = list.Count(c => c.State != 3);
+            var rest = list.Count(c => c.State != Sev.Info);
             checkSummary.Text = ok + " af " + rest + " i orden";
-            checkSummary.ForeColor = list.Any(c => c.State == 2) ? Theme.Err : ok < rest ? Theme.Warn : Theme.Ok;
+            checkSummary.ForeColor = list.Any(c => c.State == Sev.Warn) ? Theme.Err : ok < rest ? Theme.Warn : Theme.Ok;
         }
 
         // ---------- Realtidsbeskyttelsen starter og stopper efter de gemte valg ----------
