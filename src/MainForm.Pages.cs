@@ -548,15 +548,15 @@ namespace DranoNia.CoreShield
                 new SecCheck { Key = k, State = st, Text = text, FixLabel = fix, Fix = fix == null ? null : (Action)(() => { }) };
             ShowChecks(new List<SecCheck>
             {
-                mk("av", 0, "Microsoft Defender Antivirus er slået til.", null),
-                mk("fw", 0, "Windows Firewall er slået til for både private og offentlige netværk.", null),
-                mk("wu", 1, "Sidste opdatering blev installeret 12. september 2026 (53 dage siden). Søg efter opdateringer.", "Åbn"),
-                mk("uac", 0, "Slået til: Windows spørger, før et program får administratorrettigheder.", null),
-                mk("crypt", 1, "C: er ikke krypteret. Slå BitLocker til, så en stjålet pc ikke afslører dine filer.", "Åbn"),
-                mk("ss", 0, "Slået til: Windows advarer, før du starter ukendte programmer fra internettet.", null),
-                mk("ext", 1, "Stifinder skjuler filtypenavne: \"faktura.pdf.exe\" vises som \"faktura.pdf\". CoreShield kan rette det.", "Ret"),
-                mk("rdp", 0, "Slået fra: ingen kan logge på pc'en over netværket.", null),
-                mk("logon", 0, "Windows beder om adgangskode, PIN eller Windows Hello, når du logger på.", null),
+                mk("av", Sev.Ok, "Microsoft Defender Antivirus er slået til.", null),
+                mk("fw", Sev.Ok, "Windows Firewall er slået til for både private og offentlige netværk.", null),
+                mk("wu", Sev.Advice, "Sidste opdatering blev installeret 12. september 2026 (53 dage siden). Søg efter opdateringer.", "Åbn"),
+                mk("uac", Sev.Ok, "Slået til: Windows spørger, før et program får administratorrettigheder.", null),
+                mk("crypt", Sev.Advice, "C: er ikke krypteret. Slå BitLocker til, så en stjålet pc ikke afslører dine filer.", "Åbn"),
+                mk("ss", Sev.Ok, "Slået til: Windows advarer, før du starter ukendte programmer fra internettet.", null),
+                mk("ext", Sev.Advice, "Stifinder skjuler filtypenavne: \"faktura.pdf.exe\" vises som \"faktura.pdf\". CoreShield kan rette det.", "Ret"),
+                mk("rdp", Sev.Ok, "Slået fra: ingen kan logge på pc'en over netværket.", null),
+                mk("logon", Sev.Ok, "Windows beder om adgangskode, PIN eller Windows Hello, når du logger på.", null),
             });
         }
 
