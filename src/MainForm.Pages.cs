@@ -351,20 +351,20 @@ namespace DranoNia.CoreShield
                 card.Check = c;
                 // State values are 0 for ok, 1 for warning, 2 for error, and anything else for
                 // info.
-                var col = c.State == 0 ? Theme.Ok : c.State == 1 ? Theme.Warn : c.State == 2 ? Theme.Err : Theme.Muted;
+                var col = c.State == Sev.Ok ? Theme.Ok : c.State == Sev.Advice ? Theme.Warn : c.State == Sev.Warn ? Theme.Err : Theme.Muted;
                 var old = card.Icon.Image;
-                card.Icon.Image = Icons.Badge(c.State == 0 ? "ok" : c.State == 1 ? "warn" : c.State == 2 ? "bad" : "info", s, col, Theme.Tint);
+                card.Icon.Image = Icons.Badge(c.State == Sev.Ok ? "ok" : c.State == Sev.Advice ? "warn" : c.State == Sev.Warn ? "bad" : "info", s, col, Theme.Tint);
                 if (old != null) old.Dispose();
                 card.Text.Text = c.Text;
                 card.Fix.Visible = c.Fix != null;
                 if (c.Fix != null) { card.Fix.Text = c.FixLabel; card.Fix.Style = c.FixLabel == "Ret" ? Btn.Look.Primary : Btn.Look.Flat; card.Fix.Invalidate(); }
             }
-            var ok = list.Count(c => c.State == 0);
+            var ok = list.Count(c => c.State == Sev.Ok);
             // State 3 checks are informational and are left out of the "x af y" total. With 7 ok
             // and 2 warnings the text reads "7 af 9 i orden".
-            var rest = list.Count(c => c.State != 3);
+            var rest = list.Count(c => c.State != Sev.Info);
             checkSummary.Text = ok + " af " + rest + " i orden";
-            checkSummary.ForeColor = list.Any(c => c.State == 2) ? Theme.Err : ok < rest ? Theme.Warn : Theme.Ok;
+            checkSummary.ForeColor = list.Any(c => c.State == Sev.Warn) ? Theme.Err : ok < rest ? Theme.Warn : Theme.Ok;
         }
 
         // ---------- Realtidsbeskyttelsen starter og stopper efter de gemte valg ----------
@@ -548,15 +548,15 @@ namespace DranoNia.CoreShield
                 new SecCheck { Key = k, State = st, Text = text, FixLabel = fix, Fix = fix == null ? null : (Action)(() => { }) };
             ShowChecks(new List<SecCheck>
             {
-                mk("av", 0, "Microsoft Defender Antivirus er slået til.", null),
-                mk("fw", 0, "Windows Firewall er slået til for både private og offentlige netværk.", null),
-                mk("wu", 1, "Sidste opdatering blev installeret 12. september 2026 (53 dage siden). Søg efter opdateringer.", "Åbn"),
-                mk("uac", 0, "Slået til: Windows spørger, før et program får administratorrettigheder.", null),
-                mk("crypt", 1, "C: er ikke krypteret. Slå BitLocker til, så en stjålet pc ikke afslører dine filer.", "Åbn"),
-                mk("ss", 0, "Slået til: Windows advarer, før du starter ukendte programmer fra internettet.", null),
-                mk("ext", 1, "Stifinder skjuler filtypenavne: \"faktura.pdf.exe\" vises som \"faktura.pdf\". CoreShield kan rette det.", "Ret"),
-                mk("rdp", 0, "Slået fra: ingen kan logge på pc'en over netværket.", null),
-                mk("logon", 0, "Windows beder om adgangskode, PIN eller Windows Hello, når du logger på.", null),
+                mk("av", Sev.Ok, "Microsoft Defender Antivirus er slået til.", null),
+                mk("fw", Sev.Ok, "Windows Firewall er slået til for både private og offentlige netværk.", null),
+                mk("wu", Sev.Advice, "Sidste opdatering blev installeret 12. september 2026 (53 dage siden). Søg efter opdateringer.", "Åbn"),
+                mk("uac", Sev.Ok, "Slået til: Windows spørger, før et program får administratorrettigheder.", null),
+                mk("crypt", Sev.Advice, "C: er ikke krypteret. Slå BitLocker til, så en stjålet pc ikke afslører dine filer.", "Åbn"),
+                mk("ss", Sev.Ok, "Slået til: Windows advarer, før du starter ukendte programmer fra internettet.", null),
+                mk("ext", Sev.Advice, "Stifinder skjuler filtypenavne: \"faktura.pdf.exe\" vises som \"faktura.pdf\". CoreShield kan rette det.", "Ret"),
+                mk("rdp", Sev.Ok, "Slået fra: ingen kan logge på pc'en over netværket.", null),
+                mk("logon", Sev.Ok, "Windows beder om adgangskode, PIN eller Windows Hello, når du logger på.", null),
             });
         }
 
